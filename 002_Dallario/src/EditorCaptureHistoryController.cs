@@ -1,0 +1,23 @@
+using System.Windows.Threading;
+using Dallario.Models;
+using Dallario.Editor.Controls;
+
+namespace Dallario;
+
+internal enum EditorCaptureHistoryStripItemKind
+{
+    Still,
+    Motion
+}
+
+/// <summary>
+/// Host calls for the desktop settings dialog; the dialog result is nullable as in WPF, where null
+/// means no choice was made.
+/// </summary>
+internal interface IEditorDesktopSettingsControllerHost
+{
+    void CloseMoreSurface();
+    bool? ShowDesktopSettingsDialog();
+    void PrepareForCapturePreviewCheckpointActivation();
+    void ApplyWorkflowStatus(WorkflowStatus status);
+}

@@ -1,0 +1,9 @@
+using Dallario.Models;
+
+namespace Dallario;
+
+internal enum EditorStructureMetadataCandidateType
+{
+    Frame,
+    Outline
+}
