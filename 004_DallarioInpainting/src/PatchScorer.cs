@@ -43,4 +43,45 @@ internal static class PatchScorer
 		int diff = targetChannel - sourceChannel;
 		return Table[diff + 255];
 	}
+
+	/// <summary>
+	/// Sums the R, G and B channel scores of every neighbour against the source pixel at the same
+	/// offset from the candidate; a neighbour whose source position is outside the image or not
+	/// eligible costs <see cref="OobPenalty"/>. Every term is non-negative, so the sum stops as
+	/// soon as it reaches <paramref name="bestSoFar"/>.
+	/// </summary>
+	internal static int ScoreCandidate(
+		PixelPoint candidate,
+		ReadOnlySpan<NeighborRecord> neighbors,
+		RgbaPixel[,] sourcePixels,
+		bool[,] sourceEligible,
+		int width,
+		int height,
+		int bestSoFar)
+	{
+		int total = 0;
+		foreach (ref readonly NeighborRecord neighbor in neighbors)
+		{
+			int sx = candidate.X + neighbor.Dx;
+			int sy = candidate.Y + neighbor.Dy;
+			if ((uint)sx >= (uint)width || (uint)sy >= (uint)height || !sourceEligible[sy, sx])
+			{
+				total += OobPenalty;
+			}
+			else
+			{
+				RgbaPixel source = sourcePixels[sy, sx];
+				total += ChannelScore(neighbor.Color.R, source.R)
+					+ ChannelScore(neighbor.Color.G, source.G)
+					+ ChannelScore(neighbor.Color.B, source.B);
+			}
+
+			if (total >= bestSoFar)
+			{
+				return total;
+			}
+		}
+
+		return total;
+	}
 }
