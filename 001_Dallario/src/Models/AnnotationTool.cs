@@ -171,7 +171,10 @@ public enum DesktopAccessStateKind
     VersionNotCovered,
     OfflineRefreshRequired,
     AccessRevoked,
-    TemporaryFailure
+    TemporaryFailure,
+    ScreenRecordingUnavailable,
+    ScreenRecordingBlocked,
+    ScreenRecordingDenied
 }
 
 public enum DesktopAccessPrimaryActionKind

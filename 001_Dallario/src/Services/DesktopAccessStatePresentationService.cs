@@ -14,11 +14,11 @@ public sealed class DesktopAccessStatePresentationService
             DesktopAccessStateKind.Unknown,
             "Checking your Dallario access",
             "Please wait a moment.",
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.None,
             PrimaryActionLabel: string.Empty,
-            PrimaryActionHint: string.Empty,
-            IsBusy: false);
+            PrimaryActionToolTip: string.Empty,
+            IsPrimaryActionEnabled: false);
     }
 
     public DesktopAccessStateSnapshot CreateReady()
@@ -27,11 +27,11 @@ public sealed class DesktopAccessStatePresentationService
             DesktopAccessStateKind.Ready,
             "Dallario is ready",
             "Dallario access is available for this Windows profile.",
-            IsBlocking: false,
+            BlocksStartup: false,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.None,
             PrimaryActionLabel: string.Empty,
-            PrimaryActionHint: string.Empty,
-            IsBusy: false);
+            PrimaryActionToolTip: string.Empty,
+            IsPrimaryActionEnabled: false);
     }
 
     public DesktopAccessStateSnapshot CreateOpeningBrowser(string? message = null)
@@ -40,11 +40,11 @@ public sealed class DesktopAccessStatePresentationService
             DesktopAccessStateKind.OpeningBrowser,
             "Sign in to use Dallario",
             string.IsNullOrWhiteSpace(message) ? "Opening your default browser" : message,
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.None,
             PrimaryActionLabel: "Opening browser",
-            PrimaryActionHint: "Dallario is opening the sign-in page in the default browser.",
-            IsBusy: false);
+            PrimaryActionToolTip: "Dallario is opening the sign-in page in the default browser.",
+            IsPrimaryActionEnabled: false);
     }
 
     public DesktopAccessStateSnapshot CreateBrowserInProgress(string? message = null)
@@ -55,11 +55,11 @@ public sealed class DesktopAccessStatePresentationService
             string.IsNullOrWhiteSpace(message)
                 ? "Finish sign-in in your default browser."
                 : message,
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.SignIn,
             PrimaryActionLabel: "Open browser again",
-            PrimaryActionHint: "Open the sign-in page in the default browser again.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Open the sign-in page in the default browser again.",
+            IsPrimaryActionEnabled: true);
     }
 
     public DesktopAccessStateSnapshot CreateFinishingSetup(string? message = null)
@@ -70,11 +70,11 @@ public sealed class DesktopAccessStatePresentationService
             string.IsNullOrWhiteSpace(message)
                 ? "Setting up Dallario for this Windows profile..."
                 : message,
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.None,
             PrimaryActionLabel: "Working...",
-            PrimaryActionHint: "Dallario is finishing sign-in and local setup.",
-            IsBusy: false);
+            PrimaryActionToolTip: "Dallario is finishing sign-in and local setup.",
+            IsPrimaryActionEnabled: false);
     }
 
     public DesktopAccessStateSnapshot CreateTemporaryFailure(string? message = null)
@@ -138,10 +138,9 @@ public sealed class DesktopAccessStatePresentationService
         return authState.Status switch
         {
             DesktopAuthStatus.Unknown or
-            DesktopAuthStatus.Anonymous or
-            DesktopAuthStatus.SignedOut or
-            DesktopAuthStatus.TokenExpired or
-            DesktopAuthStatus.AuthFailed
+            DesktopAuthStatus.Unauthenticated or
+            DesktopAuthStatus.Expired or
+            DesktopAuthStatus.Failed
                 => CreateSignInRequired(authState.Message),
             _ => licenseState.Status switch
             {
@@ -217,11 +216,11 @@ public sealed class DesktopAccessStatePresentationService
             string.IsNullOrWhiteSpace(message) || IsGenericAuthMessage(message)
                 ? "Use your Dallario account on this Windows profile."
                 : message,
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.SignIn,
             PrimaryActionLabel: "Sign in",
-            PrimaryActionHint: "Open the system browser and sign in.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Open the system browser and sign in.",
+            IsPrimaryActionEnabled: true);
     }
 
     private static DesktopAccessStateSnapshot CreateActivationFailed(string? message)
@@ -230,11 +229,11 @@ public sealed class DesktopAccessStatePresentationService
             DesktopAccessStateKind.ActivationFailed,
             "Dallario could not finish setup",
             NormalizeBlockedMessage(message, "Dallario could not finish setup for this Windows profile."),
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.Retry,
             PrimaryActionLabel: "Try again",
-            PrimaryActionHint: "Retry local setup for this Windows profile.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Retry local setup for this Windows profile.",
+            IsPrimaryActionEnabled: true);
     }
 
     private static DesktopAccessStateSnapshot CreateDeviceLimitReached(string? message)
@@ -245,11 +244,11 @@ public sealed class DesktopAccessStatePresentationService
             NormalizeBlockedMessage(
                 message,
                 "Your Dallario account cannot activate another Windows profile right now."),
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.SwitchAccount,
             PrimaryActionLabel: "Use another account",
-            PrimaryActionHint: "Sign out and continue with another Dallario account.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Sign out and continue with another Dallario account.",
+            IsPrimaryActionEnabled: true);
     }
 
     private static DesktopAccessStateSnapshot CreateVersionNotCovered(string? message)
@@ -260,11 +259,11 @@ public sealed class DesktopAccessStatePresentationService
             NormalizeBlockedMessage(
                 message,
                 "This installation is outside the version range allowed by your Dallario access."),
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.SwitchAccount,
             PrimaryActionLabel: "Use another account",
-            PrimaryActionHint: "Sign out and continue with another Dallario account.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Sign out and continue with another Dallario account.",
+            IsPrimaryActionEnabled: true);
     }
 
     private static DesktopAccessStateSnapshot CreateOfflineRefreshRequired(string? message)
@@ -275,11 +274,11 @@ public sealed class DesktopAccessStatePresentationService
             NormalizeBlockedMessage(
                 message,
                 "Dallario needs to refresh access for this Windows profile before it can continue."),
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.Retry,
             PrimaryActionLabel: "Try again",
-            PrimaryActionHint: "Retry access refresh for this Windows profile.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Retry access refresh for this Windows profile.",
+            IsPrimaryActionEnabled: true);
     }
 
     private static DesktopAccessStateSnapshot CreateAccessRevoked(string? message)
@@ -288,11 +287,11 @@ public sealed class DesktopAccessStatePresentationService
             DesktopAccessStateKind.AccessRevoked,
             "This Windows profile no longer has access",
             NormalizeBlockedMessage(message, "Dallario access for this Windows profile is no longer valid."),
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.SwitchAccount,
             PrimaryActionLabel: "Use another account",
-            PrimaryActionHint: "Sign out and continue with another Dallario account.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Sign out and continue with another Dallario account.",
+            IsPrimaryActionEnabled: true);
     }
 
     private static DesktopAccessStateSnapshot CreateTemporaryFailureCore(string? message)
@@ -301,11 +300,11 @@ public sealed class DesktopAccessStatePresentationService
             DesktopAccessStateKind.TemporaryFailure,
             "Dallario could not verify access",
             NormalizeBlockedMessage(message, "Try again in a moment."),
-            IsBlocking: true,
+            BlocksStartup: true,
             PrimaryActionKind: DesktopAccessPrimaryActionKind.Retry,
             PrimaryActionLabel: "Try again",
-            PrimaryActionHint: "Retry Dallario access verification.",
-            IsBusy: true);
+            PrimaryActionToolTip: "Retry Dallario access verification.",
+            IsPrimaryActionEnabled: true);
     }
 
     /// <summary>

@@ -20,8 +20,8 @@ public sealed class DesktopLicenseStatePresentationService
         return new DesktopLicenseStateSnapshot(
             DesktopLicenseStatus.Unknown,
             "License: checking local license.",
-            isStartAllowed: false,
-            isRefreshDue: false);
+            AllowsStartup: false,
+            IsRefreshDue: false);
     }
 
     public DesktopLicenseStateSnapshot CreateFromValidationResult(
@@ -60,8 +60,8 @@ public sealed class DesktopLicenseStatePresentationService
         return new DesktopLicenseStateSnapshot(
             status,
             string.IsNullOrWhiteSpace(message) ? CreateDefaultMessage(status) : message,
-            isStartAllowed: false,
-            isRefreshDue: false);
+            AllowsStartup: false,
+            IsRefreshDue: false);
     }
 
     /// <summary>
@@ -75,8 +75,8 @@ public sealed class DesktopLicenseStatePresentationService
         return new DesktopLicenseStateSnapshot(
             DesktopLicenseStatus.ValidationFailed,
             message,
-            isStartAllowed: false,
-            isRefreshDue: false);
+            AllowsStartup: false,
+            IsRefreshDue: false);
     }
 
     /// <summary>
@@ -93,7 +93,7 @@ public sealed class DesktopLicenseStatePresentationService
             status,
             string.IsNullOrWhiteSpace(message) ? CreateDefaultMessage(status) : message,
             startAllowed,
-            isRefreshDue: status == DesktopLicenseStatus.RefreshDue);
+            IsRefreshDue: status == DesktopLicenseStatus.RefreshDue);
     }
 
     /// <summary>

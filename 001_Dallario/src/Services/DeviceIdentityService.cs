@@ -83,7 +83,7 @@ public sealed class DeviceIdentityService
     {
         // Checked before anything is created, so an unsupported scope leaves neither a key nor a
         // record behind.
-        if (_policy.BindingScope != LicenseBindingScope.PerUser)
+        if (_policy.BindingScope != DeviceLicenseBindingScope.PerUser)
         {
             throw new InvalidOperationException("Only per-user device licensing is supported in the current desktop baseline.");
         }
