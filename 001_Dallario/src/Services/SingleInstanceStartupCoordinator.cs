@@ -74,10 +74,10 @@ public sealed class SingleInstanceStartupCoordinator
             return true;
         }
 
-        // Only a Forwarded status ends the launch here. Any other status leads to a takeover
+        // Only an Accepted status ends the launch here. Any other status leads to a takeover
         // attempt.
         var dispatchResult = await DispatchToExistingPrimaryAsync(args);
-        if (dispatchResult.Status == SingleInstanceDispatchStatus.Forwarded)
+        if (dispatchResult.Status == SingleInstanceDispatchStatus.Accepted)
         {
             _logInfo($"Forwarded startup arguments to the {_existingPrimaryDisplayName}.");
             return false;
