@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using Dallario.Infrastructure;
 using Dallario.Models;
 using WpfInk = System.Windows.Ink;
 using WpfPoint = System.Windows.Point;

@@ -194,6 +194,34 @@ PushHistory(
 () => RestoreAnnotations(afterSnapshot));
 return true;
 }
+/// <summary>
+/// Applies a new stacking order of the same items as one undoable step. Returns false, and changes
+/// nothing, when the order holds other items than the list (compared by reference) or is the
+/// current order.
+/// </summary>
+public bool Reorder(IReadOnlyList<AnnotationElement> newOrder)
+{
+ArgumentNullException.ThrowIfNull(newOrder);
+if (newOrder.Count != _annotations.Count || newOrder.SequenceEqual(_annotations))
+{
+return false;
+}
+var remaining = _annotations.ToList();
+foreach (var annotation in newOrder)
+{
+if (annotation is null || !remaining.Remove(annotation))
+{
+return false;
+}
+}
+var beforeSnapshot = CreateSnapshot();
+RestoreAnnotations(newOrder);
+var afterSnapshot = CreateSnapshot();
+PushHistory(
+() => RestoreAnnotations(beforeSnapshot),
+() => RestoreAnnotations(afterSnapshot));
+return true;
+}
 public bool UndoLast()
 {
 if (_undoActions.Count == 0)

@@ -105,7 +105,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0,
                 familyKey: "ink",
                 familyLabel: "Ink",
-                variantLabel: "Blue",
+                shortLabel: "Blue",
                 description: "Solid blue markup for precise pen or box outlines."),
             new AnnotationStyle(
                 "red-markup",
@@ -116,7 +116,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0,
                 familyKey: "ink",
                 familyLabel: "Ink",
-                variantLabel: "Red",
+                shortLabel: "Red",
                 description: "Solid red markup for strong emphasis."),
             new AnnotationStyle(
                 "green-ink",
@@ -127,7 +127,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0,
                 familyKey: "ink",
                 familyLabel: "Ink",
-                variantLabel: "Green",
+                shortLabel: "Green",
                 description: "Solid green markup for secondary highlights and approvals."),
             new AnnotationStyle(
                 "yellow-highlighter",
@@ -139,7 +139,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeOpacity: 0.42,
                 familyKey: "highlighter",
                 familyLabel: "Highlighter",
-                variantLabel: "Yellow",
+                shortLabel: "Yellow",
                 description: "Wide translucent highlight for pen strokes and soft emphasis boxes."),
             new AnnotationStyle(
                 "mint-highlighter",
@@ -151,7 +151,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeOpacity: 0.38,
                 familyKey: "highlighter",
                 familyLabel: "Highlighter",
-                variantLabel: "Mint",
+                shortLabel: "Mint",
                 description: "Wide translucent highlight with a cooler accent tone."),
             new AnnotationStyle(
                 "gold-fill",
@@ -163,7 +163,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeOpacity: 0.62,
                 familyKey: "fill",
                 familyLabel: "Fill",
-                variantLabel: "Gold",
+                shortLabel: "Gold",
                 description: "Warm translucent region fill for strong screenshot emphasis."),
             new AnnotationStyle(
                 "mint-fill",
@@ -175,7 +175,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeOpacity: 0.58,
                 familyKey: "fill",
                 familyLabel: "Fill",
-                variantLabel: "Mint",
+                shortLabel: "Mint",
                 description: "Cool translucent region fill for approvals and calm emphasis."),
             new AnnotationStyle(
                 "blue-fill",
@@ -187,7 +187,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeOpacity: 0.56,
                 familyKey: "fill",
                 familyLabel: "Fill",
-                variantLabel: "Blue",
+                shortLabel: "Blue",
                 description: "Balanced translucent region fill for focus states and guidance."),
             new AnnotationStyle(
                 "gold-callout",
@@ -199,7 +199,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeOpacity: 1,
                 familyKey: "callout",
                 familyLabel: "Callout",
-                variantLabel: "Gold Fill",
+                shortLabel: "Gold Fill",
                 description: "Filled callout box for notes, warnings, or grouped focus areas."),
             new AnnotationStyle(
                 "blue-focus-box",
@@ -211,17 +211,17 @@ public sealed class AnnotationStyleCatalogService
                 strokeOpacity: 1,
                 familyKey: "callout",
                 familyLabel: "Callout",
-                variantLabel: "Focus",
+                shortLabel: "Focus",
                 description: "Clean focus box for guiding the eye without heavy contrast."),
             new AnnotationStyle(
                 "red-dashed-callout",
                 "Red Dashed Callout",
                 System.Windows.Media.Color.FromRgb(209, 52, 56),
                 strokeThickness: 3,
-                dashPattern: new[] { 8d, 5d },
+                strokeDashArray: new[] { 8d, 5d },
                 familyKey: "callout",
                 familyLabel: "Callout",
-                variantLabel: "Dash Red",
+                shortLabel: "Dash Red",
                 description: "Dashed callout outline for boxes or directional pen markup."),
             new AnnotationStyle(
                 "charcoal-text",
@@ -230,7 +230,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeThickness: 3,
                 familyKey: "text",
                 familyLabel: "Text",
-                variantLabel: "Charcoal",
+                shortLabel: "Charcoal",
                 description: "Plain text label for field names, short notes, and direct screen labeling."),
             new AnnotationStyle(
                 "blue-text",
@@ -239,7 +239,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeThickness: 3,
                 familyKey: "text",
                 familyLabel: "Text",
-                variantLabel: "Blue",
+                shortLabel: "Blue",
                 description: "Accent plain text label for guidance, labels, and quick callouts without a bubble."),
             new AnnotationStyle(
                 "gold-glyph",
@@ -248,7 +248,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeThickness: 2,
                 familyKey: "glyph",
                 familyLabel: "Glyph",
-                variantLabel: "Gold",
+                shortLabel: "Gold",
                 description: "Warm emoji/glyph stamp for approvals, attention cues, and visual shorthand."),
             new AnnotationStyle(
                 "blue-glyph",
@@ -257,7 +257,7 @@ public sealed class AnnotationStyleCatalogService
                 strokeThickness: 2,
                 familyKey: "glyph",
                 familyLabel: "Glyph",
-                variantLabel: "Blue",
+                shortLabel: "Blue",
                 description: "Cool emoji/glyph stamp for neutral hints, focus, and guidance."),
             new AnnotationStyle(
                 "blue-magnify",
@@ -268,7 +268,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.96,
                 familyKey: "magnify",
                 familyLabel: "Magnify",
-                variantLabel: "Blue",
+                shortLabel: "Blue",
                 description: "Magnified inset with a cool accent frame for screenshot detail callouts."),
             new AnnotationStyle(
                 "gold-magnify",
@@ -279,7 +279,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.98,
                 familyKey: "magnify",
                 familyLabel: "Magnify",
-                variantLabel: "Gold",
+                shortLabel: "Gold",
                 description: "Magnified inset with a warm frame for guided walkthrough emphasis."),
             new AnnotationStyle(
                 "blue-spotlight",
@@ -290,7 +290,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.58,
                 familyKey: "spotlight",
                 familyLabel: "Spotlight",
-                variantLabel: "Blue",
+                shortLabel: "Blue",
                 description: "Dim the surrounding area while keeping a cool accented focus window clear."),
             new AnnotationStyle(
                 "white-spotlight",
@@ -301,7 +301,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.62,
                 familyKey: "spotlight",
                 familyLabel: "Spotlight",
-                variantLabel: "White",
+                shortLabel: "White",
                 description: "Dim the surrounding area strongly while framing the focus window with a neutral border."),
             new AnnotationStyle(
                 "gold-spotlight",
@@ -312,7 +312,7 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.6,
                 familyKey: "spotlight",
                 familyLabel: "Spotlight",
-                variantLabel: "Gold",
+                shortLabel: "Gold",
                 description: "Warm spotlight treatment for guided support and walkthrough emphasis."),
             new AnnotationStyle(
                 "black-pixelate-redaction",
@@ -323,10 +323,10 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.12,
                 familyKey: "redaction",
                 familyLabel: "Redaction",
-                variantLabel: "Blk Pixel",
+                shortLabel: "Blk Pixel",
                 description: "Pixelate-style redaction with a strong dark frame for sensitive areas.",
                 redactionEffectKind: RedactionEffectKind.Pixelate,
-                redactionBlockSize: 10),
+                redactionEffectStrength: 10),
             new AnnotationStyle(
                 "gray-pixelate-redaction",
                 "Gray Pixelate",
@@ -336,10 +336,10 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.08,
                 familyKey: "redaction",
                 familyLabel: "Redaction",
-                variantLabel: "Gry Pixel",
+                shortLabel: "Gry Pixel",
                 description: "Pixelate-style redaction with a softer neutral frame.",
                 redactionEffectKind: RedactionEffectKind.Pixelate,
-                redactionBlockSize: 12),
+                redactionEffectStrength: 12),
             new AnnotationStyle(
                 "black-blur-redaction",
                 "Black Blur",
@@ -349,10 +349,10 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.10,
                 familyKey: "redaction",
                 familyLabel: "Redaction",
-                variantLabel: "Blk Blur",
+                shortLabel: "Blk Blur",
                 description: "Soft blur redaction with a strong dark frame for sensitive areas.",
                 redactionEffectKind: RedactionEffectKind.Blur,
-                redactionBlockSize: 6),
+                redactionEffectStrength: 6),
             new AnnotationStyle(
                 "gray-blur-redaction",
                 "Gray Blur",
@@ -362,10 +362,10 @@ public sealed class AnnotationStyleCatalogService
                 fillOpacity: 0.06,
                 familyKey: "redaction",
                 familyLabel: "Redaction",
-                variantLabel: "Gry Blur",
+                shortLabel: "Gry Blur",
                 description: "Soft blur redaction with a calmer neutral frame.",
                 redactionEffectKind: RedactionEffectKind.Blur,
-                redactionBlockSize: 8)
+                redactionEffectStrength: 8)
         };
     }
 }

@@ -264,7 +264,7 @@ namespace Dallario.Services
         }
 
         /// <summary>
-        /// Text is trimmed and blank text becomes null. If nothing remains and Role is None, the
+        /// Text is trimmed and blank text becomes null. If nothing remains and Role is Standard, the
         /// result is null, so an empty details object never overwrites earlier details in
         /// TrackArtifact.
         /// </summary>
@@ -294,7 +294,7 @@ namespace Dallario.Services
                              caseText is not null ||
                              rawPath is not null ||
                              editedPath is not null ||
-                             metadata.Role != RecentWorkspaceArtifactRole.None;
+                             metadata.Role != RecentWorkspaceArtifactRole.Standard;
 
             return hasContent
                 ? new RecentWorkspaceArtifactMetadata(

@@ -1,5 +1,4 @@
 using System.Windows;
-using Dallario.Helpers;
 using Dallario.Models;
 
 namespace Dallario.ViewModels;
