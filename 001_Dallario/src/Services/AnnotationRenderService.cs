@@ -454,13 +454,14 @@ public sealed class AnnotationRenderService
         SpotlightAnnotation annotation)
     {
         // A null fill skips the dimming but keeps the outline. The four bands cover above, left,
-        // right and below the spotlight rectangle.
+        // right and below the spotlight rectangle; a spotlight moved past the top or left edge
+        // leaves those bands empty.
         SolidColorBrush? overlayBrush = annotation.Style.FillBrush;
 
         if (overlayBrush is not null)
         {
-            context.DrawRectangle(overlayBrush, null, new Rect(0, 0, surfaceWidth, annotation.Top));
-            context.DrawRectangle(overlayBrush, null, new Rect(0, annotation.Top, annotation.Left, annotation.Height));
+            context.DrawRectangle(overlayBrush, null, new Rect(0, 0, surfaceWidth, Math.Max(0, annotation.Top)));
+            context.DrawRectangle(overlayBrush, null, new Rect(0, annotation.Top, Math.Max(0, annotation.Left), annotation.Height));
             context.DrawRectangle(overlayBrush, null, new Rect(annotation.Right, annotation.Top, surfaceWidth, annotation.Height));
             context.DrawRectangle(overlayBrush, null, new Rect(0, annotation.Bottom, surfaceWidth, surfaceHeight));
         }
