@@ -20,10 +20,10 @@ public partial class App : Application
     {
         _singleInstanceIpc = new SingleInstanceIpcService("Dallario.Capture.Singleton", "Dallario.Capture.Pipe");
         _startupCoordinator = new SingleInstanceStartupCoordinator(
-            hostLabel: "Capture host",
-            activationSourceSummary: "existing primary capture host",
+            hostDisplayName: "Capture host",
+            existingPrimaryDisplayName: "existing primary capture host",
             isPrimaryInstance: () => _singleInstanceIpc.IsPrimaryInstance,
-            sendArgumentsToPrimaryAsync: args => _singleInstanceIpc.SendArgumentsToPrimaryAsync(args),
+            dispatchToExistingPrimaryAsync: args => _singleInstanceIpc.SendArgumentsToPrimaryAsync(args),
             requestPrimaryShutdownAsync: () => _singleInstanceIpc.RequestPrimaryShutdownAsync(),
             waitForPrimaryOwnershipAsync: timeout => _singleInstanceIpc.WaitForPrimaryOwnershipAsync(timeout),
             tryForceTerminateBlockingPrimaryAsync: dispatchResult => _singleInstanceIpc.TryForceTerminateBlockingPrimaryAsync(dispatchResult),

@@ -51,8 +51,8 @@ internal sealed class ResidentCaptureLaunchArgumentService
             // second argument.
             return new ResidentCaptureLaunchCommand(
                 mode == CaptureMode.Region && IsPreviousRegionCommand(args)
-                    ? ResidentCaptureLaunchCommandKind.RepeatLastRegionCapture
-                    : ResidentCaptureLaunchCommandKind.StartCapture,
+                    ? ResidentCaptureLaunchCommandKind.CapturePreviousRegion
+                    : ResidentCaptureLaunchCommandKind.Capture,
                 mode,
                 captureDelaySeconds,
                 FixedRegionSize: fixedRegionSize);
@@ -152,10 +152,10 @@ internal sealed class ResidentCaptureLaunchArgumentService
                 mode = CaptureMode.Region;
                 break;
             case "fullscreen":
-                mode = CaptureMode.Screen;
+                mode = CaptureMode.Fullscreen;
                 break;
             case "window":
-                mode = CaptureMode.Window;
+                mode = CaptureMode.ActiveWindow;
                 break;
             case "scrolling":
                 mode = CaptureMode.Scrolling;

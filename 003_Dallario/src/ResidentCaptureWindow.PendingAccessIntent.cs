@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Input;
 using Dallario.Models;
 using Dallario.Services;
+using CaptureMode = Dallario.Models.CaptureMode;
 
 namespace Dallario;
 

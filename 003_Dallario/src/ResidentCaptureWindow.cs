@@ -296,8 +296,8 @@ internal sealed class ResidentCaptureWindow : Window, IResidentDesktopAccessWork
         // Activation depends on both the auth workflow and the licence workflow, so it must be
         // built after the two of them.
         _desktopLicenseActivationService = new ResidentDesktopLicenseActivationService(
-            _desktopAuthWorkflowService,
-            backendClientService,
+            _desktopAuthWorkflowService.RequestActivationProofAsync,
+            backendClientService.ActivateDeviceLicenseAsync,
             null,
             null,
             _desktopLicenseWorkflowService,

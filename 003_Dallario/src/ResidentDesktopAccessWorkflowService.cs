@@ -49,7 +49,7 @@ internal sealed class ResidentDesktopAccessWorkflowService
         {
             if (currentLicenseState.BlocksStartup)
             {
-                if (currentAccessState.PrimaryActionKind == DesktopAccessPrimaryActionKind.ReauthenticateForAccess)
+                if (currentAccessState.PrimaryActionKind == DesktopAccessPrimaryActionKind.SwitchAccount)
                 {
                     // The pending intent is kept here so the capture the user asked for can still
                     // be replayed after the fresh sign-in below.

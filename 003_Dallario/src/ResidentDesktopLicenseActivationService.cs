@@ -56,7 +56,7 @@ internal sealed class ResidentDesktopLicenseActivationService
                     InstallationId: deviceIdentity.InstallationId,
                     DeviceKeyName: deviceIdentity.DeviceKeyName,
                     DeviceKeyThumbprint: deviceIdentity.DeviceKeyThumbprint,
-                    PublicKeyPem: deviceIdentity.PublicKeyPem,
+                    DevicePublicKeyPem: deviceIdentity.PublicKeyPem,
                     InstalledVersion: _resolveInstalledVersion()),
                 cancellationToken);
 
@@ -95,9 +95,9 @@ internal sealed class ResidentDesktopLicenseActivationService
             ? errorDescription
             : status switch
             {
-                DesktopLicenseStatus.PolicyDeniedActivation => $"License blocked: {errorDescription}",
-                DesktopLicenseStatus.PolicyDeniedRefresh => $"License blocked: {errorDescription}",
-                DesktopLicenseStatus.PolicyDeniedUpgrade=> $"License blocked: {errorDescription}",
+                DesktopLicenseStatus.ActivationDenied => $"License blocked: {errorDescription}",
+                DesktopLicenseStatus.RefreshDenied => $"License blocked: {errorDescription}",
+                DesktopLicenseStatus.UpgradeDenied=> $"License blocked: {errorDescription}",
                 _ => errorDescription
             };
     }
@@ -110,9 +110,9 @@ internal sealed class ResidentDesktopLicenseActivationService
     {
         status = policyDecision?.ToLowerInvariant() switch
         {
-            "denied_activation" => DesktopLicenseStatus.PolicyDeniedActivation,
-            "denied_refresh" => DesktopLicenseStatus.PolicyDeniedRefresh,
-            "denied_upgrade" => DesktopLicenseStatus.PolicyDeniedUpgrade,
+            "denied_activation" => DesktopLicenseStatus.ActivationDenied,
+            "denied_refresh" => DesktopLicenseStatus.RefreshDenied,
+            "denied_upgrade" => DesktopLicenseStatus.UpgradeDenied,
             _ => DesktopLicenseStatus.Unknown
         };
 
@@ -125,7 +125,7 @@ internal sealed class ResidentDesktopLicenseActivationService
     /// </summary>
     private static string ResolveInstalledVersion()
     {
-        var versionService = new DallarioProductVersionService(entryAssembly: Assembly.GetEntryAssembly());
+        var versionService = new DallarioProductVersionService(metadataAssembly: Assembly.GetEntryAssembly());
         return versionService.ResolveCurrentVersion();
     }
 }

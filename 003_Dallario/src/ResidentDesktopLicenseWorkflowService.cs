@@ -45,10 +45,10 @@ internal sealed class ResidentDesktopLicenseWorkflowService
             // A new validator is built per call with freshly resolved keys, so a changed trust
             // bundle takes effect on the next resolve.
             var validation = new LocalLicenseValidationService(_resolveTrustedSigningKeys()).Validate(
-                document: license,
-                identity: identity,
+                license: license,
+                deviceIdentity: identity,
                 installedVersion: _resolveInstalledVersion(),
-                now: _utcNow());
+                nowUtc: _utcNow());
             return _presentationService.CreateFromValidationResult(validation, license);
         }
         catch (Exception exception)
@@ -59,7 +59,7 @@ internal sealed class ResidentDesktopLicenseWorkflowService
 
     private static Version ResolveInstalledVersion()
     {
-        var versionService = new DallarioProductVersionService(entryAssembly: Assembly.GetEntryAssembly());
+        var versionService = new DallarioProductVersionService(metadataAssembly: Assembly.GetEntryAssembly());
         return versionService.ResolveCurrentVersionAsSystemVersion();
     }
 }

@@ -60,8 +60,8 @@ internal sealed class ResidentMotionBridgeService
     {
         return completion switch
         {
-            MotionCaptureCompletion.FrameLimitReached => "limited",
-            MotionCaptureCompletion.SaveDiskLowWaterReached => "low-space",
+            MotionCaptureCompletion.StorageBudgetReached => "limited",
+            MotionCaptureCompletion.LowDiskSpace => "low-space",
             MotionCaptureCompletion.Interrupted => "interrupted",
             _ => "completed"
         };

@@ -121,7 +121,7 @@ internal sealed class ResidentTrayShellService
             CreateTrayMenuAction(RegionCaptureLabel, () => _host.TryExecuteCaptureAsync(CaptureMode.Region, 0)),
             CreateTrayMenuAction(LastRegionCaptureLabel, () => _host.TryExecutePreviousRegionCaptureAsync(0)),
             CreateTrayMenuAction(RepeatLastCaptureLabel, _host.TryExecuteRepeatLastStillCaptureAsync),
-            CreateTrayMenuAction(WindowCaptureLabel, () => _host.TryExecuteCaptureAsync(CaptureMode.Window, 0)),
+            CreateTrayMenuAction(WindowCaptureLabel, () => _host.TryExecuteCaptureAsync(CaptureMode.ActiveWindow, 0)),
             CreateTrayMenuAction(FullscreenCaptureLabel, () => _host.TryExecuteCaptureAsync(CaptureMode.Fullscreen, 0)),
             NotificationAreaMenuAction.Separator(),
             CreateTrayMenuAction(MotionCaptureLabel, () => _host.TryStartMotionCaptureAsync(0, null)),
