@@ -19,12 +19,7 @@ public sealed record DesktopAccessStateSnapshot(
     bool IsPrimaryActionEnabled)
 {
     /// <summary>
-    /// The overlay appears whenever startup is blocked, and also for unavailable, blocked or denied
-    /// screen recording even when startup is not blocked.
+    /// The overlay appears whenever startup is blocked.
     /// </summary>
-    public bool ShowOverlay =>
-        BlocksStartup ||
-        Kind is DesktopAccessStateKind.ScreenRecordingUnavailable
-            or DesktopAccessStateKind.ScreenRecordingBlocked
-            or DesktopAccessStateKind.ScreenRecordingDenied;
+    public bool ShowOverlay => BlocksStartup;
 }

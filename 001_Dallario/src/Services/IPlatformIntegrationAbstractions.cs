@@ -87,13 +87,3 @@ internal interface IScreenCaptureBitmapProvider
     /// </summary>
     BitmapSource CaptureBitmap(Int32Rect region);
 }
-
-internal interface IDeviceLicenseKeyStore
-{
-    DeviceLicenseKeyMaterial Create(string keyName);
-    DeviceLicenseKeyMaterial Open(string keyName);
-    /// <summary>
-    /// Named TryDelete: deleting a missing key is expected not to throw.
-    /// </summary>
-    void TryDelete(string keyName);
-}

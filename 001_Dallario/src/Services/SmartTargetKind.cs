@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Media;
-using Dallario.Helpers;
 using Dallario.Models;
 using Forms = System.Windows.Forms;
 using Drawing = System.Drawing;
