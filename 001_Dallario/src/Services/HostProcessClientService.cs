@@ -39,8 +39,9 @@ public sealed class HostProcessClientService
     }
 
     /// <summary>
-    /// An incompatible primary is not shut down from here: the started process takes over from it
-    /// through its own startup coordinator. Throws when the executable cannot be started.
+    /// An incompatible primary is asked to shut down before the executable is started; the started
+    /// process waits for the mutex through its own startup coordinator. Throws when the executable
+    /// cannot be started.
     /// </summary>
     public async Task<HostProcessDispatchOutcome> DispatchWithOutcomeAsync(
         IReadOnlyList<string> args,
@@ -57,6 +58,11 @@ public sealed class HostProcessClientService
         if (result.Status == SingleInstanceDispatchStatus.Accepted)
         {
             return HostProcessDispatchOutcome.ReusedExistingPrimary;
+        }
+
+        if (result.Status == SingleInstanceDispatchStatus.IncompatiblePeer)
+        {
+            await RequestShutdownAsync(cancellationToken);
         }
 
         var startInfo = new ProcessStartInfo(_executablePath) { UseShellExecute = false };
