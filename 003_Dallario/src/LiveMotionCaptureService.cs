@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using Dallario.Models;
@@ -29,21 +28,8 @@ public sealed record LiveMotionCaptureResult(
 /// </summary>
 public sealed class LiveMotionCaptureService
 {
-    internal const string ManifestFileName = "motion-session.json";
-
-    private static readonly JsonSerializerOptions ManifestSerializerOptions = new() { WriteIndented = true };
-
-    private readonly IScreenCaptureBitmapProvider _bitmapProvider;
-
-    public LiveMotionCaptureService()
-        : this(new GdiScreenCaptureBitmapProvider())
-    {
-    }
-
-    internal LiveMotionCaptureService(IScreenCaptureBitmapProvider bitmapProvider)
-    {
-        _bitmapProvider = bitmapProvider ?? throw new ArgumentNullException(nameof(bitmapProvider));
-    }
+    private readonly IScreenCaptureBitmapProvider _bitmapProvider = new GdiScreenCaptureBitmapProvider();
+    private readonly CaptureHandoffService _handoffService = new();
 
     /// <summary>
     /// Grabs the region every profile interval until the token is cancelled (the normal stop), the
@@ -74,8 +60,10 @@ public sealed class LiveMotionCaptureService
         MotionCaptureProfile profile,
         IProgress<LiveMotionCaptureProgress>? progress)
     {
-        var sessionDirectory = CreateSessionDirectory();
-        var manifestPath = Path.Combine(sessionDirectory, ManifestFileName);
+        // The session folder sits among the hand-off items, so the start-up sweep of stale
+        // hand-off items also removes abandoned recordings.
+        var descriptor = _handoffService.CreateMotionSessionDescriptor();
+        var sessionDirectory = Path.GetDirectoryName(descriptor.ManifestPath)!;
         var frames = new List<MotionCaptureFrameInfo>();
         var interval = TimeSpan.FromMilliseconds(Math.Max(1, profile.FrameIntervalMs));
         var stopwatch = Stopwatch.StartNew();
@@ -157,7 +145,7 @@ public sealed class LiveMotionCaptureService
         }
 
         var session = new MotionCaptureSession(
-            new MotionCaptureHandoffDescriptor(manifestPath),
+            descriptor,
             region,
             startedAt,
             DateTimeOffset.Now,
@@ -173,7 +161,7 @@ public sealed class LiveMotionCaptureService
             frames);
         try
         {
-            File.WriteAllText(manifestPath, JsonSerializer.Serialize(session, ManifestSerializerOptions));
+            _handoffService.SaveMotionSession(session);
         }
         catch (Exception ex)
         {
@@ -195,19 +183,6 @@ public sealed class LiveMotionCaptureService
         }
 
         return new FileInfo(path).Length;
-    }
-
-    /// <summary>
-    /// Sessions live in the hand-off folder, so the start-up sweep of stale hand-off items also
-    /// removes abandoned recordings.
-    /// </summary>
-    private static string CreateSessionDirectory()
-    {
-        var directory = Path.Combine(
-            CaptureHandoffService.ResolveDefaultHandoffRootDirectory(),
-            "motion-" + DateTimeOffset.Now.ToString("yyyyMMdd-HHmmss-fff", System.Globalization.CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N")[..8]);
-        Directory.CreateDirectory(directory);
-        return directory;
     }
 
     private static long GetAvailableFreeSpace(string directory)

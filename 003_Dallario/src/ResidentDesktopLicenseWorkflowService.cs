@@ -1,4 +1,5 @@
 using System.Reflection;
+using Dallario.Models;
 using Dallario.Services;
 
 namespace Dallario;
