@@ -20,7 +20,7 @@ internal sealed class ScreenCaptureService
     {
         _bitmapProvider = bitmapProvider ?? new GdiScreenCaptureBitmapProvider();
         _activeWindowSource = new NativeScreenCaptureActiveWindowSource();
-        _contextMetadataService = new CaptureContextMetadataService(null, null, _activeWindowSource);
+        _contextMetadataService = new CaptureContextMetadataService(activeWindowSource: _activeWindowSource);
         // The window-tree enricher runs first: the frame-outline enricher reads the window scopes
         // it adds.
         _structureMetadataEnricher = new CaptureStructureMetadataEnrichmentPipeline(

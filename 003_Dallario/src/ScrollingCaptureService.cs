@@ -32,7 +32,7 @@ internal sealed class ScrollingCaptureService
     {
         _bitmapProvider = new GdiScreenCaptureBitmapProvider();
         _activeWindowSource = new NativeScreenCaptureActiveWindowSource();
-        _contextMetadataService = new CaptureContextMetadataService(null, null, _activeWindowSource);
+        _contextMetadataService = new CaptureContextMetadataService(activeWindowSource: _activeWindowSource);
     }
 
     /// <summary>
