@@ -773,6 +773,7 @@ internal sealed class ResidentCaptureWindow : Window, IResidentDesktopAccessWork
 
     private async Task WaitForActiveMotionCaptureStopAsync()
     {
+        _motionCaptureHostWorkflowService.CancelActive();
         await _motionCaptureHostWorkflowService.WaitForActiveStopAsync();
     }
 
