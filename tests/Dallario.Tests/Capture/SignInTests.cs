@@ -1,0 +1,52 @@
+using System.Diagnostics;
+using Dallario.Models;
+using Dallario.Services;
+
+namespace Dallario.Tests.Capture;
+
+public sealed class SignInTests
+{
+    [Fact]
+    public async Task Browser_sign_in_against_the_backend_stand_in_signs_in_then_out()
+    {
+        await using var stub = AuthBackendStub.AuthBackendStub.Build(["--urls", "http://127.0.0.1:0"]);
+        await stub.StartAsync();
+        var settingsDirectory = Directory.CreateTempSubdirectory("dallario-sign-in-").FullName;
+        using var browser = new HttpClient();
+        try
+        {
+            var storage = new DesktopAuthSessionStorageService(settingsDirectory, bytes => bytes, bytes => bytes);
+            // The "browser" opens the stand-in's page, which sends it on to the app's loopback callback.
+            var launcher = new DesktopBrowserLauncherService(startInfo =>
+            {
+                _ = Task.Run(() => browser.GetAsync(startInfo.FileName));
+                return null;
+            });
+            var workflow = new ResidentDesktopAuthWorkflowService(
+                storage,
+                null,
+                null,
+                new DesktopAuthBackendClientService(null, stub.Urls.First()),
+                launcher,
+                new HostRuntimeIdentity("default", "default", "test", 1, settingsDirectory),
+                "Dallario.Capture",
+                TimeSpan.FromSeconds(20));
+
+            var signedIn = await workflow.StartSignInAsync();
+            Assert.Equal(DesktopAuthStatus.Authenticated, signedIn.Status);
+            Assert.Equal("Local stand-in account", storage.Load()?.AccountLabel);
+            Assert.NotNull(await workflow.RequestActivationProofAsync());
+
+            var signedOut = await workflow.LogoutAsync();
+            Assert.Equal(DesktopAuthStatus.Unauthenticated, signedOut.Status);
+            Assert.Equal("Signed out.", signedOut.Message);
+            Assert.Null(storage.Load());
+            Assert.Equal(DesktopAuthStatus.Unauthenticated, workflow.ResolveCurrentState().Status);
+        }
+        finally
+        {
+            await stub.StopAsync();
+            Directory.Delete(settingsDirectory, recursive: true);
+        }
+    }
+}
