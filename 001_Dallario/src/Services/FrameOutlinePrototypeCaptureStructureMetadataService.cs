@@ -69,13 +69,12 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
         var renderedOutlines = visualOutlines.Outlines
             .Select(candidate => new CaptureOutlineMetadata(
                 candidate.OutlineId,
-                SourceId: sourceId,
-                Bounds: candidate.Bounds,
-                Points: candidate.Points,
-                FrameId: candidate.FrameId,
-                Kind: candidate.Kind,
-                Confidence: candidate.Confidence,
-                IsVisible: true))
+                sourceId: sourceId,
+                bounds: candidate.Bounds,
+                points: candidate.Points,
+                frameId: candidate.FrameId,
+                kind: candidate.Kind,
+                confidence: candidate.Confidence))
             .ToArray();
         // Kinds are grouped ignoring case, so the lookups by name below count "Header" and
         // "header" together. The grouped-layout and uniform-region counts further down use exact,

@@ -409,11 +409,13 @@ internal sealed class FrameOutlinePrototypeDetectorCandidateService
                 Math.Max(0, (int)Math.Round(candidate.Bounds.Y)),
                 Math.Max(1, (int)Math.Round(candidate.Bounds.Width)),
                 Math.Max(1, (int)Math.Round(candidate.Bounds.Height))),
-            RawSemanticType: normalized.RawSemanticType,
-            DisplayLabel: normalized.DisplayLabel,
+            Kind: normalized.RawSemanticType,
+            Label: normalized.DisplayLabel,
             Confidence: candidate.Confidence,
             Source: $"{candidate.DetectorKey}:model",
-            ReviewStatus: "detector",
+            ParentFrameId: null,
+            Depth: 0,
+            ScopeKind: "image",
             Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["detector"] = candidate.DetectorKey,

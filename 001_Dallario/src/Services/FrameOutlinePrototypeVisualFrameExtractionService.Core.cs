@@ -58,14 +58,14 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
                 AddIfDistinct(rawCandidates, new FrameOutlinePrototypeVisualFrameCandidate(
                     headerSyntheticId,
                     headerBounds,
-                    label: "header",
-                    displayLabel: "Window header",
-                    confidence: 0.88d,
-                    source: "synthetic-header",
-                    parentFrameId: scope.ParentFrameId,
-                    depth: scope.ParentDepth + 1,
-                    scopeKind: scope.ScopeKind,
-                    attributes: new Dictionary<string, string>(StringComparer.Ordinal)
+                    Kind: "header",
+                    Label: "Window header",
+                    Confidence: 0.88d,
+                    Source: "synthetic-header",
+                    ParentFrameId: scope.ParentFrameId,
+                    Depth: scope.ParentDepth + 1,
+                    ScopeKind: scope.ScopeKind,
+                    Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
                     {
                         ["scope"] = scope.ScopeKind
                     }));
@@ -77,14 +77,14 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
                     AddIfDistinct(rawCandidates, new FrameOutlinePrototypeVisualFrameCandidate(
                         bodySyntheticId,
                         bodyBounds,
-                        label: "dialog-body",
-                        displayLabel: "Dialog body",
-                        confidence: 0.82d,
-                        source: "synthetic-dialog-body",
-                        parentFrameId: scope.ParentFrameId,
-                        depth: scope.ParentDepth + 1,
-                        scopeKind: scope.ScopeKind,
-                        attributes: new Dictionary<string, string>(StringComparer.Ordinal)
+                        Kind: "dialog-body",
+                        Label: "Dialog body",
+                        Confidence: 0.82d,
+                        Source: "synthetic-dialog-body",
+                        ParentFrameId: scope.ParentFrameId,
+                        Depth: scope.ParentDepth + 1,
+                        ScopeKind: scope.ScopeKind,
+                        Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
                         {
                             ["scope"] = scope.ScopeKind,
                             ["derivedFrom"] = "header"
@@ -693,18 +693,18 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
                         scopeRect.Y + paddedBounds.Y,
                         paddedBounds.Width,
                         paddedBounds.Height),
-                    label: "text-block",
-                    displayLabel: "Text block",
-                    confidence: ScoreToConfidence(
+                    Kind: "text-block",
+                    Label: "Text block",
+                    Confidence: ScoreToConfidence(
                         Math.Min(0.34f, cluster.LineCount * 0.07f)
                         + (widthRatio * 0.28f)
                         + Math.Min(0.22f, heightRatio)
                         + (densityRatio * 0.18f)),
-                    source: "synthetic-text-block-group",
-                    parentFrameId: scope.ParentFrameId,
-                    depth: scope.ParentDepth + 1,
-                    scopeKind: scope.ScopeKind,
-                    attributes: new Dictionary<string, string>(StringComparer.Ordinal)
+                    Source: "synthetic-text-block-group",
+                    ParentFrameId: scope.ParentFrameId,
+                    Depth: scope.ParentDepth + 1,
+                    ScopeKind: scope.ScopeKind,
+                    Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
                     {
                         ["scope"] = scope.ScopeKind,
                         ["foregroundPolarity"] = darkOnLight ? "dark-on-light" : "light-on-dark"
@@ -823,16 +823,16 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
                     pxBounds,
                     label,
                     displayLabel,
-                    confidence: ScoreToConfidence(
+                    Confidence: ScoreToConfidence(
                         (fillRatio * 0.45f)
                         + Math.Min(0.25f, contrast / 48f)
                         + Math.Min(0.2f, widthRatio)
                         + Math.Min(0.1f, heightRatio)),
-                    source: "synthetic-uniform-region",
-                    parentFrameId: scope.ParentFrameId,
-                    depth: scope.ParentDepth + 1,
-                    scopeKind: scope.ScopeKind,
-                    attributes: new Dictionary<string, string>(StringComparer.Ordinal)
+                    Source: "synthetic-uniform-region",
+                    ParentFrameId: scope.ParentFrameId,
+                    Depth: scope.ParentDepth + 1,
+                    ScopeKind: scope.ScopeKind,
+                    Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
                     {
                         ["scope"] = scope.ScopeKind,
                         ["contrast"] = contrast.ToString("F2", CultureInfo.InvariantCulture)

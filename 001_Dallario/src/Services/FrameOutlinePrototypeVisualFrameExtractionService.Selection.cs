@@ -385,18 +385,18 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
                 scopeRect.Y + paddedBounds.Y,
                 paddedBounds.Width,
                 paddedBounds.Height),
-            label: "text-block",
-            displayLabel: "Text block",
-            confidence: ScoreToConfidence(
+            Kind: "text-block",
+            Label: "Text block",
+            Confidence: ScoreToConfidence(
                 (widthRatio * 0.26f)
                 + Math.Min(0.26f, heightRatio * 0.45f)
                 + (boundsFill * 0.18f)
                 + 0.18f),
-            source: "synthetic-text-foreground-box",
-            parentFrameId: scope.ParentFrameId,
-            depth: scope.ParentDepth + 1,
-            scopeKind: scope.ScopeKind,
-            attributes: new Dictionary<string, string>(StringComparer.Ordinal)
+            Source: "synthetic-text-foreground-box",
+            ParentFrameId: scope.ParentFrameId,
+            Depth: scope.ParentDepth + 1,
+            ScopeKind: scope.ScopeKind,
+            Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["scope"] = scope.ScopeKind,
                 ["foregroundPolarity"] = "scope-box"
@@ -432,18 +432,18 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
                 scopeRect.Y + bounds.Y,
                 bounds.Width,
                 bounds.Height),
-            label: "element",
-            displayLabel: "Element",
-            confidence: ScoreToConfidence(
+            Kind: "element",
+            Label: "Element",
+            Confidence: ScoreToConfidence(
                 Math.Min(0.28f, areaRatio * 2f)
                 + Math.Min(0.26f, fillRatio * 0.45f)
                 + Math.Min(0.18f, componentCount * 0.04f)
                 + 0.12f),
-            source: "synthetic-foreground-object",
-            parentFrameId: scope.ParentFrameId,
-            depth: scope.ParentDepth + 1,
-            scopeKind: scope.ScopeKind,
-            attributes: new Dictionary<string, string>(StringComparer.Ordinal)
+            Source: "synthetic-foreground-object",
+            ParentFrameId: scope.ParentFrameId,
+            Depth: scope.ParentDepth + 1,
+            ScopeKind: scope.ScopeKind,
+            Attributes: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["scope"] = scope.ScopeKind,
                 ["componentCount"] = componentCount.ToString(CultureInfo.InvariantCulture)

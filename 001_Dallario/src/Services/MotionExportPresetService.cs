@@ -95,8 +95,8 @@ public sealed class MotionExportPresetService
                 : gifDecision.Description,
             MotionExportFormat.Gif,
             ShortGifMaxPixels,
-            isAvailable: gifDecision.IsAvailable,
-            unavailableReason: gifDecision.IsAvailable ? null : gifDecision.NextStep ?? gifDecision.AvailabilityMessage));
+            IsAvailable: gifDecision.IsAvailable,
+            AvailabilityMessage: gifDecision.IsAvailable ? null : gifDecision.NextStep ?? gifDecision.AvailabilityMessage));
 
         return presets;
     }

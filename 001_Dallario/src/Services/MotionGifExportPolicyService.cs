@@ -40,10 +40,10 @@ public sealed class MotionGifExportPolicyService
         {
             var frameRate = FormatCadence(session.RecommendedFrameDelayMs);
             return new MotionGifExportDecision(
-                isAvailable: false,
-                description: $"GIF stays limited to lower-cadence loops up to 10 fps nominal.",
-                availabilityMessage: $"{session.ProfileLabel} review runs at {frameRate}, so MP4 stays the honest export path across viewers.",
-                nextStep: "Export MP4, or switch to a lower-cadence loop if you specifically need GIF.");
+                IsAvailable: false,
+                Description: $"GIF stays limited to lower-cadence loops up to 10 fps nominal.",
+                AvailabilityMessage: $"{session.ProfileLabel} review runs at {frameRate}, so MP4 stays the honest export path across viewers.",
+                NextStep: "Export MP4, or switch to a lower-cadence loop if you specifically need GIF.");
         }
 
         // Session bytes are scaled by the share of frames kept. For example, keeping 30 of 120
@@ -60,10 +60,10 @@ public sealed class MotionGifExportPolicyService
         if (estimatedRetainedBytes > MaxSessionBytes || estimatedDecodedBytes > MaxDecodedFrameBytes)
         {
             return new MotionGifExportDecision(
-                isAvailable: false,
-                description: "GIF stays intentionally limited to shorter or trimmed motion sessions.",
-                availabilityMessage: "This selection is still too large for bounded GIF export.",
-                nextStep: "Trim the range further for GIF, or export MP4.");
+                IsAvailable: false,
+                Description: "GIF stays intentionally limited to shorter or trimmed motion sessions.",
+                AvailabilityMessage: "This selection is still too large for bounded GIF export.",
+                NextStep: "Trim the range further for GIF, or export MP4.");
         }
 
         return MotionGifExportDecision.Available;

@@ -236,7 +236,7 @@ public sealed class MotionMp4ExportService
             // Three-digit zero padding keeps names sorting in frame order up to 1000 frames.
             string path = Path.Combine(directory, $"frame-{index:000}.png");
             var encoder = new PngBitmapEncoder();
-            encoder.Frames.Add(BitmapFrame.Create(frames[index]));
+            encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(frames[index]));
             using FileStream stream = File.Create(path);
             encoder.Save(stream);
             paths.Add(path);
