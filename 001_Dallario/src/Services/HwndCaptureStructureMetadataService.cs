@@ -78,9 +78,9 @@ internal sealed class HwndCaptureStructureMetadataService : ICaptureStructureMet
             ProvenanceKind,
             capturedAt,
             "Hidden post-capture HWND tree snapshot.",
-            Result: null,
-            SupportedKinds: new[] { "frame" },
-            Diagnostics: new Dictionary<string, string>(StringComparer.Ordinal)
+            providerVersion: null,
+            contributionKinds: new[] { "frame" },
+            attributes: new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["captureMode"] = mode.ToString(),
                 ["coordinateSpace"] = "capture-local",
@@ -266,12 +266,12 @@ internal sealed class HwndCaptureStructureMetadataService : ICaptureStructureMet
             sourceId,
             clippedBounds,
             kind,
-            Confidence: 1.0,
-            DisplayName: displayName,
-            ParentFrameId: parentFrameId,
-            Depth: depth,
-            Tags: ["hwnd", kind, depth == 0 ? "top-level" : "child"],
-            Properties: properties);
+            confidence: 1.0,
+            label: displayName,
+            parentFrameId: parentFrameId,
+            depth: depth,
+            tags: ["hwnd", kind, depth == 0 ? "top-level" : "child"],
+            attributes: properties);
     }
 
     /// <summary>
