@@ -83,11 +83,14 @@ public class SingleInstanceIpcTests
             Assert.Equal(["--shutdown"], shutdownArgs);
 
             // A peer of another protocol version is answered as incompatible; its arguments are not
-            // handed on, and the client starts its own executable (here one that exits at once).
+            // handed on: the client asks the primary to shut down, then starts its own executable
+            // (here one that exits at once).
             var otherVersion = primary.RuntimeIdentity with { ProtocolVersion = primary.RuntimeIdentity.ProtocolVersion + 1 };
             var olderClient = new HostProcessClientService(pipeName, "true", "/bin", otherVersion);
             var outcome = olderClient.DispatchWithOutcomeAsync(["--capture", "region"]).GetAwaiter().GetResult();
             Assert.Equal(HostProcessDispatchOutcome.StartedAfterPeerShutdown, outcome);
+            Assert.True(received.TryTake(out var incompatibleArgs, Wait));
+            Assert.Equal(["--shutdown"], incompatibleArgs);
             Assert.False(received.TryTake(out _, TimeSpan.FromMilliseconds(300)));
         });
     }
