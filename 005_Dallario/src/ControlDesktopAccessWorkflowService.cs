@@ -136,11 +136,11 @@ internal sealed class ControlDesktopAccessWorkflowService
         {
             return _accessState.PrimaryActionKind switch
             {
-                DesktopAccessPrimaryActionKind.SignInAgain =>
+                DesktopAccessPrimaryActionKind.Retry =>
                     new ControlDesktopAccessActionPlan(ControlDesktopAccessActionKind.StartSignIn, _accessState.Message),
-                DesktopAccessPrimaryActionKind.ConnectAccount =>
+                DesktopAccessPrimaryActionKind.SignIn =>
                     new ControlDesktopAccessActionPlan(ControlDesktopAccessActionKind.StartSignIn, _accessState.Message),
-                DesktopAccessPrimaryActionKind.UseDifferentAccount =>
+                DesktopAccessPrimaryActionKind.SwitchAccount =>
                     new ControlDesktopAccessActionPlan(ControlDesktopAccessActionKind.LogoutThenStartSignIn, "Signing out before opening browser sign-in..."),
                 _ => new ControlDesktopAccessActionPlan(ControlDesktopAccessActionKind.None, _accessState.Message)
             };
@@ -262,15 +262,13 @@ internal sealed class ControlDesktopAccessWorkflowService
     private bool ShouldKeepOpeningBrowserState()
     {
         return !_licenseState.AllowsStartup &&
-               _authState.Status is not (DesktopAuthStatus.Failed or DesktopAuthStatus.MissingConfiguration) &&
+               _authState.Status is not (DesktopAuthStatus.Failed or DesktopAuthStatus.Expired) &&
                _licenseState.Status is not (
-                   DesktopLicenseStatus.MissingConfiguration or
                    DesktopLicenseStatus.Expired or
-                   DesktopLicenseStatus.SessionExpired or
+                   DesktopLicenseStatus.RefreshDenied or
                    DesktopLicenseStatus.Revoked or
-                   DesktopLicenseStatus.Grace or
-                   DesktopLicenseStatus.LimitReached or
-                   DesktopLicenseStatus.Unavailable);
+                   DesktopLicenseStatus.ActivationDenied or
+                   DesktopLicenseStatus.ValidationFailed);
     }
 }
 

@@ -6,7 +6,7 @@ internal sealed record ControlFixedSizeRegionPresetOption(
     string Key,
     string DisplayLabel,
     string ToolTip,
-    PixelSize? Size)
+    PixelSize? Size = null)
 {
     /// <summary>
     /// A preset without a size means the user draws the region freely.

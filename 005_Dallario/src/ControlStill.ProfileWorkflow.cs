@@ -93,10 +93,12 @@ internal sealed class ControlStillCaptureProfileWorkflowService
 		}
 
 		CaptureMode suggestedMode = ResolveSuggestedStillProfileMode(this._repeatableStateService.Load());
+		// Active-window profiles are stored without a delay, so the seed and its name use none.
+		int seedDelaySeconds = suggestedMode == CaptureMode.ActiveWindow ? 0 : selectedDelaySeconds;
 		return new ControlStillCaptureProfileDialogSeed(
 			suggestedMode,
-			selectedDelaySeconds,
-			this._profileService.CreateSuggestedName(suggestedMode, selectedDelaySeconds));
+			seedDelaySeconds,
+			this._profileService.CreateSuggestedName(suggestedMode, seedDelaySeconds));
 	}
 
 	/// <summary>
@@ -208,10 +210,10 @@ internal sealed class ControlStillCaptureProfileWorkflowService
 
 		CaptureMode? lastMode = state.LastStillCapture?.Mode;
 		// Only these three modes are offered as a suggestion; any other last mode, or no recorded
-		// still capture, falls back to BestSource.
-		return lastMode is CaptureMode.BestSource or CaptureMode.Clean or CaptureMode.Reference
+		// still capture, falls back to Region.
+		return lastMode is CaptureMode.Region or CaptureMode.Fullscreen or CaptureMode.ActiveWindow
 			? lastMode.Value
-			: CaptureMode.BestSource;
+			: CaptureMode.Region;
 	}
 	#endregion
 }

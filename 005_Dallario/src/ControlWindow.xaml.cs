@@ -5,6 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Dallario.Models;
 using Dallario.Services;
+using CaptureMode = Dallario.Models.CaptureMode;
 
 namespace Dallario;
 
