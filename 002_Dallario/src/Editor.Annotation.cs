@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Linq;
 using System.Windows;
 using Dallario.Editor.Controls;
-using Dallario.Foundation.Common;
 using Dallario.Inpainting;
 using Dallario.Models;
 using Dallario.ViewModels;
@@ -18,7 +17,7 @@ namespace Dallario
         {
             // The repair tool is checked before the selection count, so the repair description
             // wins even when annotations are selected.
-            if (Annotation.SelectedTool == AnnotationTool.AutomaticRepair)
+            if (Annotation.SelectedTool == AnnotationTool.Repair)
             {
                 return "Repair stays in this floating overlay so target mode, brush size, source-region guidance, and apply/cancel remain together while the on-canvas target stays visible.";
             }
@@ -49,7 +48,7 @@ namespace Dallario
                 GlyphStampAnnotation => "Glyph variant, appearance, and ordering controls for the selected emoji/glyph stamp.",
                 CalloutAnnotation => "Text, callout variant, appearance, and ordering controls for the selected callout.",
                 NumberedStepAnnotation => "Variant, appearance, and ordering controls for the selected step marker.",
-                RedactionAnnotation redaction when redaction.Style.RedactionEffectKind == RedactionEffectKind.Pixelated => "Pixelation strength, appearance, and ordering controls for the selected redaction object.",
+                RedactionAnnotation redaction when redaction.Style.RedactionEffectKind == RedactionEffectKind.Pixelate => "Pixelation strength, appearance, and ordering controls for the selected redaction object.",
                 RedactionAnnotation => "Redaction appearance and ordering controls for the selected redaction object.",
                 FloodFillAnnotation => "Appearance and ordering controls for the selected fill annotation.",
                 _ => "Appearance, ordering, and lightweight properties for the selected annotation."
@@ -58,7 +57,7 @@ namespace Dallario
 
         private string BuildAnnotationPropertiesEmptyStateHint()
         {
-            if (Annotation.SelectedTool == AnnotationTool.AutomaticRepair)
+            if (Annotation.SelectedTool == AnnotationTool.Repair)
             {
                 return "Switch between rectangle and brush here, adjust brush size when brush mode is active, then keep building the repair target directly on the capture before Apply.";
             }
@@ -73,20 +72,20 @@ namespace Dallario
             // changes.
             return Annotation.SelectedTool switch
             {
-                AnnotationTool.Selection => _selectedAnnotations.Count > 1 ? "Adjust the current selection" : "Select and adjust markup",
+                AnnotationTool.Select => _selectedAnnotations.Count > 1 ? "Adjust the current selection" : "Select and adjust markup",
                 AnnotationTool.Pen => "Draw freehand markup",
                 AnnotationTool.Rectangle => "Place one rectangle",
                 AnnotationTool.Arrow => "Place one arrow",
-                AnnotationTool.TextLabel => "Place and edit one text label",
+                AnnotationTool.Text => "Place and edit one text label",
                 AnnotationTool.Callout => "Place one callout",
-                AnnotationTool.StillCapture => "Crop the current still",
-                AnnotationTool.AutomaticRepair => "Repair one still region",
-                AnnotationTool.CopyArea => "Copy one selected area",
+                AnnotationTool.Crop => "Crop the current still",
+                AnnotationTool.Repair => "Repair one still region",
+                AnnotationTool.ImageAreaSelection => "Copy one selected area",
                 AnnotationTool.Magnify => "Place one magnify inset",
                 AnnotationTool.GlyphStamp => "Place one glyph stamp",
                 AnnotationTool.NumberedStep => "Place one step marker",
                 AnnotationTool.Redaction => "Place one redaction region",
-                AnnotationTool.Focus => "Place one spotlight region",
+                AnnotationTool.Spotlight => "Place one spotlight region",
                 AnnotationTool.FloodFill => "Fill one contiguous region",
                 AnnotationTool.Eraser => "Erase one markup object",
                 _ => _selectedAnnotations.Count > 0 ? "Adjust the current selection" : "Pick markup or selection work"
@@ -97,22 +96,22 @@ namespace Dallario
         {
             return Annotation.SelectedTool switch
             {
-                AnnotationTool.Selection => _selectedAnnotations.Count > 1
+                AnnotationTool.Select => _selectedAnnotations.Count > 1
                     ? "The current selection is batch-aware. Move, restyle, or arrange the active set without leaving the capture."
                     : "Use this tool to select existing markup, then move, resize, restyle, or reorder it in place.",
                 AnnotationTool.Pen => "Press, drag, and release to commit one freehand stroke on the current capture.",
                 AnnotationTool.Rectangle => "Drag on the capture to place a rectangle, then refine its appearance here instead of reopening another surface.",
                 AnnotationTool.Arrow => "Drag on the capture to place an arrow, then refine its appearance here once it lands.",
-                AnnotationTool.TextLabel => "Drag to place a text label, then keep text editing, preview, apply, and cancel inside this overlay.",
+                AnnotationTool.Text => "Drag to place a text label, then keep text editing, preview, apply, and cancel inside this overlay.",
                 AnnotationTool.Callout => "Drag to place a callout, then keep text, variant, and appearance changes in this same overlay.",
-                AnnotationTool.StillCapture => "Create one derived still from the current capture. The crop region stays on-canvas while this overlay explains the current contract.",
-                AnnotationTool.AutomaticRepair => "Create one derived still from the current visible image while removing the selected region through inpainting. Rectangle and brush target modes both stay bounded inside this overlay.",
-                AnnotationTool.CopyArea => "Select one rectangular area for copy-only reuse without creating a cropped still.",
+                AnnotationTool.Crop => "Create one derived still from the current capture. The crop region stays on-canvas while this overlay explains the current contract.",
+                AnnotationTool.Repair => "Create one derived still from the current visible image while removing the selected region through inpainting. Rectangle and brush target modes both stay bounded inside this overlay.",
+                AnnotationTool.ImageAreaSelection => "Select one rectangular area for copy-only reuse without creating a cropped still.",
                 AnnotationTool.Magnify => "Drag to place a magnified inset, then adjust the sampled detail here without changing the inset frame size.",
                 AnnotationTool.GlyphStamp => "Drag to place one emoji/glyph stamp, then switch its symbol or appearance here without opening a separate picker surface.",
                 AnnotationTool.NumberedStep => "Drag to place a step badge, then switch between number and letter here if the walkthrough needs it.",
                 AnnotationTool.Redaction => "Drag to place one redaction region. Pixelation strength and appearance stay in this overlay for the selected object.",
-                AnnotationTool.Focus => "Drag to place one focus region, then adjust the surrounding dim surface here after placement.",
+                AnnotationTool.Spotlight => "Drag to place one focus region, then adjust the surrounding dim surface here after placement.",
                 AnnotationTool.FloodFill => "Click one contiguous color region to create a filled annotation from the current tolerance.",
                 AnnotationTool.Eraser => "Click the markup object under the pointer to erase it immediately from the current still or motion frame.",
                 _ => _selectedAnnotations.Count > 0
@@ -128,22 +127,22 @@ namespace Dallario
             // delete and duplicate wording.
             return Annotation.SelectedTool switch
             {
-                AnnotationTool.Selection => _selectedAnnotations.Count > 0
+                AnnotationTool.Select => _selectedAnnotations.Count > 0
                     ? "Drag the current selection to move it. Resize from the visible handles. Delete removes and Ctrl+D duplicates the current selection."
                     : "Click markup on the capture to select it. After selection, drag to move it or use the visible handles to resize it.",
                 AnnotationTool.Pen => "Release commits the stroke. Esc cancels the active draft before it lands.",
                 AnnotationTool.Rectangle => "Release commits the rectangle. The editor does not add extra rectangle drag modifiers here; adjust the object after placement.",
                 AnnotationTool.Arrow => "Release commits the arrow. Use Annotation Properties for styling after placement; no metadata helper is planned for this tool yet.",
-                AnnotationTool.TextLabel => "Release commits the label. Apply and Cancel stay in this overlay while text preview remains live.",
+                AnnotationTool.Text => "Release commits the label. Apply and Cancel stay in this overlay while text preview remains live.",
                 AnnotationTool.Callout => "Release commits the callout. Variant and text stay here after placement; no metadata helper is planned for this tool yet.",
-                AnnotationTool.StillCapture => "Drag or adjust the crop region on canvas, then Apply. Cancel or Esc leaves the current still unchanged.",
-                AnnotationTool.AutomaticRepair => "Drag one rectangle or paint one additive brush target on canvas, optionally constrain the source region, then Apply. Cancel or Esc leaves the current still unchanged.",
-                AnnotationTool.CopyArea => "Drag or adjust the copy area on canvas, then use Copy Selection or Ctrl+C. Cancel or Esc leaves the still unchanged.",
+                AnnotationTool.Crop => "Drag or adjust the crop region on canvas, then Apply. Cancel or Esc leaves the current still unchanged.",
+                AnnotationTool.Repair => "Drag one rectangle or paint one additive brush target on canvas, optionally constrain the source region, then Apply. Cancel or Esc leaves the current still unchanged.",
+                AnnotationTool.ImageAreaSelection => "Drag or adjust the copy area on canvas, then use Copy Selection or Ctrl+C. Cancel or Esc leaves the still unchanged.",
                 AnnotationTool.Magnify => "Release commits the inset. Zoom here changes sampled source detail only; the visible inset frame keeps its size.",
                 AnnotationTool.GlyphStamp => "Release commits the glyph. Variant changes stay in this overlay after placement; Ctrl+Shift helpers can place the stamp from stored frames when metadata is available.",
                 AnnotationTool.NumberedStep => "Release commits the badge. Variant changes stay here after placement instead of opening a second tool surface.",
                 AnnotationTool.Redaction => "Release commits the region. Pixel block size appears here for pixelated redactions; Undo cleanly reverts the last change.",
-                AnnotationTool.Focus => "Release commits the focus region. Use this overlay to tune the frame and dim surface after placement.",
+                AnnotationTool.Spotlight => "Release commits the focus region. Use this overlay to tune the frame and dim surface after placement.",
                 AnnotationTool.FloodFill => "Each click creates one fill result from the current tolerance. Undo reverts the last fill; the tool does not keep a drag draft.",
                 AnnotationTool.Eraser => "The eraser does not stage a drag draft. Each click removes the object directly under the pointer.",
                 _ => _selectedAnnotations.Count > 0
@@ -162,7 +161,7 @@ namespace Dallario
             // get the generic sidecar text whatever the metadata says.
             return Annotation.SelectedTool switch
             {
-                AnnotationTool.Selection => hasToolRelevantOutlines
+                AnnotationTool.Select => hasToolRelevantOutlines
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to select the most relevant frame under the pointer."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
                 AnnotationTool.Pen => hasToolRelevantOutlines
@@ -171,13 +170,13 @@ namespace Dallario
                 AnnotationTool.Rectangle => hasToolRelevantOutlines
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to place a rectangle from the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.TextLabel => hasToolRelevantOutlines
+                AnnotationTool.Text => hasToolRelevantOutlines
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to place a plain-text label from the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.StillCapture => hasToolRelevantOutlines
+                AnnotationTool.Crop => hasToolRelevantOutlines
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to apply the highlighted frame as the crop region."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.AutomaticRepair => hasToolRelevantOutlines
+                AnnotationTool.Repair => hasToolRelevantOutlines
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to seed the repair region from the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
                 AnnotationTool.Magnify => hasToolRelevantOutlines
@@ -192,7 +191,7 @@ namespace Dallario
                 AnnotationTool.Redaction => hasToolRelevantOutlines
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to redact the highlighted frame in one action."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Focus => hasToolRelevantOutlines
+                AnnotationTool.Spotlight => hasToolRelevantOutlines
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to dim everything outside the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
                 _ => "This sidecar is where later frame and outline helper hints will surface when capture metadata is available for the active tool."
@@ -240,14 +239,14 @@ namespace Dallario
         {
             // The pixelated check mirrors the one in the hint below, so the label and the hint
             // switch together. Any other selection gets the shorter label and no hint.
-            return _selectedAnnotation is RedactionAnnotation redaction && redaction.Style.RedactionEffectKind == RedactionEffectKind.Pixelated
+            return _selectedAnnotation is RedactionAnnotation redaction && redaction.Style.RedactionEffectKind == RedactionEffectKind.Pixelate
                 ? "Pixel block size"
                 : "Pixel size";
         }
 
         private string BuildRedactionPixelBlockSizeHint()
         {
-            return _selectedAnnotation is RedactionAnnotation redaction && redaction.Style.RedactionEffectKind == RedactionEffectKind.Pixelated
+            return _selectedAnnotation is RedactionAnnotation redaction && redaction.Style.RedactionEffectKind == RedactionEffectKind.Pixelate
                 ? "Increase the block size for coarser pixelation. Reduce it for finer detail while staying visibly redacted."
                 : string.Empty;
         }

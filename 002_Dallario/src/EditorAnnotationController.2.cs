@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using Dallario.Editor;
 using Dallario.Editor.Controls;
-using Dallario.Foundation;
 using Dallario.Models;
 using Dallario.Services;
 using Dallario.ViewModels;
@@ -87,7 +86,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
 
         // Fill, Crop, Repair and Copy selection work on still pixels only; in motion review the
         // request is refused and the current tool stays as it was.
-        if (tool == AnnotationTool.Fill && _host.ActiveMotionSession is not null)
+        if (tool == AnnotationTool.FloodFill && _host.ActiveMotionSession is not null)
         {
             _host.ApplyWorkflowStatus(new WorkflowStatus("Ready", "Fill is available for still captures only. Leave motion review before filling a region."));
             return;
@@ -105,7 +104,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             return;
         }
 
-        if (tool == AnnotationTool.CopySelection && _host.ActiveMotionSession is not null)
+        if (tool == AnnotationTool.ImageAreaSelection && _host.ActiveMotionSession is not null)
         {
             _host.ApplyWorkflowStatus(new WorkflowStatus("Ready", "Copy selection is available for still captures only. Leave motion review before selecting an area to copy."));
             return;
@@ -148,7 +147,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             AnnotationTool.Select => _host.ActiveMotionSession is null
                 ? "Click existing markup to select it, drag it to move, or use rectangle handles to resize."
                 : "Select markup on the current frame only. Drag to move it or resize rectangles without affecting other frames.",
-            AnnotationTool.Freehand => _host.ActiveMotionSession is null
+            AnnotationTool.Pen => _host.ActiveMotionSession is null
                 ? "Drag on the image to add markup. Undo or clear stays non-destructive until export."
                 : "Drag on the image to add markup to the current frame only. Other motion frames stay unchanged.",
             AnnotationTool.Rectangle => _host.ActiveMotionSession is null
@@ -159,11 +158,11 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
                 : "Drag to point out a frame-scoped direction or relationship. Other motion frames stay unchanged.",
             AnnotationTool.Crop => "Adjust the crop box directly on the canvas, then apply it as a new still or cancel without changing the session.",
             AnnotationTool.Repair => "Drag to mark a rectangular area, then apply a derived still that repairs the selected region or cancel without changing the session.",
-            AnnotationTool.CopySelection => "Drag to mark a rectangular area, then copy it or cancel without changing the current still.",
+            AnnotationTool.ImageAreaSelection => "Drag to mark a rectangular area, then copy it or cancel without changing the current still.",
             AnnotationTool.Text => _host.ActiveMotionSession is null
                 ? "Drag to place a plain text label. The new annotation stays selected so you can refine it immediately in Annotation Properties."
                 : "Drag to place a frame-scoped plain text label. The new annotation stays selected so you can refine it immediately in Annotation Properties.",
-            AnnotationTool.EmojiStamp => _host.ActiveMotionSession is null
+            AnnotationTool.GlyphStamp => _host.ActiveMotionSession is null
                 ? "Drag to place an emoji/glyph stamp, then refine its symbol and appearance in Annotation Properties."
                 : "Drag to place a frame-scoped emoji/glyph stamp. The new annotation stays selected so you can refine its variant and appearance immediately in Annotation Properties.",
             AnnotationTool.Callout => _host.ActiveMotionSession is null
@@ -172,7 +171,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             AnnotationTool.Magnify => _host.ActiveMotionSession is null
                 ? "Drag to choose a detail region, then place a magnified inset without changing the stored source image."
                 : "Magnify is available for still captures only. Leave motion review before placing a magnified inset.",
-            AnnotationTool.Step => _host.ActiveMotionSession is null
+            AnnotationTool.NumberedStep => _host.ActiveMotionSession is null
                 ? "Click or drag to add a numbered step marker for guides or walkthroughs."
                 : "Click or drag to add a frame-scoped numbered step marker. Other motion frames stay unchanged.",
             AnnotationTool.Redaction => _host.ActiveMotionSession is null
@@ -181,7 +180,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             AnnotationTool.Spotlight => _host.ActiveMotionSession is null
                 ? "Drag to dim the surrounding area while keeping one focus region clear."
                 : "Drag to dim the surrounding frame area while keeping one region clear on the current motion frame only.",
-            AnnotationTool.Fill => "Click a contiguous color region to fill it without changing the stored source capture.",
+            AnnotationTool.FloodFill => "Click a contiguous color region to fill it without changing the stored source capture.",
             AnnotationTool.Eraser => _host.ActiveMotionSession is null
                 ? "Click existing markup to erase it. Undo can restore the removed object."
                 : "Click existing markup on the current frame to erase it. Other motion frames stay unchanged.",
@@ -195,7 +194,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             {
                 AnnotationTool.Crop => new WorkflowStatus("Crop", "Crop mode is active."),
                 AnnotationTool.Repair => new WorkflowStatus("Repair", "Repair mode is active."),
-                AnnotationTool.CopySelection => new WorkflowStatus("Copy Select", "Copy selection mode is active."),
+                AnnotationTool.ImageAreaSelection => new WorkflowStatus("Copy Select", "Copy selection mode is active."),
                 _ => new WorkflowStatus(
                     "Markup",
                     _host.ActiveMotionSession is null

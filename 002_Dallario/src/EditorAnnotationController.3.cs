@@ -725,8 +725,8 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         {
             // These tools leave the cursor to the viewport itself, so the annotation cursor is
             // cleared.
-            if (Annotation.SelectedTool == AnnotationTool.Stamp
-                || Annotation.SelectedTool == AnnotationTool.MagnifyFocus
+            if (Annotation.SelectedTool == AnnotationTool.ImageAreaSelection
+                || Annotation.SelectedTool == AnnotationTool.Repair
                 || Annotation.SelectedTool == AnnotationTool.Crop)
             {
                 _viewportShell.SetAnnotationCursor(cursor: null);

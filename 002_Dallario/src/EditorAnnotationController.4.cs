@@ -2,7 +2,6 @@ using Dallario.Editor.Controls;
 using Dallario.Models;
 using Dallario.Services;
 using Dallario.ViewModels;
-using Dallario.Views;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -383,7 +382,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             return;
         }
 
-        if (Annotation.SelectedTool == AnnotationTool.StepMarker)
+        if (Annotation.SelectedTool == AnnotationTool.NumberedStep)
         {
             ApplyAnnotationVariantPresentation(
                 AnnotationVariantScope.Step,

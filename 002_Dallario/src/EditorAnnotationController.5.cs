@@ -227,21 +227,21 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
     {
         return tool switch
         {
-            AnnotationTool.MoveResize => "Select",
+            AnnotationTool.Select => "Select",
             AnnotationTool.Pen => "Pen",
             AnnotationTool.Rectangle => "Rectangle",
             AnnotationTool.Arrow => "Arrow",
             AnnotationTool.Crop => "Crop",
             AnnotationTool.Repair => "Repair",
-            AnnotationTool.CopySelect => "Copy Select",
+            AnnotationTool.ImageAreaSelection => "Copy Select",
             AnnotationTool.Text => "Text",
-            AnnotationTool.Glyph => "Glyph",
+            AnnotationTool.GlyphStamp => "Glyph",
             AnnotationTool.Callout => "Callout",
             AnnotationTool.Magnify => "Magnify",
-            AnnotationTool.Step => "Step",
-            AnnotationTool.Redact => "Redact",
+            AnnotationTool.NumberedStep => "Step",
+            AnnotationTool.Redaction => "Redact",
             AnnotationTool.Spotlight => "Spotlight",
-            AnnotationTool.Fill => "Fill",
+            AnnotationTool.FloodFill => "Fill",
             AnnotationTool.Eraser => "Eraser",
             _ => "Off"
         };
@@ -253,8 +253,8 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         {
             AnnotationTool.Spotlight => "spotlight",
             AnnotationTool.Magnify => "magnify",
-            AnnotationTool.Glyph => "glyph",
-            AnnotationTool.Fill => "fill",
+            AnnotationTool.GlyphStamp => "glyph",
+            AnnotationTool.FloodFill => "fill",
             _ => null
         };
     }

@@ -138,7 +138,7 @@ internal sealed partial class EditorAnnotationController
     {
         variant = string.Equals(key, "pointer-flag", StringComparison.OrdinalIgnoreCase)
             ? Models.CalloutVariant.PointerFlag
-            : Models.CalloutVariant.Block;
+            : Models.CalloutVariant.Box;
         return true;
     }
 

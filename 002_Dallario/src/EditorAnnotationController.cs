@@ -146,7 +146,7 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
         RefreshState();
         // Construction ends with the custom style editor closed. Any pending edits are committed
         // rather than dropped.
-        CloseCustomAnnotationStyleEditor(commitPendingChanges: true);
+        CloseCustomAnnotationStyleEditor(resetBaseStyle: true);
     }
 
     internal AnnotationElement? SelectedAnnotation => _selectedAnnotation;
@@ -183,8 +183,8 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
         EndAnnotationPropertySliderGesture();
         // The state refresh is skipped here because closing the popup does not need one for the
         // cancelled edit.
-        CancelPendingAnnotationTextEdit(refreshState: false);
-        CloseCustomAnnotationStyleEditor(commitPendingChanges: true);
+        CancelPendingAnnotationTextEdit(reportStatus: false);
+        CloseCustomAnnotationStyleEditor(resetBaseStyle: true);
         // An empty selection keeps the previously recorded dismissed selection rather than
         // clearing it. Suppression lets programmatic closes avoid being recorded.
         if (!_suppressAnnotationPropertiesPopupDismissTracking && _selectedAnnotations.Count > 0)
@@ -235,7 +235,7 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
                 }
 
                 break;
-            case AnnotationVariantScope.StepMarker when TryResolveStepVariant(Annotation.SelectedAnnotationVariant.Key, out var stepVariant):
+            case AnnotationVariantScope.Step when TryResolveStepVariant(Annotation.SelectedAnnotationVariant.Key, out var stepVariant):
                 _selectedStepVariant = stepVariant;
                 // Step markers follow the same rule as callouts: a mixed selection is not
                 // restyled.
@@ -390,13 +390,13 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
                 : $"Applied the saved {familyLabel} default to the selected annotations."));
     }
 
-    internal bool CanBringSelectedAnnotationsForward() => CanReorderSelectedAnnotations(moveUp: true);
+    internal bool CanBringSelectedAnnotationsForward() => CanReorderSelectedAnnotations(moveToFront: true);
 
-    internal bool CanSendSelectedAnnotationsBackward() => CanReorderSelectedAnnotations(moveUp: false);
+    internal bool CanSendSelectedAnnotationsBackward() => CanReorderSelectedAnnotations(moveToFront: false);
 
-    internal void BringSelectedAnnotationsForward() => ReorderSelectedAnnotations(moveUp: true);
+    internal void BringSelectedAnnotationsForward() => ReorderSelectedAnnotations(moveToFront: true);
 
-    internal void SendSelectedAnnotationsBackward() => ReorderSelectedAnnotations(moveUp: false);
+    internal void SendSelectedAnnotationsBackward() => ReorderSelectedAnnotations(moveToFront: false);
 
     internal bool CanCopySelectedAnnotationStyle()
         => ResolveSelectedAnnotationCatalogStyle() is not null;
@@ -639,17 +639,17 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
     }
 
     internal void HandleCustomStyleStrokeColorChanged()
-        => UpdateCustomStyleColorPreview(_commandBarControl.GetCustomStyleStrokeColorText(), _customStyleStrokePreviewBrush, isFill: false);
+        => UpdateCustomStyleColorPreview(_commandBarControl.GetCustomStyleStrokeColorText(), _customStyleStrokePreviewBrush, allowEmpty: false);
 
     internal void HandleCustomStyleFillColorChanged()
-        => UpdateCustomStyleColorPreview(_commandBarControl.GetCustomStyleFillColorText(), _customStyleFillPreviewBrush, isFill: true);
+        => UpdateCustomStyleColorPreview(_commandBarControl.GetCustomStyleFillColorText(), _customStyleFillPreviewBrush, allowEmpty: true);
 
     internal void HandleCustomStyleFillToggleChanged()
         => UpdateCustomStyleFillEditorState();
 
     internal void HandleAnnotationAppearanceStrokeColorChanged()
     {
-        UpdateAnnotationAppearanceColorPreview(_commandBarControl.GetAnnotationAppearanceEditorState().StrokeColorText, _annotationAppearanceStrokePreviewBrush, isFill: false);
+        UpdateAnnotationAppearanceColorPreview(_commandBarControl.GetAnnotationAppearanceEditorState().StrokeColorText, _annotationAppearanceStrokePreviewBrush, allowEmpty: false);
         // Each appearance edit is applied to the selection as soon as the editor changes.
         ApplySelectedAnnotationAppearanceFromEditor();
     }
@@ -663,13 +663,13 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
     internal void HandleAnnotationAppearanceFillToggleChanged()
     {
         var appearanceState = _commandBarControl.GetAnnotationAppearanceEditorState();
-        UpdateAnnotationAppearanceColorPreview(appearanceState.FillColorText, _annotationAppearanceFillPreviewBrush, isFill: !appearanceState.HasFill);
+        UpdateAnnotationAppearanceColorPreview(appearanceState.FillColorText, _annotationAppearanceFillPreviewBrush, allowEmpty: !appearanceState.HasFill);
         ApplySelectedAnnotationAppearanceFromEditor();
     }
 
     internal void HandleAnnotationAppearanceFillColorChanged()
     {
-        UpdateAnnotationAppearanceColorPreview(_commandBarControl.GetAnnotationAppearanceEditorState().FillColorText, _annotationAppearanceFillPreviewBrush, isFill: true);
+        UpdateAnnotationAppearanceColorPreview(_commandBarControl.GetAnnotationAppearanceEditorState().FillColorText, _annotationAppearanceFillPreviewBrush, allowEmpty: true);
         ApplySelectedAnnotationAppearanceFromEditor();
     }
 

@@ -36,20 +36,20 @@ internal sealed class EditorAnnotationInteractionService
         if (selectedAnnotations.Count == 0)
         {
             return new EditorAnnotationSelectionViewState(
-                PrimarySelectedAnnotation: null,
+                SelectedAnnotation: null,
                 SelectedAnnotations: Array.Empty<AnnotationElement>(),
                 SelectedAnnotationCount: 0,
-                HasSelection: false,
-                ResizeHandles: Array.Empty<AnnotationSelectionHandle>(),
-                ShowResizeHandles: false,
-                CanEditText: false,
-                SelectedAnnotationText: string.Empty,
-                FrameLeft: 0,
-                FrameTop: 0,
-                FrameWidth: 0,
-                FrameHeight: 0,
-                FrameRight: 0,
-                FrameBottom: 0);
+                HasSelectedAnnotation: false,
+                SelectionHandles: Array.Empty<AnnotationSelectionHandle>(),
+                ShowSelectionHandles: false,
+                CanEditAnnotationText: false,
+                AnnotationTextDraft: string.Empty,
+                SelectionFrameLeft: 0,
+                SelectionFrameTop: 0,
+                SelectionFrameWidth: 0,
+                SelectionFrameHeight: 0,
+                SelectionFrameRight: 0,
+                SelectionFrameBottom: 0);
         }
 
         // A single selection gets its own frame and, only under the Select tool, resize handles;
@@ -63,20 +63,20 @@ internal sealed class EditorAnnotationInteractionService
                 : Array.Empty<AnnotationSelectionHandle>();
 
             return new EditorAnnotationSelectionViewState(
-                PrimarySelectedAnnotation: annotation,
+                SelectedAnnotation: annotation,
                 SelectedAnnotations: selectedAnnotations,
                 SelectedAnnotationCount: 1,
-                HasSelection: true,
-                ResizeHandles: resizeHandles,
-                ShowResizeHandles: resizeHandles.Count > 0,
-                CanEditText: SupportsTextEditing(annotation),
-                SelectedAnnotationText: GetAnnotationTextCore(annotation),
-                FrameLeft: frame.Left,
-                FrameTop: frame.Top,
-                FrameWidth: frame.Width,
-                FrameHeight: frame.Height,
-                FrameRight: frame.Right,
-                FrameBottom: frame.Bottom);
+                HasSelectedAnnotation: true,
+                SelectionHandles: resizeHandles,
+                ShowSelectionHandles: resizeHandles.Count > 0,
+                CanEditAnnotationText: SupportsTextEditing(annotation),
+                AnnotationTextDraft: GetAnnotationTextCore(annotation),
+                SelectionFrameLeft: frame.Left,
+                SelectionFrameTop: frame.Top,
+                SelectionFrameWidth: frame.Width,
+                SelectionFrameHeight: frame.Height,
+                SelectionFrameRight: frame.Right,
+                SelectionFrameBottom: frame.Bottom);
         }
 
         // With several selected, a primary that is null or not in the list falls back to the last
@@ -89,20 +89,20 @@ internal sealed class EditorAnnotationInteractionService
         // Group selections never show handles or allow text editing; the frame is the combined
         // frame of all selected annotations.
         return new EditorAnnotationSelectionViewState(
-            PrimarySelectedAnnotation: resolvedPrimaryAnnotation,
+            SelectedAnnotation: resolvedPrimaryAnnotation,
             SelectedAnnotations: selectedAnnotations,
             SelectedAnnotationCount: selectedAnnotations.Count,
-            HasSelection: true,
-            ResizeHandles: Array.Empty<AnnotationSelectionHandle>(),
-            ShowResizeHandles: false,
-            CanEditText: false,
-            SelectedAnnotationText: string.Empty,
-            FrameLeft: groupFrame.Left,
-            FrameTop: groupFrame.Top,
-            FrameWidth: groupFrame.Width,
-            FrameHeight: groupFrame.Height,
-            FrameRight: groupFrame.Right,
-            FrameBottom: groupFrame.Bottom);
+            HasSelectedAnnotation: true,
+            SelectionHandles: Array.Empty<AnnotationSelectionHandle>(),
+            ShowSelectionHandles: false,
+            CanEditAnnotationText: false,
+            AnnotationTextDraft: string.Empty,
+            SelectionFrameLeft: groupFrame.Left,
+            SelectionFrameTop: groupFrame.Top,
+            SelectionFrameWidth: groupFrame.Width,
+            SelectionFrameHeight: groupFrame.Height,
+            SelectionFrameRight: groupFrame.Right,
+            SelectionFrameBottom: groupFrame.Bottom);
     }
 
     public EditorAnnotationMutationResult ApplyAnnotationTextEdit(

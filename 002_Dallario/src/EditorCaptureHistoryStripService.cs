@@ -89,7 +89,7 @@ internal sealed class EditorCaptureHistoryStripService
                 captureEntry.CapturedAt,
                 order++,
                 new EditorCaptureHistoryStripItem(
-                    EditorCaptureHistoryStripItemKind.Capture,
+                    EditorCaptureHistoryStripItemKind.Still,
                     captureEntry,
                     null,
                     captureEntry.PreviewImage,
@@ -134,7 +134,7 @@ internal sealed class EditorCaptureHistoryStripService
                 motionEntry.StartedAt,
                 order++,
                 new EditorCaptureHistoryStripItem(
-                    EditorCaptureHistoryStripItemKind.MotionSession,
+                    EditorCaptureHistoryStripItemKind.Motion,
                     null,
                     motionEntry,
                     motionEntry.State.PreviewImage,

@@ -20,17 +20,17 @@ internal sealed class EditorCaptureStructureInteractionService
     /// </summary>
     public bool SupportsTool(Dallario.Models.AnnotationTool tool)
     {
-        return tool is Dallario.Models.AnnotationTool.SelectIndicator or
-            Dallario.Models.AnnotationTool.SelectFrame or
-            Dallario.Models.AnnotationTool.SelectOutline or
-            Dallario.Models.AnnotationTool.Line or
-            Dallario.Models.AnnotationTool.Arrow or
-            Dallario.Models.AnnotationTool.DoubleArrow or
-            Dallario.Models.AnnotationTool.Solid or
-            Dallario.Models.AnnotationTool.Blur or
-            Dallario.Models.AnnotationTool.Pixelate or
-            Dallario.Models.AnnotationTool.Redact or
-            Dallario.Models.AnnotationTool.MagicRemove;
+        return tool is Dallario.Models.AnnotationTool.Select or
+            Dallario.Models.AnnotationTool.Pen or
+            Dallario.Models.AnnotationTool.Rectangle or
+            Dallario.Models.AnnotationTool.Text or
+            Dallario.Models.AnnotationTool.Crop or
+            Dallario.Models.AnnotationTool.Magnify or
+            Dallario.Models.AnnotationTool.GlyphStamp or
+            Dallario.Models.AnnotationTool.NumberedStep or
+            Dallario.Models.AnnotationTool.Redaction or
+            Dallario.Models.AnnotationTool.Spotlight or
+            Dallario.Models.AnnotationTool.Repair;
     }
 
     public bool HasToolRelevantMetadata(
@@ -52,7 +52,7 @@ internal sealed class EditorCaptureStructureInteractionService
         // metadata for it.
         return tool switch
         {
-            Dallario.Models.AnnotationTool.SelectOutline => structure.Outlines.Count > 0 || structure.Frames.Count > 0,
+            Dallario.Models.AnnotationTool.Pen => structure.Outlines.Count > 0 || structure.Frames.Count > 0,
             _ => structure.Frames.Count > 0
         };
     }
@@ -76,7 +76,7 @@ internal sealed class EditorCaptureStructureInteractionService
         // The frame hit is computed first because outline selection falls back to it, and to
         // outlines bound to it, when no outline is hit directly.
         var frameCandidate = ResolveFrameCandidate(snapshot, structure, point);
-        if (tool == Dallario.Models.AnnotationTool.SelectOutline)
+        if (tool == Dallario.Models.AnnotationTool.Pen)
         {
             var outlineCandidate = ResolveOutlineCandidate(snapshot, structure, point);
             if (outlineCandidate is not null)

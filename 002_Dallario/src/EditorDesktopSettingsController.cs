@@ -36,7 +36,7 @@ internal sealed class EditorDesktopSettingsController
 
     internal void HandleWorkspacePropertyChanged(string? propertyName)
     {
-        if (!string.Equals(propertyName, nameof(WorkspaceViewModel.IsPreviewBeforeEditingEnabled), StringComparison.Ordinal))
+        if (!string.Equals(propertyName, nameof(EditorCaptureWorkspaceViewModel.IsPreviewBeforeEditingEnabled), StringComparison.Ordinal))
         {
             return;
         }

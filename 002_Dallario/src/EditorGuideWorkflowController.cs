@@ -4,7 +4,7 @@ using Microsoft.Win32;
 using Dallario.Models;
 using Dallario.Services;
 using Dallario.ViewModels;
-using Windows = System.Windows;
+using WpfWindows = System.Windows;
 
 namespace Dallario;
 
@@ -44,11 +44,11 @@ internal sealed class EditorGuideWorkflowController
         _trackRecentWorkspaceArtifact = trackRecentWorkspaceArtifact ?? ((_, _, _) => { });
     }
 
-    internal void ExportGuide(Windows.Window? owner)
+    internal void ExportGuide(WpfWindows.Window? owner)
     {
         ExportHtmlDocument(
             owner,
-            RecentWorkspaceArtifactKind.HtmlGuide,
+            RecentWorkspaceArtifactKind.GuideHtml,
             "Guide export",
             "Export session guide as HTML",
             "Guide export was canceled.",
@@ -57,11 +57,11 @@ internal sealed class EditorGuideWorkflowController
             _guidePackagingService.ExportHtmlGuide);
     }
 
-    internal void ExportChecklist(Windows.Window? owner)
+    internal void ExportChecklist(WpfWindows.Window? owner)
     {
         ExportHtmlDocument(
             owner,
-            RecentWorkspaceArtifactKind.HtmlChecklist,
+            RecentWorkspaceArtifactKind.ChecklistHtml,
             "Checklist export",
             "Export checklist as HTML",
             "Checklist export was canceled.",
@@ -70,11 +70,11 @@ internal sealed class EditorGuideWorkflowController
             _guidePackagingService.ExportHtmlChecklist);
     }
 
-    internal void ExportAppendix(Windows.Window? owner)
+    internal void ExportAppendix(WpfWindows.Window? owner)
     {
         ExportHtmlDocument(
             owner,
-            RecentWorkspaceArtifactKind.HtmlAppendix,
+            RecentWorkspaceArtifactKind.AppendixHtml,
             "Appendix export",
             "Export appendix as HTML",
             "Appendix export was canceled.",
@@ -101,7 +101,7 @@ internal sealed class EditorGuideWorkflowController
         _host.RefreshCaptureHistoryStrip();
         _shellStateController.RefreshGuideState();
         _shellStateController.RefreshCompareState();
-        _shellStateController.SetStillSessionDirty(true, preserveCapturedStateOnEmptyHistory: true);
+        _shellStateController.SetStillSessionDirty(true);
         _host.ApplyWorkflowStatus(new WorkflowStatus("Ready", "Guide history was reset to the current still session."));
     }
 
@@ -111,7 +111,7 @@ internal sealed class EditorGuideWorkflowController
     /// factory and export action.
     /// </summary>
     private void ExportHtmlDocument(
-        Windows.Window? owner,
+        WpfWindows.Window? owner,
         RecentWorkspaceArtifactKind artifactKind,
         string failurePrefix,
         string dialogTitle,

@@ -35,23 +35,23 @@ internal sealed class EditorLaunchWorkflowController
     /// capture host reports otherwise.
     /// </summary>
     private DesktopAuthStateSnapshot _authState = new(
-        DesktopAuthStatus.Checking,
+        DesktopAuthStatus.Unknown,
         "Auth: checking the desktop session.",
         null);
     private DesktopLicenseStateSnapshot _licenseState = new(
-        DesktopLicenseStatus.Checking,
+        DesktopLicenseStatus.Unknown,
         "License: checking local license.",
-        allowsStartup: false,
-        blocksStartup: false);
+        AllowsStartup: false,
+        IsRefreshDue: false);
     private DesktopAccessStateSnapshot _accessState = new(
-        DesktopAccessStateKind.Checking,
+        DesktopAccessStateKind.Unknown,
         "Checking your Dallario access",
         "Please wait a moment.",
-        showOverlay: true,
-        primaryActionKind: DesktopAccessPrimaryActionKind.None,
-        primaryActionLabel: string.Empty,
-        primaryActionToolTip: string.Empty,
-        isPrimaryActionEnabled: false);
+        BlocksStartup: true,
+        PrimaryActionKind: DesktopAccessPrimaryActionKind.None,
+        PrimaryActionLabel: string.Empty,
+        PrimaryActionToolTip: string.Empty,
+        IsPrimaryActionEnabled: false);
     /// <summary>
     /// Holds the pending grace-period move only while the access state is OpeningBrowser. It is
     /// swapped out atomically so that it is cancelled and disposed once.
@@ -85,7 +85,7 @@ internal sealed class EditorLaunchWorkflowController
     /// </summary>
     internal bool IsEditorInteractionLocked =>
         _accessState.ShowOverlay ||
-        (_licenseState.Status != DesktopLicenseStatus.Checking &&
+        (_licenseState.Status != DesktopLicenseStatus.Unknown &&
         _licenseState.BlocksStartup);
 
     /// <summary>
@@ -407,7 +407,7 @@ internal sealed class EditorLaunchWorkflowController
         switch (_accessState.PrimaryActionKind)
         {
             case DesktopAccessPrimaryActionKind.SignIn:
-            case DesktopAccessPrimaryActionKind.Upgrade:
+            case DesktopAccessPrimaryActionKind.Retry:
                 // The grace state is entered before awaiting sign-in so the overlay shows "opening
                 // browser" at once.
                 BeginOpeningBrowserGraceState();
@@ -544,13 +544,12 @@ internal sealed class EditorLaunchWorkflowController
             DesktopAuthStatus.Expired or
             DesktopAuthStatus.Failed => false,
             _ => _licenseState.Status is not (
-                DesktopLicenseStatus.CheckFailed or
-                DesktopLicenseStatus.Unknown or
-                DesktopLicenseStatus.LicenseRequired or
-                DesktopLicenseStatus.MachineLimitReached or
-                DesktopLicenseStatus.LicenseRevoked or
-                DesktopLicenseStatus.LicenseExpired or
-                DesktopLicenseStatus.VersionNotAllowed),
+                DesktopLicenseStatus.ValidationFailed or
+                DesktopLicenseStatus.LicenseMissing or
+                DesktopLicenseStatus.ActivationDenied or
+                DesktopLicenseStatus.Revoked or
+                DesktopLicenseStatus.Expired or
+                DesktopLicenseStatus.VersionNotLicensed),
         };
     }
 

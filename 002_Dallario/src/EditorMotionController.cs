@@ -229,7 +229,7 @@ internal sealed class EditorMotionController
         await ExportMotionAsync(preset, alwaysPromptForTarget: true);
     }
 
-    internal async Task ExportMotionAsync(MotionExportPreset preset, bool alwaysPromptForTarget = true)
+    internal async Task ExportMotionAsync(MotionExportPreset preset, bool alwaysPromptForTarget = true, bool openPickerAfterExport = false)
     {
         ArgumentNullException.ThrowIfNull(preset);
 
@@ -266,6 +266,7 @@ internal sealed class EditorMotionController
 
         // Every exit after this point, whether success, cancel or failure, disposes the token
         // source and clears the in-progress flags in finally.
+        var exported = false;
         try
         {
             IsMotionExportInProgress = true;
@@ -309,6 +310,7 @@ internal sealed class EditorMotionController
                 _host.ApplyWorkflowStatus(new WorkflowStatus(
                     "Saved",
                     $"{preset.Label} exported as MP4 at {mp4Result.PixelWidth} x {mp4Result.PixelHeight}."));
+                exported = true;
                 return;
             }
 
@@ -334,6 +336,7 @@ internal sealed class EditorMotionController
             _host.ApplyWorkflowStatus(new WorkflowStatus(
                 "Saved",
                 $"{preset.Label} exported as GIF at {gifResult.PixelWidth} x {gifResult.PixelHeight}."));
+            exported = true;
         }
         catch (OperationCanceledException)
         {
@@ -349,6 +352,10 @@ internal sealed class EditorMotionController
             MotionExportCancellationSource = null;
             IsMotionExportInProgress = false;
             ResetMotionExportProgress();
+            if (exported && openPickerAfterExport)
+            {
+                OpenMotionExportPicker();
+            }
         }
     }
 

@@ -1,4 +1,3 @@
-using Dallario.Foundation.Media;
 using Dallario.Models;
 using Dallario.Services;
 

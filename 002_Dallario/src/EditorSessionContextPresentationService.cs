@@ -37,7 +37,7 @@ internal sealed class EditorSessionContextPresentationService
 
         // A saved project shows its file name; otherwise the capture mode picks a generic title.
         var title = string.IsNullOrWhiteSpace(currentStillProjectPath)
-            ? currentCapture.Mode == CaptureMode.ImportedImage ? "Imported image" : "Still session"
+            ? currentCapture.Mode == CaptureMode.ImportedStill ? "Imported image" : "Still session"
             : Path.GetFileName(currentStillProjectPath);
 
         var metadataParts = new List<string>
@@ -57,17 +57,17 @@ internal sealed class EditorSessionContextPresentationService
         var badges = new List<EditorSessionContextBadge>();
         if (!string.IsNullOrWhiteSpace(currentStillProjectPath))
         {
-            badges.Add(new EditorSessionContextBadge("Project"));
+            badges.Add(new EditorSessionContextBadge("Project", EditorSessionBadgeTone.Neutral));
         }
 
-        if (currentCapture.Mode == CaptureMode.ImportedImage)
+        if (currentCapture.Mode == CaptureMode.ImportedStill)
         {
-            badges.Add(new EditorSessionContextBadge("Imported"));
+            badges.Add(new EditorSessionContextBadge("Imported", EditorSessionBadgeTone.Neutral));
         }
 
         if (isCompareMode && hasComparisonCapture)
         {
-            badges.Add(new EditorSessionContextBadge("Compare", EditorSessionBadgeTone.Emphasis));
+            badges.Add(new EditorSessionContextBadge("Compare", EditorSessionBadgeTone.Accent));
         }
 
         if (hasUnsavedStillSessionChanges)
@@ -76,7 +76,7 @@ internal sealed class EditorSessionContextPresentationService
             // edits to a saved project.
             badges.Add(new EditorSessionContextBadge(
                 string.IsNullOrWhiteSpace(currentStillProjectPath) ? "Unsaved session" : "Unsaved changes",
-                EditorSessionBadgeTone.Attention));
+                EditorSessionBadgeTone.Warning));
         }
 
         return new EditorSessionContextPresentation(
@@ -93,12 +93,12 @@ internal sealed class EditorSessionContextPresentationService
     {
         var badges = new List<EditorSessionContextBadge>
         {
-            new("Motion")
+            new("Motion", EditorSessionBadgeTone.Neutral)
         };
 
         if (isMotionTrimmed)
         {
-            badges.Add(new EditorSessionContextBadge("Trimmed", EditorSessionBadgeTone.Emphasis));
+            badges.Add(new EditorSessionContextBadge("Trimmed", EditorSessionBadgeTone.Accent));
         }
 
         var metadata = string.IsNullOrWhiteSpace(motionSummary)

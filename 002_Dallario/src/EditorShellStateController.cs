@@ -165,7 +165,7 @@ internal sealed class EditorShellStateController : IEditorMotionShellStateSink
 
             if (motionGuideState.ShouldCloseGuideBuilder)
             {
-                _host.CloseGuideBuilderWindow(synchronizeState: true);
+                _host.CloseGuideBuilderWindow(suppressStatus: true);
             }
 
             ApplyGuideWorkflowState(motionGuideState);
@@ -185,7 +185,7 @@ internal sealed class EditorShellStateController : IEditorMotionShellStateSink
         if (state.ShouldResetGuideDocument)
         {
             ResetGuideDocumentDraft();
-            _host.CloseGuideBuilderWindow(synchronizeState: true);
+            _host.CloseGuideBuilderWindow(suppressStatus: true);
             return;
         }
 

@@ -214,12 +214,12 @@ internal sealed class EditorStillImageWorkflowController
             // ExportFile with the Save role, the same as saved PNGs.
             _trackRecentWorkspaceArtifact(
                 imagePath,
-                RecentWorkspaceArtifactKind.ExportFile,
+                RecentWorkspaceArtifactKind.StillImage,
                 RecentWorkspaceMetadataFactory.CreateStillImageMetadata(
                     _viewModel,
                     snapshot,
                     _annotationSessionService.Annotations,
-                    RecentWorkspaceArtifactRole.Save));
+                    RecentWorkspaceArtifactRole.Standard));
             _host.ApplyWorkflowStatus(new WorkflowStatus("Ready", $"Opened image '{Path.GetFileName(imagePath)}'."));
         }
         catch (Exception ex)
@@ -267,12 +267,12 @@ internal sealed class EditorStillImageWorkflowController
             _viewModel.Workspace.LastSavedFilePath = destinationPath!;
             _trackRecentWorkspaceArtifact(
                 destinationPath!,
-                RecentWorkspaceArtifactKind.ExportFile,
+                RecentWorkspaceArtifactKind.StillImage,
                 RecentWorkspaceMetadataFactory.CreateStillImageMetadata(
                     _viewModel,
                     snapshot,
                     _annotationSessionService.Annotations,
-                    RecentWorkspaceArtifactRole.Save));
+                    RecentWorkspaceArtifactRole.Standard));
             _host.ApplyWorkflowStatus(_workflowStatusService.CreateSaveSuccessStatus());
         }
         catch (Exception ex)
@@ -299,12 +299,12 @@ internal sealed class EditorStillImageWorkflowController
             _viewModel.Workspace.LastSavedFilePath = path;
             _trackRecentWorkspaceArtifact(
                 path,
-                RecentWorkspaceArtifactKind.ExportFile,
+                RecentWorkspaceArtifactKind.StillImage,
                 RecentWorkspaceMetadataFactory.CreateStillImageMetadata(
                     _viewModel,
                     snapshot,
                     _annotationSessionService.Annotations,
-                    RecentWorkspaceArtifactRole.Save));
+                    RecentWorkspaceArtifactRole.Standard));
             _host.ApplyWorkflowStatus(_workflowStatusService.CreateDownloadSuccessStatus());
         }
         catch (Exception ex)
@@ -333,7 +333,7 @@ internal sealed class EditorStillImageWorkflowController
             _viewModel.Workspace.LastSavedFilePath = path;
             _trackRecentWorkspaceArtifact(
                 path,
-                RecentWorkspaceArtifactKind.ExportFile,
+                RecentWorkspaceArtifactKind.StillImage,
                 RecentWorkspaceMetadataFactory.CreateStillImageMetadata(
                     _viewModel,
                     snapshot,
@@ -368,12 +368,12 @@ internal sealed class EditorStillImageWorkflowController
             _viewModel.Workspace.LastSavedFilePath = path;
             _trackRecentWorkspaceArtifact(
                 path,
-                RecentWorkspaceArtifactKind.ExportFile,
+                RecentWorkspaceArtifactKind.StillImage,
                 RecentWorkspaceMetadataFactory.CreateStillImageMetadata(
                     _viewModel,
                     snapshot,
                     _annotationSessionService.Annotations,
-                    RecentWorkspaceArtifactRole.PresentationPack));
+                    RecentWorkspaceArtifactRole.EditedDerivative));
             _host.ApplyWorkflowStatus(new WorkflowStatus("Success", $"{presetLabel} downloaded as a presentation PNG."));
         }
         catch (Exception ex)
@@ -415,22 +415,22 @@ internal sealed class EditorStillImageWorkflowController
             // side.
             _trackRecentWorkspaceArtifact(
                 rawDestinationPath,
-                RecentWorkspaceArtifactKind.ExportFile,
+                RecentWorkspaceArtifactKind.StillImage,
                 RecentWorkspaceMetadataFactory.CreateStillImageMetadata(
                     _viewModel,
                     snapshot,
                     _annotationSessionService.Annotations,
                     RecentWorkspaceArtifactRole.RawEvidence,
-                    presentationPackSiblingPath: presetDestinationPath));
+                    relatedEditedArtifactPath: presetDestinationPath));
             _trackRecentWorkspaceArtifact(
                 presetDestinationPath,
-                RecentWorkspaceArtifactKind.ExportFile,
+                RecentWorkspaceArtifactKind.StillImage,
                 RecentWorkspaceMetadataFactory.CreateStillImageMetadata(
                     _viewModel,
                     snapshot,
                     _annotationSessionService.Annotations,
-                    RecentWorkspaceArtifactRole.PresentationPack,
-                    rawEvidenceSiblingPath: rawDestinationPath));
+                    RecentWorkspaceArtifactRole.EditedDerivative,
+                    relatedRawArtifactPath: rawDestinationPath));
             _host.ApplyWorkflowStatus(new WorkflowStatus("Success", $"Saved raw evidence plus {presetLabel.ToLowerInvariant()} output."));
         }
         catch (Exception ex)
@@ -452,7 +452,7 @@ internal sealed class EditorStillImageWorkflowController
         var priorCurrentSnapshot = _captureSessionService.CurrentCapture;
         // Any active motion session is released, and its capture file removed, before the still
         // history changes.
-        _host.ReleaseActiveMotionSession(removeCaptureFile: true);
+        _host.ReleaseActiveMotionSession(deleteFiles: true);
         _captureSessionService.InsertAfterCurrent(snapshot);
         _undoDerivedStillEdits.Push(new DerivedStillEditHistoryEntry(priorCurrentSnapshot, snapshot));
         _redoDerivedStillEdits.Clear();
@@ -475,7 +475,7 @@ internal sealed class EditorStillImageWorkflowController
         _annotationController.RefreshState();
         // Marks the session dirty and clears the presentation pack, because a new current image
         // invalidates any earlier pack.
-        _shellStateController.SetStillSessionDirty(isDirty: true, clearPresentationPack: true);
+        _shellStateController.SetStillSessionDirty(isDirty: true);
         _host.ScheduleDeferredStillStructureMetadataEnrichment(snapshot);
         _host.ActivateEditorWindow();
     }
@@ -615,7 +615,7 @@ internal sealed class EditorStillImageWorkflowController
         // Opening a file replaces everything, including motion history and the project path.
         // Unlike a derived edit, it clears the guide draft and does not reset the undo or redo
         // stacks. The reference checks then disable those stacks, since their snapshots are gone.
-        _host.ReleaseActiveMotionSession(removeCaptureFile: true);
+        _host.ReleaseActiveMotionSession(deleteFiles: true);
         _host.ClearMotionSessionHistory();
         // The session is detached from any project file, so a later project save cannot overwrite
         // the old project with the imported image.
@@ -637,7 +637,7 @@ internal sealed class EditorStillImageWorkflowController
         _shellStateController.RefreshGuideState();
         _shellStateController.RefreshCompareState();
         _annotationController.RefreshState();
-        _shellStateController.SetStillSessionDirty(isDirty: true, clearPresentationPack: true);
+        _shellStateController.SetStillSessionDirty(isDirty: true);
         _host.ScheduleDeferredStillStructureMetadataEnrichment(snapshot);
         _host.ActivateEditorWindow();
     }
@@ -664,7 +664,7 @@ internal sealed class EditorStillImageWorkflowController
         _shellStateController.RefreshGuideState();
         _shellStateController.RefreshCompareState();
         _annotationController.RefreshState();
-        _shellStateController.SetStillSessionDirty(isDirty: true, clearPresentationPack: true);
+        _shellStateController.SetStillSessionDirty(isDirty: true);
         _host.ScheduleDeferredStillStructureMetadataEnrichment(snapshot);
         _host.ActivateEditorWindow();
         _host.ApplyWorkflowStatus(new WorkflowStatus(workflowKind, workflowMessage));

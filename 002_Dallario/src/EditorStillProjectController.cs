@@ -205,7 +205,7 @@ internal sealed class EditorStillProjectController
 
         // The motion session is released and its history cleared before the still history is
         // replaced. This keeps motion content out of the restored still session.
-        _host.ReleaseActiveMotionSession(keepCanvasVisible: true);
+        _host.ReleaseActiveMotionSession(deleteFiles: true);
         _host.ClearMotionSessionHistory();
         _captureSessionService.ReplaceHistory(projectState.Captures);
 
@@ -328,7 +328,7 @@ internal sealed class EditorStillProjectController
         {
             _stillCaptureSessionPersistenceService.ReplaceHistory(
                 snapshots,
-                directoryOverride: _stillSessionDirectoryOverride);
+                sessionDirectory: _stillSessionDirectoryOverride);
         }
         catch (Exception ex)
         {

@@ -141,7 +141,7 @@ internal sealed class EditorStructureInteractionController : IEditorViewportStru
         // normal click handling.
         return tool switch
         {
-            AnnotationTool.Frame => ApplyFrameSelection(candidate),
+            AnnotationTool.Select => ApplyFrameSelection(candidate),
             AnnotationTool.Crop => ApplyCropSelection(candidate),
             AnnotationTool.Repair => ApplyRepairSelection(candidate),
             AnnotationTool.Pen => CommitAnnotation(CreatePenAnnotation(candidate)),

@@ -176,7 +176,7 @@ internal sealed class EditorTicketPackWorkflowController
             previousCapture,
             previousCapture?.Image,
             previousCapture is null ? null : _viewModel.Workspace.ComparisonSummary,
-            extractedText: _viewModel.Ocr.CanCopyExtractedText ? _viewModel.Ocr.ExtractedText : null,
+            ocrText: _viewModel.Ocr.CanCopyExtractedText ? _viewModel.Ocr.ExtractedText : null,
             ocrSummary: _viewModel.Ocr.CanCopyExtractedText ? _viewModel.Ocr.Summary : null,
             guideSteps: guideSteps,
             guideDocumentTitle: _viewModel.Workspace.GuideDocumentTitle,

@@ -160,11 +160,11 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
 
         return Annotation.SelectedTool switch
         {
-            AnnotationTool.Stroke => new StrokeAnnotation(style, [dragStart, currentPosition]),
+            AnnotationTool.Pen => new StrokeAnnotation(style, [dragStart, currentPosition]),
             AnnotationTool.Rectangle => RectangleAnnotation.FromPoints(style, dragStart, currentPosition),
             AnnotationTool.Arrow => new ArrowAnnotation(style, dragStart, currentPosition),
             AnnotationTool.Text => CreateTextAnnotation(style, dragStart, currentPosition),
-            AnnotationTool.Emoji => CreateGlyphStampAnnotation(style, dragStart, currentPosition),
+            AnnotationTool.GlyphStamp => CreateGlyphStampAnnotation(style, dragStart, currentPosition),
             AnnotationTool.Callout => CreateCalloutAnnotation(style, dragStart, currentPosition),
             AnnotationTool.Magnify => CreateMagnifyAnnotation(style, dragStart, currentPosition),
             AnnotationTool.NumberedStep => CreateNumberedStepAnnotation(style, dragStart, currentPosition),
@@ -213,12 +213,12 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         // check then rejects.
         AnnotationElement annotation = Annotation.SelectedTool switch
         {
-            AnnotationTool.Stroke when draftStrokePoints is { Count: > 0 } =>
+            AnnotationTool.Pen when draftStrokePoints is { Count: > 0 } =>
                 new StrokeAnnotation(style, BuildCommittedStrokePoints(draftStrokePoints, currentPosition)),
             AnnotationTool.Rectangle => RectangleAnnotation.FromPoints(style, dragStart, currentPosition),
             AnnotationTool.Arrow => new ArrowAnnotation(style, dragStart, currentPosition),
             AnnotationTool.Text => CreateTextAnnotation(style, dragStart, currentPosition),
-            AnnotationTool.Emoji => CreateGlyphStampAnnotation(style, dragStart, currentPosition),
+            AnnotationTool.GlyphStamp => CreateGlyphStampAnnotation(style, dragStart, currentPosition),
             AnnotationTool.Callout => CreateCalloutAnnotation(style, dragStart, currentPosition),
             AnnotationTool.Magnify => CreateMagnifyAnnotation(style, dragStart, currentPosition),
             AnnotationTool.NumberedStep => CreateNumberedStepAnnotation(style, dragStart, currentPosition),
@@ -310,7 +310,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         Annotation.SelectionPreviewAnnotation = null;
         // After each commit the tool switches back to Pointer and the new mark is selected. This
         // lets it be moved or edited straight away.
-        Annotation.SelectedTool = AnnotationTool.Pointer;
+        Annotation.SelectedTool = AnnotationTool.Select;
         SyncAnnotationToolButtons();
         UpdateAnnotationInputCursor();
         SetSelectedAnnotation(committedAnnotation);
@@ -389,10 +389,10 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
                 calloutWidth,
                 calloutHeight,
                 DefaultCalloutText,
-                _selectedCalloutVariant);
+                _selectedCalloutVariant ?? CalloutVariant.Box);
         }
 
-        return CalloutAnnotation.FromPoints(style, start, end, DefaultCalloutText, _selectedCalloutVariant);
+        return CalloutAnnotation.FromPoints(style, start, end, DefaultCalloutText, _selectedCalloutVariant ?? CalloutVariant.Box);
     }
 
     /// <summary>
@@ -495,7 +495,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
                 Math.Max(0, start.Y - 18),
                 DefaultStepSize,
                 GetNextNumberedStepValue(),
-                _selectedStepVariant);
+                _selectedStepVariant ?? StepMarkerVariant.Number);
         }
 
         return NumberedStepAnnotation.FromPoints(
@@ -503,7 +503,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             start,
             end,
             GetNextNumberedStepValue(),
-            _selectedStepVariant);
+            _selectedStepVariant ?? StepMarkerVariant.Number);
     }
 
     /// <summary>

@@ -36,31 +36,31 @@ internal sealed class RecentWorkspaceArtifactItemViewModel
 
         KindLabel = artifact.Kind switch
         {
-            RecentWorkspaceArtifactKind.EditorImage => "Still image",
-            RecentWorkspaceArtifactKind.ProjectFile => "Still project",
+            RecentWorkspaceArtifactKind.StillImage => "Still image",
+            RecentWorkspaceArtifactKind.StillProject => "Still project",
             RecentWorkspaceArtifactKind.GuideHtml => "Guide HTML",
             RecentWorkspaceArtifactKind.ChecklistHtml => "Checklist HTML",
             RecentWorkspaceArtifactKind.AppendixHtml => "Appendix HTML",
-            RecentWorkspaceArtifactKind.TicketZip => "Ticket pack",
+            RecentWorkspaceArtifactKind.TicketPack => "Ticket pack",
             RecentWorkspaceArtifactKind.CaseFolder => "Case folder",
             _ => "Artifact"
         };
         CategoryLabel = artifact.Kind switch
         {
-            RecentWorkspaceArtifactKind.EditorImage => "Capture",
-            RecentWorkspaceArtifactKind.ProjectFile => "Project",
+            RecentWorkspaceArtifactKind.StillImage => "Capture",
+            RecentWorkspaceArtifactKind.StillProject => "Project",
             RecentWorkspaceArtifactKind.GuideHtml or RecentWorkspaceArtifactKind.ChecklistHtml or RecentWorkspaceArtifactKind.AppendixHtml => "Guide",
-            RecentWorkspaceArtifactKind.TicketZip or RecentWorkspaceArtifactKind.CaseFolder => "Handoff",
+            RecentWorkspaceArtifactKind.TicketPack or RecentWorkspaceArtifactKind.CaseFolder => "Handoff",
             _ => "Artifact"
         };
         Glyph = artifact.Kind switch
         {
-            RecentWorkspaceArtifactKind.EditorImage => "\uE91B",
-            RecentWorkspaceArtifactKind.ProjectFile => "\uE7C3",
+            RecentWorkspaceArtifactKind.StillImage => "\uE91B",
+            RecentWorkspaceArtifactKind.StillProject => "\uE7C3",
             RecentWorkspaceArtifactKind.GuideHtml => "\uE8A5",
             RecentWorkspaceArtifactKind.ChecklistHtml => "\uE8A5",
             RecentWorkspaceArtifactKind.AppendixHtml => "\uE8A5",
-            RecentWorkspaceArtifactKind.TicketZip => "\uE8B7",
+            RecentWorkspaceArtifactKind.TicketPack => "\uE8B7",
             RecentWorkspaceArtifactKind.CaseFolder => "\uE8B7",
             _ => "\uE8A5"
         };
@@ -71,8 +71,8 @@ internal sealed class RecentWorkspaceArtifactItemViewModel
         AvailabilityLabel = Exists ? "Available locally" : "Path is missing";
         OpenActionLabel = artifact.Kind switch
         {
-            RecentWorkspaceArtifactKind.EditorImage => "Open in Editor",
-            RecentWorkspaceArtifactKind.ProjectFile => "Open Project",
+            RecentWorkspaceArtifactKind.StillImage => "Open in Editor",
+            RecentWorkspaceArtifactKind.StillProject => "Open Project",
             RecentWorkspaceArtifactKind.CaseFolder => "Open Folder",
             _ => "Open"
         };
@@ -80,8 +80,8 @@ internal sealed class RecentWorkspaceArtifactItemViewModel
         // label through HasVariantLabel.
         VariantLabel = artifact.Metadata?.Role switch
         {
-            RecentWorkspaceArtifactRole.Raw => "Raw",
-            RecentWorkspaceArtifactRole.Edited => "Edited",
+            RecentWorkspaceArtifactRole.RawEvidence => "Raw",
+            RecentWorkspaceArtifactRole.EditedDerivative => "Edited",
             _ => string.Empty
         };
         ContextSummaryLabel = artifact.Metadata?.SummaryText ?? string.Empty;
@@ -97,10 +97,10 @@ internal sealed class RecentWorkspaceArtifactItemViewModel
         // The related-file checks run once, when the item is built. A raw or edited file that is
         // deleted or created later is not reflected until the list is rebuilt. Only captures
         // (EditorImage) can offer these variants.
-        CanOpenRelatedRawArtifact = artifact.Kind == RecentWorkspaceArtifactKind.EditorImage &&
+        CanOpenRelatedRawArtifact = artifact.Kind == RecentWorkspaceArtifactKind.StillImage &&
             !string.IsNullOrWhiteSpace(artifact.Metadata?.RelatedRawArtifactPath) &&
             File.Exists(artifact.Metadata.RelatedRawArtifactPath);
-        CanOpenRelatedEditedArtifact = artifact.Kind == RecentWorkspaceArtifactKind.EditorImage &&
+        CanOpenRelatedEditedArtifact = artifact.Kind == RecentWorkspaceArtifactKind.StillImage &&
             !string.IsNullOrWhiteSpace(artifact.Metadata?.RelatedEditedArtifactPath) &&
             File.Exists(artifact.Metadata.RelatedEditedArtifactPath);
     }

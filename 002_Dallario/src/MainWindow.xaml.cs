@@ -9,6 +9,7 @@ using Dallario.Editor.Controls;
 using Dallario.Models;
 using Dallario.Services;
 using Dallario.ViewModels;
+using CaptureMode = Dallario.Models.CaptureMode;
 using DallarioBitmapSource = System.Windows.Media.Imaging.BitmapSource;
 using DallarioColor = System.Windows.Media.Color;
 using DallarioVector = System.Windows.Vector;
@@ -410,7 +411,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     {
         RegisterAsyncCommandBarBinding(EditorCommandBarCommands.OpenControl, OpenControlAsync);
         // Quick capture always asks the capture host for a region capture.
-        RegisterAsyncCommandBarBinding(EditorCommandBarCommands.QuickCapture, () => _captureHostClient.RequestCaptureAsync(CaptureMode.Region));
+        RegisterAsyncCommandBarBinding(EditorCommandBarCommands.QuickCapture, () => _captureHostClient.RequestCaptureAsync(CaptureMode.Region, 0));
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenImage, OpenStillImageFromDialog);
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenRecentWorkspace, () =>
         {
@@ -452,7 +453,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         RegisterCommandBarBinding(EditorCommandBarCommands.GlyphStampTool, () => SelectEditorTool(AnnotationTool.GlyphStamp));
         RegisterCommandBarBinding(EditorCommandBarCommands.CropTool, () => SelectEditorTool(AnnotationTool.Crop));
         RegisterCommandBarBinding(EditorCommandBarCommands.RepairTool, () => SelectEditorTool(AnnotationTool.Repair));
-        RegisterCommandBarBinding(EditorCommandBarCommands.CopySelectionTool, () => SelectEditorTool(AnnotationTool.CopySelection));
+        RegisterCommandBarBinding(EditorCommandBarCommands.CopySelectionTool, () => SelectEditorTool(AnnotationTool.ImageAreaSelection));
         RegisterCommandBarBinding(EditorCommandBarCommands.CalloutTool, () => SelectEditorTool(AnnotationTool.Callout));
         RegisterCommandBarBinding(EditorCommandBarCommands.MagnifyTool, () => SelectEditorTool(AnnotationTool.Magnify));
         RegisterCommandBarBinding(EditorCommandBarCommands.NumberedStepTool, () => SelectEditorTool(AnnotationTool.NumberedStep));
@@ -466,7 +467,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         RegisterCommandBarBinding(EditorCommandBarCommands.CancelRepair, CancelCurrentRepair);
         RegisterCommandBarBinding(EditorCommandBarCommands.CancelImageAreaSelection, CancelCurrentImageAreaSelection);
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenCustomAnnotationStyleEditor, AnnotationController.OpenCustomAnnotationStyleEditor);
-        RegisterCommandBarBinding(EditorCommandBarCommands.CloseCustomAnnotationStyleEditor, () => AnnotationController.CloseCustomAnnotationStyleEditor());
+        RegisterCommandBarBinding(EditorCommandBarCommands.CloseCustomAnnotationStyleEditor, () => AnnotationController.CloseCustomAnnotationStyleEditor(resetBaseStyle: true));
         RegisterCommandBarBinding(EditorCommandBarCommands.SaveCustomAnnotationStyle, AnnotationController.SaveCustomAnnotationStyle);
         RegisterCommandBarBinding(EditorCommandBarCommands.ClearAnnotations, AnnotationController.ClearAnnotations);
         // The toggle reads its new state from the command bar's checked value, so the bar has
@@ -619,13 +620,13 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     /// </summary>
     private void SelectEditorTool(AnnotationTool tool)
     {
-        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.CopySelection
+        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.ImageAreaSelection
             && _viewModel.Workspace.IsCompareMode)
         {
             SetCompareMode(false);
         }
 
-        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.CopySelection
+        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.ImageAreaSelection
             && _precisionInspectorController.IsEnabled)
         {
             _precisionInspectorController.SetEnabled(false);
@@ -1287,7 +1288,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             return;
         }
 
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
         CommandManager.InvalidateRequerySuggested();
     }
@@ -1299,7 +1300,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void CancelCurrentCrop()
     {
         SurfaceSelectionController.CancelCurrentCrop();
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
     }
 
@@ -1324,7 +1325,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void CancelCurrentRepair()
     {
         SurfaceSelectionController.CancelCurrentRepair();
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
     }
 
@@ -1371,7 +1372,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void CancelCurrentImageAreaSelection()
     {
         SurfaceSelectionController.CancelCurrentImageAreaSelection();
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
     }
 
@@ -2337,7 +2338,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             _motionMarkupSessionService.Clear();
             _annotationSessionService.Clear();
             AnnotationController.ClearSelection();
-            AnnotationController.ClearSelectedTool(rerender: false);
+            AnnotationController.ClearSelectedTool(reportStatus: false);
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
             AnnotationController.UpdateAnnotationInputCursor();
@@ -2988,7 +2989,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             return new CaptureHistoryRemovalDisposition(false);
         }
 
-        return new CaptureHistoryRemovalDisposition(snapshot.Mode != CaptureMode.Imported);
+        return new CaptureHistoryRemovalDisposition(snapshot.Mode != CaptureMode.ImportedStill);
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ internal static class RecentWorkspaceMetadataFactory
         MainViewModel viewModel,
         CaptureSnapshot? captureSnapshot,
         IReadOnlyList<AnnotationElement> annotations,
-        RecentWorkspaceArtifactRole role = RecentWorkspaceArtifactRole.Unspecified,
+        RecentWorkspaceArtifactRole role = RecentWorkspaceArtifactRole.Standard,
         string? relatedRawArtifactPath = null,
         string? relatedEditedArtifactPath = null)
     {
@@ -34,19 +34,19 @@ internal static class RecentWorkspaceMetadataFactory
         var artifactTag = role switch
         {
             RecentWorkspaceArtifactRole.RawEvidence => "raw evidence",
-            RecentWorkspaceArtifactRole.EditedStill => "edited still",
+            RecentWorkspaceArtifactRole.EditedDerivative => "edited still",
             _ => "still image"
         };
 
         return new RecentWorkspaceArtifactMetadata(
-            Title: title,
-            Detail: detail,
-            SourceTitle: sourceTitle,
+            TitleText: title,
+            SummaryText: detail,
+            WindowTitle: sourceTitle,
             AnnotationText: annotationText,
-            ExtractedText: extractedText,
+            OcrText: extractedText,
             TagText: BuildTagText(captureSummaryTag, captureContextTag, artifactTag),
             CaseText: null,
-            ArtifactRole: role,
+            Role: role,
             RelatedRawArtifactPath: relatedRawArtifactPath,
             RelatedEditedArtifactPath: relatedEditedArtifactPath);
     }
@@ -69,11 +69,11 @@ internal static class RecentWorkspaceMetadataFactory
             .SelectMany(step => new[] { step.Title, step.Notes });
 
         return new RecentWorkspaceArtifactMetadata(
-            Title: title,
-            Detail: detail,
-            SourceTitle: ResolveWindowTitle(currentCapture),
+            TitleText: title,
+            SummaryText: detail,
+            WindowTitle: ResolveWindowTitle(currentCapture),
             AnnotationText: BuildAnnotationText(annotations, extraAnnotationText),
-            ExtractedText: viewModel.Ocr.CanCopyExtractedText
+            OcrText: viewModel.Ocr.CanCopyExtractedText
                 ? NormalizeText(viewModel.Ocr.ExtractedText)
                 : null,
             TagText: BuildTagText("still project", viewModel.Workspace.GuideDocumentTitle, BuildCaptureContextTagText(currentCapture)),
@@ -90,11 +90,11 @@ internal static class RecentWorkspaceMetadataFactory
         ArgumentNullException.ThrowIfNull(steps);
 
         return new RecentWorkspaceArtifactMetadata(
-            Title: NormalizeText(viewModel.Workspace.GuideDocumentTitle),
-            Detail: NormalizeText(viewModel.Workspace.GuideDocumentSubtitle),
-            SourceTitle: ResolveWindowTitle(currentCapture),
+            TitleText: NormalizeText(viewModel.Workspace.GuideDocumentTitle),
+            SummaryText: NormalizeText(viewModel.Workspace.GuideDocumentSubtitle),
+            WindowTitle: ResolveWindowTitle(currentCapture),
             AnnotationText: BuildGuideStepText(steps),
-            ExtractedText: viewModel.Ocr.CanCopyExtractedText
+            OcrText: viewModel.Ocr.CanCopyExtractedText
                 ? NormalizeText(viewModel.Ocr.ExtractedText)
                 : null,
             TagText: BuildTagText("guide", artifactTag, BuildCaptureContextTagText(currentCapture)),
@@ -109,11 +109,11 @@ internal static class RecentWorkspaceMetadataFactory
         ArgumentNullException.ThrowIfNull(request);
 
         return new RecentWorkspaceArtifactMetadata(
-            Title: NormalizeText(request.GuideDocumentTitle),
-            Detail: NormalizeText(request.CurrentStillSummary),
-            SourceTitle: ResolveWindowTitle(request.CurrentCapture),
+            TitleText: NormalizeText(request.GuideDocumentTitle),
+            SummaryText: NormalizeText(request.CurrentStillSummary),
+            WindowTitle: ResolveWindowTitle(request.CurrentCapture),
             AnnotationText: BuildGuideStepText(request.GuideSteps),
-            ExtractedText: NormalizeText(request.OcrText),
+            OcrText: NormalizeText(request.OcrText),
             TagText: BuildTagText(artifactTag, request.ComparisonSummary, BuildCaptureContextTagText(request.CurrentCapture)),
             CaseText: NormalizeText(caseText) ?? NormalizeText(request.GuideDocumentTitle));
     }

@@ -208,7 +208,7 @@ internal sealed class RecentWorkspaceWindowController
     {
         OpenRelatedStillArtifact(
             selected => selected.Artifact.Metadata?.RelatedRawArtifactPath,
-            RecentWorkspaceArtifactRole.Evidence,
+            RecentWorkspaceArtifactRole.RawEvidence,
             "No raw evidence path is available for the selected artifact.");
     }
 
@@ -216,7 +216,7 @@ internal sealed class RecentWorkspaceWindowController
     {
         OpenRelatedStillArtifact(
             selected => selected.Artifact.Metadata?.RelatedEditedArtifactPath,
-            RecentWorkspaceArtifactRole.EditedStill,
+            RecentWorkspaceArtifactRole.EditedDerivative,
             "No edited still path is available for the selected artifact.");
     }
 
@@ -382,7 +382,7 @@ internal sealed class RecentWorkspaceWindowController
         // path.
         var metadata = fallbackRole switch
         {
-            RecentWorkspaceArtifactRole.Evidence => new RecentWorkspaceArtifactMetadata(
+            RecentWorkspaceArtifactRole.RawEvidence => new RecentWorkspaceArtifactMetadata(
                 selected.Artifact.Metadata?.TitleText,
                 selected.Artifact.Metadata?.SummaryText,
                 selected.Artifact.Metadata?.WindowTitle,
@@ -390,10 +390,10 @@ internal sealed class RecentWorkspaceWindowController
                 selected.Artifact.Metadata?.OcrText,
                 selected.Artifact.Metadata?.TagText,
                 selected.Artifact.Metadata?.CaseText,
-                RecentWorkspaceArtifactRole.Evidence,
+                RecentWorkspaceArtifactRole.RawEvidence,
                 null,
                 selected.Artifact.Path),
-            RecentWorkspaceArtifactRole.EditedStill => new RecentWorkspaceArtifactMetadata(
+            RecentWorkspaceArtifactRole.EditedDerivative => new RecentWorkspaceArtifactMetadata(
                 selected.Artifact.Metadata?.TitleText,
                 selected.Artifact.Metadata?.SummaryText,
                 selected.Artifact.Metadata?.WindowTitle,
@@ -401,7 +401,7 @@ internal sealed class RecentWorkspaceWindowController
                 selected.Artifact.Metadata?.OcrText,
                 selected.Artifact.Metadata?.TagText,
                 selected.Artifact.Metadata?.CaseText,
-                RecentWorkspaceArtifactRole.EditedStill,
+                RecentWorkspaceArtifactRole.EditedDerivative,
                 selected.Artifact.Path,
                 null),
             _ => selected.Artifact.Metadata

@@ -369,7 +369,7 @@ public partial class EditorCommandBarControl : UserControl
     internal void ApplySelectedAnnotationTool(AnnotationTool tool)
     {
         SelectToolButton.IsChecked = tool == AnnotationTool.Select;
-        CopySelectionToolButton.IsChecked = tool == AnnotationTool.CopySelection;
+        CopySelectionToolButton.IsChecked = tool == AnnotationTool.ImageAreaSelection;
         PenToolButton.IsChecked = tool == AnnotationTool.Pen;
         RectangleToolButton.IsChecked = tool == AnnotationTool.Rectangle;
         ArrowToolButton.IsChecked = tool == AnnotationTool.Arrow;

@@ -620,15 +620,15 @@ public partial class EditorViewportShellControl : System.Windows.Controls.UserCo
         this.AnnotationInputSurfaceHost.Focus();
         Keyboard.Focus(this.AnnotationInputSurfaceHost);
 
-        if (annotation.SelectedTool == AnnotationTool.Selection)
+        if (annotation.SelectedTool == AnnotationTool.Select)
         {
             annotationInteractionHost.BeginSelectionInteraction(point);
         }
-        else if (annotation.SelectedTool == AnnotationTool.EraseObject)
+        else if (annotation.SelectedTool == AnnotationTool.Eraser)
         {
             annotationInteractionHost.EraseAnnotationAt(point);
         }
-        else if (annotation.SelectedTool == AnnotationTool.Placeholder)
+        else if (annotation.SelectedTool == AnnotationTool.FloodFill)
         {
             var annotationElement = annotationInteractionHost.CommitPointAnnotation(point);
             annotationInteractionHost.HandleCommittedAnnotation(annotationElement);
@@ -726,7 +726,7 @@ public partial class EditorViewportShellControl : System.Windows.Controls.UserCo
 
         var annotation = viewModel.Annotation;
         currentPosition = annotationInteractionHost.ClampToCaptureSurface(currentPosition);
-        if (annotation.SelectedTool == AnnotationTool.Selection)
+        if (annotation.SelectedTool == AnnotationTool.Select)
         {
             if (annotation.IsSelectionDragActive)
             {
@@ -749,7 +749,7 @@ public partial class EditorViewportShellControl : System.Windows.Controls.UserCo
         var draftAnnotation = annotation.SelectedTool switch
         {
             AnnotationTool.Pen when _draftStrokePoints is not null => annotationInteractionHost.UpdateDraftStroke(currentPosition, _draftStrokePoints),
-            AnnotationTool.Rectangle or AnnotationTool.Ellipse or AnnotationTool.Arrow or AnnotationTool.Line or AnnotationTool.Blur or AnnotationTool.Pixelate or AnnotationTool.StepCalloutNumbered or AnnotationTool.StepCalloutBadge or AnnotationTool.Highlighter => annotationInteractionHost.CreateDraftAnnotation(_annotationDragStart, currentPosition),
+            AnnotationTool.Rectangle or AnnotationTool.Arrow or AnnotationTool.Redaction or AnnotationTool.NumberedStep => annotationInteractionHost.CreateDraftAnnotation(_annotationDragStart, currentPosition),
             _ => null
         };
 
@@ -814,7 +814,7 @@ public partial class EditorViewportShellControl : System.Windows.Controls.UserCo
 
         var annotation = viewModel.Annotation;
 
-        if (annotation.SelectedTool == AnnotationTool.Selection)
+        if (annotation.SelectedTool == AnnotationTool.Select)
         {
             annotationInteractionHost.EndSelectionInteraction();
             e.Handled = true;
