@@ -211,7 +211,7 @@ internal sealed class EditorStillImageWorkflowController
             // partly reset.
             ApplyImportedStillImageSnapshot(snapshot);
             // Recorded only after a successful load and apply. Opened files are tracked as
-            // ExportFile with the Save role, the same as saved PNGs.
+            // StillImage with the Standard role, the same as saved PNGs.
             _trackRecentWorkspaceArtifact(
                 imagePath,
                 RecentWorkspaceArtifactKind.StillImage,
