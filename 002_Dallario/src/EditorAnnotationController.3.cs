@@ -95,6 +95,45 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         private static bool SupportsAnnotationFillEditing(AnnotationElement? annotation) =>
             annotation is RectangleAnnotation or CalloutAnnotation or NumberedStepAnnotation or SpotlightAnnotation or RedactionAnnotation or FloodFillAnnotation;
 
+        /// <summary>
+        /// Fills the appearance panel from the single selected annotation's style and shows the
+        /// sub-editors its kind supports. The suppress flag keeps the panel's change events from
+        /// applying the values back.
+        /// </summary>
+        private void SyncAnnotationAppearanceEditingState()
+        {
+            var annotation = _selectedAnnotations.Count == 1 ? _selectedAnnotation : null;
+            Annotation.CanEditAnnotationAppearance = annotation is not null;
+            Annotation.ShowAnnotationStrokeColorEditor = SupportsAnnotationStrokeColorEditing(annotation);
+            Annotation.ShowAnnotationStrokeThicknessEditor = SupportsAnnotationStrokeThicknessEditing(annotation);
+            Annotation.ShowAnnotationStrokeOpacityEditor = SupportsAnnotationStrokeOpacityEditing(annotation);
+            Annotation.ShowAnnotationFillEditor = SupportsAnnotationFillEditing(annotation);
+            if (annotation is null)
+            {
+                return;
+            }
+
+            var style = annotation.Style;
+            var appearanceState = new EditorCommandBarControl.AnnotationAppearanceEditorState(
+                _customAnnotationStyleService.FormatHexColor(style.StrokeColor),
+                style.StrokeThickness,
+                style.StrokeOpacity * 100d,
+                style.FillColor is not null,
+                style.FillColor is { } fillColor ? _customAnnotationStyleService.FormatHexColor(fillColor) : string.Empty,
+                style.FillOpacity * 100d);
+            _suppressAnnotationAppearanceEditorHandling = true;
+            try
+            {
+                _commandBarControl.ApplyAnnotationAppearanceEditorState(appearanceState);
+                UpdateAnnotationAppearanceColorPreview(appearanceState.StrokeColorText, _annotationAppearanceStrokePreviewBrush, allowEmpty: false);
+                UpdateAnnotationAppearanceColorPreview(appearanceState.FillColorText, _annotationAppearanceFillPreviewBrush, allowEmpty: !appearanceState.HasFill);
+            }
+            finally
+            {
+                _suppressAnnotationAppearanceEditorHandling = false;
+            }
+        }
+
         private void ApplySelectedAnnotationAppearanceFromEditor()
         {
             // Only a single selection is edited from the appearance panel, and the suppress flag
@@ -419,6 +458,40 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Opens the custom preset editor for the current family, seeded from the selected preset
+        /// when it belongs to that family; saving over a custom base updates that preset.
+        /// </summary>
+        internal void OpenCustomAnnotationStyleEditor()
+        {
+            var styleFamily = GetCurrentAnnotationStyleFamily();
+            if (styleFamily is null)
+            {
+                SetCustomStyleEditorStatus("Choose a style family before creating a custom preset.", isError: true);
+                return;
+            }
+
+            var baseStyle = Annotation.SelectedStyle is { } selectedStyle
+                && string.Equals(selectedStyle.FamilyKey, styleFamily.Key, StringComparison.OrdinalIgnoreCase)
+                    ? selectedStyle
+                    : null;
+            _customAnnotationStyleBaseStyle = baseStyle;
+            _commandBarControl.ApplyCustomStyleEditorState(new EditorCommandBarControl.CustomStyleEditorState(
+                baseStyle?.IsCustom == true ? "Edit custom preset" : "New custom preset",
+                $"Family: {styleFamily.Label}",
+                baseStyle?.IsCustom == true ? baseStyle.Label : $"Custom {styleFamily.Label}",
+                _customAnnotationStyleService.FormatHexColor(baseStyle?.StrokeColor ?? Colors.White),
+                baseStyle?.StrokeThickness ?? 3d,
+                (baseStyle?.StrokeOpacity ?? 1d) * 100d,
+                baseStyle?.FillColor is not null,
+                baseStyle?.FillColor is { } fillColor ? _customAnnotationStyleService.FormatHexColor(fillColor) : string.Empty,
+                (baseStyle?.FillOpacity ?? 0d) * 100d));
+            SetCustomStyleEditorStatus("Create a reusable preset for the current family.", isError: false);
+            HandleCustomStyleStrokeColorChanged();
+            UpdateCustomStyleFillEditorState();
+            FocusCustomStyleNameEditor();
         }
 
         internal void CloseCustomAnnotationStyleEditor(bool resetBaseStyle)

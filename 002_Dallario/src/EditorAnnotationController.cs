@@ -144,8 +144,7 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
         // Styles must be initialised before the first refresh reads them.
         InitializeAnnotationStyles();
         RefreshState();
-        // Construction ends with the custom style editor closed. Any pending edits are committed
-        // rather than dropped.
+        // Construction ends with the custom style editor closed.
         CloseCustomAnnotationStyleEditor(resetBaseStyle: true);
     }
 

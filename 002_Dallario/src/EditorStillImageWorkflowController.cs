@@ -462,7 +462,7 @@ internal sealed class EditorStillImageWorkflowController
         // The annotations, markup, selection, draft and OCR state belong to the previous image, so
         // they are cleared before the workflow state is rebuilt for the new snapshot.
         _motionMarkupSessionService.Clear();
-        _annotationSessionService.Clear();
+        _annotationSessionService.ReplaceAll([]);
         _annotationController.ClearSelection();
         _viewModel.Annotation.DraftAnnotation = null;
         _shellStateController.ResetOcrState();
@@ -626,7 +626,7 @@ internal sealed class EditorStillImageWorkflowController
         _shellStateController.ResetGuideDocumentDraft();
         _guideAuthoringSessionService.Clear();
         _motionMarkupSessionService.Clear();
-        _annotationSessionService.Clear();
+        _annotationSessionService.ReplaceAll([]);
         _annotationController.ClearSelection();
         _viewModel.Annotation.DraftAnnotation = null;
         _shellStateController.ResetOcrState();
@@ -653,7 +653,7 @@ internal sealed class EditorStillImageWorkflowController
     private void RefreshAfterDerivedStillEditUndoRedo(CaptureSnapshot snapshot, string workflowKind, string workflowMessage)
     {
         _motionMarkupSessionService.Clear();
-        _annotationSessionService.Clear();
+        _annotationSessionService.ReplaceAll([]);
         _annotationController.ClearSelection();
         _viewModel.Annotation.DraftAnnotation = null;
         _shellStateController.ResetOcrState();

@@ -2288,7 +2288,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             // A new capture starts with no markup, no selection, no draft and no OCR result;
             // anything left from the previous capture would be drawn onto this one.
             _motionMarkupSessionService.Clear();
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
@@ -2337,7 +2337,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             RefreshCaptureHistoryStrip();
 
             _motionMarkupSessionService.Clear();
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             AnnotationController.ClearSelectedTool(reportStatus: false);
             _viewModel.Annotation.DraftAnnotation = null;
@@ -2654,7 +2654,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
 
             TrackActiveMotionSessionInHistory();
             MotionController.ReleaseActiveSession(deleteFiles: false);
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
@@ -2688,7 +2688,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             return;
         }
 
-        _annotationSessionService.Clear();
+        _annotationSessionService.ReplaceAll([]);
         AnnotationController.ClearSelection();
         _viewModel.Annotation.DraftAnnotation = null;
         ResetOcrState();
@@ -2861,7 +2861,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             if (isActiveMotion)
             {
                 MotionController.ReleaseActiveSession(deleteFiles: true);
-                _annotationSessionService.Clear();
+                _annotationSessionService.ReplaceAll([]);
                 AnnotationController.ClearSelection();
                 _viewModel.Annotation.DraftAnnotation = null;
                 ResetOcrState();
@@ -2932,7 +2932,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         PersistStillCaptureHistory(persistedStillHistory);
         if (wasCurrentCapture)
         {
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
