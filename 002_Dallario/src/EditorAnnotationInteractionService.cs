@@ -128,7 +128,7 @@ internal sealed class EditorAnnotationInteractionService
 
         // Annotations are rebuilt with the new text rather than mutated; Replace needs the old
         // instance to find and swap it in the session.
-        var updatedAnnotation = selectedAnnotation switch
+        AnnotationElement? updatedAnnotation = selectedAnnotation switch
         {
             CalloutAnnotation callout => new CalloutAnnotation(callout.Style, callout.Left, callout.Top, callout.Width, callout.Height, updatedText, callout.Variant),
             TextAnnotation text => new TextAnnotation(text.Style, text.Left, text.Top, text.Width, text.Height, updatedText),

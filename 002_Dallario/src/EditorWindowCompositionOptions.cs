@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Input;
 using Microsoft.Win32;
 using System.Windows.Media.Imaging;
-using Dallario.Controls;
 using Dallario.Models;
 using Dallario.Services;
 using Dallario.ViewModels;
