@@ -506,6 +506,15 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             _pinnedStillReferenceWindowController.OpenOrActivate();
             _ = Dispatcher.BeginInvoke(new Action(CommandBarControl.CloseTransientSurfaces), System.Windows.Threading.DispatcherPriority.Background);
         });
+        RegisterCommandBarBinding(EditorCommandBarCommands.OpenGuideBuilder, () =>
+        {
+            if (!TryBeginEditorInteraction())
+            {
+                return;
+            }
+
+            _guideBuilderWindowController.OpenOrActivate();
+        });
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenHotkeyEditor, HotkeyController.OpenHotkeyEditor);
         RegisterCommandBarBinding(EditorCommandBarCommands.StartHotkeyRecording, HotkeyController.StartHotkeyRecording);
         RegisterCommandBarBinding(EditorCommandBarCommands.ResetHotkey, HotkeyController.ResetHotkey);
