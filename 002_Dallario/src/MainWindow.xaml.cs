@@ -9,6 +9,7 @@ using Dallario.Editor.Controls;
 using Dallario.Models;
 using Dallario.Services;
 using Dallario.ViewModels;
+using CaptureMode = Dallario.Models.CaptureMode;
 using DallarioBitmapSource = System.Windows.Media.Imaging.BitmapSource;
 using DallarioColor = System.Windows.Media.Color;
 using DallarioVector = System.Windows.Vector;
@@ -410,7 +411,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     {
         RegisterAsyncCommandBarBinding(EditorCommandBarCommands.OpenControl, OpenControlAsync);
         // Quick capture always asks the capture host for a region capture.
-        RegisterAsyncCommandBarBinding(EditorCommandBarCommands.QuickCapture, () => _captureHostClient.RequestCaptureAsync(CaptureMode.Region));
+        RegisterAsyncCommandBarBinding(EditorCommandBarCommands.QuickCapture, () => _captureHostClient.RequestCaptureAsync(CaptureMode.Region, 0));
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenImage, OpenStillImageFromDialog);
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenRecentWorkspace, () =>
         {
@@ -452,7 +453,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         RegisterCommandBarBinding(EditorCommandBarCommands.GlyphStampTool, () => SelectEditorTool(AnnotationTool.GlyphStamp));
         RegisterCommandBarBinding(EditorCommandBarCommands.CropTool, () => SelectEditorTool(AnnotationTool.Crop));
         RegisterCommandBarBinding(EditorCommandBarCommands.RepairTool, () => SelectEditorTool(AnnotationTool.Repair));
-        RegisterCommandBarBinding(EditorCommandBarCommands.CopySelectionTool, () => SelectEditorTool(AnnotationTool.CopySelection));
+        RegisterCommandBarBinding(EditorCommandBarCommands.CopySelectionTool, () => SelectEditorTool(AnnotationTool.ImageAreaSelection));
         RegisterCommandBarBinding(EditorCommandBarCommands.CalloutTool, () => SelectEditorTool(AnnotationTool.Callout));
         RegisterCommandBarBinding(EditorCommandBarCommands.MagnifyTool, () => SelectEditorTool(AnnotationTool.Magnify));
         RegisterCommandBarBinding(EditorCommandBarCommands.NumberedStepTool, () => SelectEditorTool(AnnotationTool.NumberedStep));
@@ -466,7 +467,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         RegisterCommandBarBinding(EditorCommandBarCommands.CancelRepair, CancelCurrentRepair);
         RegisterCommandBarBinding(EditorCommandBarCommands.CancelImageAreaSelection, CancelCurrentImageAreaSelection);
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenCustomAnnotationStyleEditor, AnnotationController.OpenCustomAnnotationStyleEditor);
-        RegisterCommandBarBinding(EditorCommandBarCommands.CloseCustomAnnotationStyleEditor, () => AnnotationController.CloseCustomAnnotationStyleEditor());
+        RegisterCommandBarBinding(EditorCommandBarCommands.CloseCustomAnnotationStyleEditor, () => AnnotationController.CloseCustomAnnotationStyleEditor(resetBaseStyle: true));
         RegisterCommandBarBinding(EditorCommandBarCommands.SaveCustomAnnotationStyle, AnnotationController.SaveCustomAnnotationStyle);
         RegisterCommandBarBinding(EditorCommandBarCommands.ClearAnnotations, AnnotationController.ClearAnnotations);
         // The toggle reads its new state from the command bar's checked value, so the bar has
@@ -504,6 +505,15 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             CommandBarControl.CloseTransientSurfaces();
             _pinnedStillReferenceWindowController.OpenOrActivate();
             _ = Dispatcher.BeginInvoke(new Action(CommandBarControl.CloseTransientSurfaces), System.Windows.Threading.DispatcherPriority.Background);
+        });
+        RegisterCommandBarBinding(EditorCommandBarCommands.OpenGuideBuilder, () =>
+        {
+            if (!TryBeginEditorInteraction())
+            {
+                return;
+            }
+
+            _guideBuilderWindowController.OpenOrActivate();
         });
         RegisterCommandBarBinding(EditorCommandBarCommands.OpenHotkeyEditor, HotkeyController.OpenHotkeyEditor);
         RegisterCommandBarBinding(EditorCommandBarCommands.StartHotkeyRecording, HotkeyController.StartHotkeyRecording);
@@ -619,13 +629,13 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     /// </summary>
     private void SelectEditorTool(AnnotationTool tool)
     {
-        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.CopySelection
+        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.ImageAreaSelection
             && _viewModel.Workspace.IsCompareMode)
         {
             SetCompareMode(false);
         }
 
-        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.CopySelection
+        if (tool is AnnotationTool.Crop or AnnotationTool.Repair or AnnotationTool.ImageAreaSelection
             && _precisionInspectorController.IsEnabled)
         {
             _precisionInspectorController.SetEnabled(false);
@@ -662,6 +672,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void OnClosed(object? sender, EventArgs e)
     {
         _viewModel.Workspace.PropertyChanged -= Workspace_PropertyChanged;
+        _stillStructureMetadataBackgroundEnrichmentService.Dispose();
         PersistWindowPlacement();
         _pinnedStillReferenceWindowController.Close(suppressStatus: true);
         _guideBuilderWindowController.Close(suppressStatus: true);
@@ -1287,7 +1298,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             return;
         }
 
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
         CommandManager.InvalidateRequerySuggested();
     }
@@ -1299,7 +1310,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void CancelCurrentCrop()
     {
         SurfaceSelectionController.CancelCurrentCrop();
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
     }
 
@@ -1324,7 +1335,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void CancelCurrentRepair()
     {
         SurfaceSelectionController.CancelCurrentRepair();
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
     }
 
@@ -1371,7 +1382,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void CancelCurrentImageAreaSelection()
     {
         SurfaceSelectionController.CancelCurrentImageAreaSelection();
-        AnnotationController.ClearSelectedTool(rerender: false);
+        AnnotationController.ClearSelectedTool(reportStatus: false);
         SurfaceSelectionController.SynchronizeWithSelectedTool();
     }
 
@@ -2286,7 +2297,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             // A new capture starts with no markup, no selection, no draft and no OCR result;
             // anything left from the previous capture would be drawn onto this one.
             _motionMarkupSessionService.Clear();
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
@@ -2335,9 +2346,9 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             RefreshCaptureHistoryStrip();
 
             _motionMarkupSessionService.Clear();
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
-            AnnotationController.ClearSelectedTool(rerender: false);
+            AnnotationController.ClearSelectedTool(reportStatus: false);
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
             AnnotationController.UpdateAnnotationInputCursor();
@@ -2652,7 +2663,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
 
             TrackActiveMotionSessionInHistory();
             MotionController.ReleaseActiveSession(deleteFiles: false);
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
@@ -2686,7 +2697,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             return;
         }
 
-        _annotationSessionService.Clear();
+        _annotationSessionService.ReplaceAll([]);
         AnnotationController.ClearSelection();
         _viewModel.Annotation.DraftAnnotation = null;
         ResetOcrState();
@@ -2859,7 +2870,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             if (isActiveMotion)
             {
                 MotionController.ReleaseActiveSession(deleteFiles: true);
-                _annotationSessionService.Clear();
+                _annotationSessionService.ReplaceAll([]);
                 AnnotationController.ClearSelection();
                 _viewModel.Annotation.DraftAnnotation = null;
                 ResetOcrState();
@@ -2930,7 +2941,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         PersistStillCaptureHistory(persistedStillHistory);
         if (wasCurrentCapture)
         {
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
@@ -2988,7 +2999,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             return new CaptureHistoryRemovalDisposition(false);
         }
 
-        return new CaptureHistoryRemovalDisposition(snapshot.Mode != CaptureMode.Imported);
+        return new CaptureHistoryRemovalDisposition(snapshot.Mode != CaptureMode.ImportedStill);
     }
 
     /// <summary>
