@@ -511,6 +511,15 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         RegisterCommandBarBinding(EditorCommandBarCommands.ResetHotkey, HotkeyController.ResetHotkey);
         RegisterCommandBarBinding(EditorCommandBarCommands.CloseHotkeyEditor, HotkeyController.CloseHotkeyEditor);
         RegisterAsyncCommandBarBinding(EditorCommandBarCommands.ApplyHotkey, HotkeyController.ApplyHotkeyAsync);
+        RegisterCommandBarBinding(EditorCommandBarCommands.OpenGuideBuilder, () =>
+        {
+            if (!TryBeginEditorInteraction())
+            {
+                return;
+            }
+
+            _guideBuilderWindowController.OpenOrActivate();
+        });
     }
 
     /// <summary>
