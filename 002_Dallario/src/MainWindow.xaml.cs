@@ -2297,7 +2297,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             // A new capture starts with no markup, no selection, no draft and no OCR result;
             // anything left from the previous capture would be drawn onto this one.
             _motionMarkupSessionService.Clear();
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
@@ -2346,7 +2346,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             RefreshCaptureHistoryStrip();
 
             _motionMarkupSessionService.Clear();
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             AnnotationController.ClearSelectedTool(reportStatus: false);
             _viewModel.Annotation.DraftAnnotation = null;
@@ -2663,7 +2663,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
 
             TrackActiveMotionSessionInHistory();
             MotionController.ReleaseActiveSession(deleteFiles: false);
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
@@ -2697,7 +2697,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             return;
         }
 
-        _annotationSessionService.Clear();
+        _annotationSessionService.ReplaceAll([]);
         AnnotationController.ClearSelection();
         _viewModel.Annotation.DraftAnnotation = null;
         ResetOcrState();
@@ -2870,7 +2870,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             if (isActiveMotion)
             {
                 MotionController.ReleaseActiveSession(deleteFiles: true);
-                _annotationSessionService.Clear();
+                _annotationSessionService.ReplaceAll([]);
                 AnnotationController.ClearSelection();
                 _viewModel.Annotation.DraftAnnotation = null;
                 ResetOcrState();
@@ -2941,7 +2941,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         PersistStillCaptureHistory(persistedStillHistory);
         if (wasCurrentCapture)
         {
-            _annotationSessionService.Clear();
+            _annotationSessionService.ReplaceAll([]);
             AnnotationController.ClearSelection();
             _viewModel.Annotation.DraftAnnotation = null;
             ResetOcrState();
