@@ -520,15 +520,6 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         RegisterCommandBarBinding(EditorCommandBarCommands.ResetHotkey, HotkeyController.ResetHotkey);
         RegisterCommandBarBinding(EditorCommandBarCommands.CloseHotkeyEditor, HotkeyController.CloseHotkeyEditor);
         RegisterAsyncCommandBarBinding(EditorCommandBarCommands.ApplyHotkey, HotkeyController.ApplyHotkeyAsync);
-        RegisterCommandBarBinding(EditorCommandBarCommands.OpenGuideBuilder, () =>
-        {
-            if (!TryBeginEditorInteraction())
-            {
-                return;
-            }
-
-            _guideBuilderWindowController.OpenOrActivate();
-        });
     }
 
     /// <summary>
