@@ -86,7 +86,8 @@ public class SingleInstanceIpcTests
             // handed on: the client asks the primary to shut down, then starts its own executable
             // (here one that exits at once).
             var otherVersion = primary.RuntimeIdentity with { ProtocolVersion = primary.RuntimeIdentity.ProtocolVersion + 1 };
-            var olderClient = new HostProcessClientService(pipeName, "true", "/bin", otherVersion);
+            var (exitingExecutable, executableDirectory) = OperatingSystem.IsWindows() ? ("hostname.exe", Environment.SystemDirectory) : ("true", "/bin");
+            var olderClient = new HostProcessClientService(pipeName, exitingExecutable, executableDirectory, otherVersion);
             var outcome = olderClient.DispatchWithOutcomeAsync(["--capture", "region"]).GetAwaiter().GetResult();
             Assert.Equal(HostProcessDispatchOutcome.StartedAfterPeerShutdown, outcome);
             Assert.True(received.TryTake(out var incompatibleArgs, Wait));
