@@ -237,7 +237,7 @@ internal sealed class ResidentStillCaptureHostWorkflowService(
             CaptureMode.ActiveWindow
                 => testHooks?.RunActiveWindowStillCaptureAsync?.Invoke(delaySeconds)
                    ?? _captureWorkflowService.RunHiddenCaptureAsync(
-                       _stillCaptureRequestFactoryService.CreateActiveWindowCaptureWorkflowRequest()),
+                       _stillCaptureRequestFactoryService.CreateActiveWindowCaptureWorkflowRequest(delaySeconds)),
             CaptureMode.Scrolling
                 => testHooks?.RunScrollingStillCaptureAsync?.Invoke(_host.GetExcludedWindowHandle(), delaySeconds)
                    ?? _stillCaptureEntryWorkflowService.ExecuteScrollingCaptureAsync(_host.GetExcludedWindowHandle(), delaySeconds),
