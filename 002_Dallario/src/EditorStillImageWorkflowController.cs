@@ -473,8 +473,7 @@ internal sealed class EditorStillImageWorkflowController
         _shellStateController.RefreshGuideState();
         _shellStateController.RefreshCompareState();
         _annotationController.RefreshState();
-        // Marks the session dirty and clears the presentation pack, because a new current image
-        // invalidates any earlier pack.
+        // Marks the session dirty, because a new current image is unsaved work.
         _shellStateController.SetStillSessionDirty(isDirty: true);
         _host.ScheduleDeferredStillStructureMetadataEnrichment(snapshot);
         _host.ActivateEditorWindow();
