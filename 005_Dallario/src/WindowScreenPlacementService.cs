@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Interop;
+using Dallario.Services;
 
 namespace Dallario;
 
@@ -11,7 +12,6 @@ namespace Dallario;
 /// </summary>
 internal sealed class WindowScreenPlacementService
 {
-    private const int DwmwaExtendedFrameBounds = 9;
     private const uint SwpNosize = 0x0001;
     private const uint SwpNozorder = 0x0004;
     private const uint SwpNoactivate = 0x0010;
@@ -20,25 +20,12 @@ internal sealed class WindowScreenPlacementService
     {
         ArgumentNullException.ThrowIfNull(window);
 
-        var handle = new WindowInteropHelper(window).Handle;
-        if (handle == IntPtr.Zero)
-        {
-            return null;
-        }
-
-        // The DWM frame bounds leave out the invisible resize borders; GetWindowRect is the
-        // fallback when composition does not answer.
-        if (DwmGetWindowAttribute(handle, DwmwaExtendedFrameBounds, out var frameBounds, Marshal.SizeOf<NativeRect>()) != 0
-            && !GetWindowRect(handle, out frameBounds))
-        {
-            return null;
-        }
-
-        return new Rect(
-            frameBounds.Left,
-            frameBounds.Top,
-            frameBounds.Right - frameBounds.Left,
-            frameBounds.Bottom - frameBounds.Top);
+        // The Foundation's window-bounds read: the DWM frame without the invisible resize borders,
+        // GetWindowRect when composition does not answer, and an empty rectangle on failure.
+        var bounds = NativeScreenCaptureActiveWindowSource.ReadWindowBounds(new WindowInteropHelper(window).Handle);
+        return bounds.Width > 0 && bounds.Height > 0
+            ? new Rect(bounds.X, bounds.Y, bounds.Width, bounds.Height)
+            : null;
     }
 
     public bool TryMoveWindowTopLeft(Window window, Point topLeft)
@@ -61,22 +48,6 @@ internal sealed class WindowScreenPlacementService
             0,
             SwpNosize | SwpNozorder | SwpNoactivate);
     }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct NativeRect
-    {
-        public int Left;
-        public int Top;
-        public int Right;
-        public int Bottom;
-    }
-
-    [DllImport("dwmapi.dll")]
-    private static extern int DwmGetWindowAttribute(IntPtr hwnd, int dwAttribute, out NativeRect pvAttribute, int cbAttribute);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetWindowRect(IntPtr hWnd, out NativeRect lpRect);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
