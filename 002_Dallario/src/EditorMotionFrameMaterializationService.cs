@@ -113,7 +113,7 @@ internal sealed class EditorMotionFrameMaterializationService
     /// <summary>
     /// Best effort: a folder that cannot be removed is logged and left for startup cleanup.
     /// </summary>
-    public bool TryDeleteTemporaryDirectory(string path)
+    public void TryDeleteTemporaryDirectory(string path)
     {
         try
         {
@@ -121,13 +121,10 @@ internal sealed class EditorMotionFrameMaterializationService
             {
                 Directory.Delete(path, recursive: true);
             }
-
-            return true;
         }
         catch (Exception exception)
         {
             RunLog.Error(nameof(EditorMotionFrameMaterializationService), $"Failed to delete temporary motion-export folder '{path}'.", exception);
-            return false;
         }
     }
 
