@@ -49,12 +49,7 @@ public sealed class HostProcessClientService
     {
         ArgumentNullException.ThrowIfNull(args);
 
-        var result = await ExchangeAsync(
-            _scopedPipeName,
-            _runtimeIdentity,
-            SingleInstanceIpcRequestKind.Dispatch,
-            args,
-            cancellationToken);
+        var result = await ExchangeAsync(SingleInstanceIpcRequestKind.Dispatch, args, cancellationToken);
         if (result.Status == SingleInstanceDispatchStatus.Accepted)
         {
             return HostProcessDispatchOutcome.ReusedExistingPrimary;
@@ -85,12 +80,7 @@ public sealed class HostProcessClientService
     {
         ArgumentNullException.ThrowIfNull(args);
 
-        var result = await ExchangeAsync(
-            _scopedPipeName,
-            _runtimeIdentity,
-            SingleInstanceIpcRequestKind.Dispatch,
-            args,
-            cancellationToken);
+        var result = await ExchangeAsync(SingleInstanceIpcRequestKind.Dispatch, args, cancellationToken);
         return result.Status == SingleInstanceDispatchStatus.Accepted;
     }
 
@@ -100,13 +90,14 @@ public sealed class HostProcessClientService
     /// </summary>
     public Task<SingleInstanceDispatchResult> RequestShutdownAsync(CancellationToken cancellationToken = default)
     {
-        return ExchangeAsync(
-            _scopedPipeName,
-            _runtimeIdentity,
-            SingleInstanceIpcRequestKind.Shutdown,
-            [],
-            cancellationToken);
+        return ExchangeAsync(SingleInstanceIpcRequestKind.Shutdown, [], cancellationToken);
     }
+
+    private Task<SingleInstanceDispatchResult> ExchangeAsync(
+        SingleInstanceIpcRequestKind kind,
+        IReadOnlyList<string> args,
+        CancellationToken cancellationToken) =>
+        ExchangeAsync(_scopedPipeName, _runtimeIdentity, kind, args, cancellationToken);
 
     /// <summary>
     /// One framed request and its framed reply. No listener, no reply in time or a broken pipe all
