@@ -223,10 +223,9 @@ public sealed class CaptureHandoffService
     {
         ArgumentNullException.ThrowIfNull(session);
 
-        var manifestPath = session.Descriptor.ManifestPath;
-        var temporaryPath = $"{manifestPath}.{Guid.NewGuid():N}.tmp";
-        File.WriteAllText(temporaryPath, JsonSerializer.Serialize(session, SerializerOptions));
-        File.Move(temporaryPath, manifestPath, overwrite: true);
+        AtomicLocalExportPublishService.WriteFile(
+            session.Descriptor.ManifestPath,
+            temporaryPath => File.WriteAllText(temporaryPath, JsonSerializer.Serialize(session, SerializerOptions)));
     }
 
     /// <summary>

@@ -48,12 +48,10 @@ public sealed class HotkeyConfigurationService
     /// </summary>
     public void Save(HotkeyConfiguration configuration, string? settingsDirectory = null)
     {
-        var filePath = GetSettingsFilePath(settingsDirectory);
-        Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
         var json = JsonSerializer.Serialize(Normalize(configuration), SerializerOptions);
-        var temporaryFilePath = $"{filePath}.{Guid.NewGuid():N}.tmp";
-        File.WriteAllText(temporaryFilePath, json);
-        File.Move(temporaryFilePath, filePath, overwrite: true);
+        AtomicLocalExportPublishService.WriteFile(
+            GetSettingsFilePath(settingsDirectory),
+            temporaryFilePath => File.WriteAllText(temporaryFilePath, json));
     }
 
     /// <summary>

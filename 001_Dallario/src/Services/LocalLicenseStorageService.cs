@@ -44,14 +44,11 @@ public sealed class LocalLicenseStorageService
     {
         ArgumentNullException.ThrowIfNull(license);
 
-        var licensePath = GetLicenseFilePath();
-        Directory.CreateDirectory(Path.GetDirectoryName(licensePath)!);
-
-        // Writing to a uniquely named temp file and then moving it over the target means a crash
-        // mid-write never leaves a truncated license file.
-        var tempPath = $"{licensePath}.{Guid.NewGuid():N}.tmp";
-        File.WriteAllText(tempPath, JsonSerializer.Serialize(license));
-        File.Move(tempPath, licensePath, overwrite: true);
+        // Staged beside the target and moved over it, so a crash mid-write never leaves a
+        // truncated license file.
+        AtomicLocalExportPublishService.WriteFile(
+            GetLicenseFilePath(),
+            tempPath => File.WriteAllText(tempPath, JsonSerializer.Serialize(license)));
     }
 
     private string GetLicenseFilePath()

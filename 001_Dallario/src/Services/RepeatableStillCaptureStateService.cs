@@ -66,16 +66,14 @@ public sealed class RepeatableStillCaptureStateService
     {
         ArgumentNullException.ThrowIfNull(state);
 
-        var filePath = GetSettingsFilePath();
-        Directory.CreateDirectory(Path.GetDirectoryName(filePath)!);
         var stored = new StoredState(
             ToStored(state.PreviousRegion),
             state.LastStillCapture is { } last
                 ? new StoredRequest(last.Mode, last.DelaySeconds, ToStored(last.FixedBounds))
                 : null);
-        var temporaryFilePath = $"{filePath}.{Guid.NewGuid():N}.tmp";
-        File.WriteAllText(temporaryFilePath, JsonSerializer.Serialize(stored, SerializerOptions));
-        File.Move(temporaryFilePath, filePath, overwrite: true);
+        AtomicLocalExportPublishService.WriteFile(
+            GetSettingsFilePath(),
+            temporaryFilePath => File.WriteAllText(temporaryFilePath, JsonSerializer.Serialize(stored, SerializerOptions)));
     }
 
     private string GetSettingsFilePath()
