@@ -86,23 +86,22 @@ internal sealed class FrameOutlinePrototypeVisualFrameGroupingService
             var columns = FindLines(candidates, members, horizontal: false);
             var rowsFirst = rows.Sum(line => line.Length) >= columns.Sum(line => line.Length);
             var primaryLines = rowsFirst ? rows : columns;
-            var primaryIsRow = rowsFirst;
             var used = primaryLines.SelectMany(line => line).ToHashSet();
             var secondaryLines = FindLines(candidates, members.Where(index => !used.Contains(index)).ToArray(), horizontal: !rowsFirst);
 
             var primaryGroups = new List<GroupNode>();
             foreach (var line in primaryLines)
             {
-                primaryGroups.Add(CreateLineGroup(candidates, line, primaryIsRow, ref nextGroupId));
+                primaryGroups.Add(CreateLineGroup(candidates, line, rowsFirst, ref nextGroupId));
             }
 
             var secondaryGroups = new List<GroupNode>();
             foreach (var line in secondaryLines)
             {
-                secondaryGroups.Add(CreateLineGroup(candidates, line, !primaryIsRow, ref nextGroupId));
+                secondaryGroups.Add(CreateLineGroup(candidates, line, !rowsFirst, ref nextGroupId));
             }
 
-            groups.AddRange(ComposePanels(primaryGroups, primaryIsRow, ref nextGroupId));
+            groups.AddRange(ComposePanels(primaryGroups, rowsFirst, ref nextGroupId));
             groups.AddRange(secondaryGroups);
         }
 
@@ -134,19 +133,7 @@ internal sealed class FrameOutlinePrototypeVisualFrameGroupingService
             return lines;
         }
 
-        var roots = Enumerable.Range(0, members.Count).ToArray();
-        for (var i = 0; i < members.Count; i++)
-        {
-            for (var j = i + 1; j < members.Count; j++)
-            {
-                if (AreLineNeighbours(candidates[members[i]].Bounds, candidates[members[j]].Bounds, horizontal))
-                {
-                    roots[FindRoot(roots, i)] = FindRoot(roots, j);
-                }
-            }
-        }
-
-        foreach (var set in Enumerable.Range(0, members.Count).GroupBy(index => FindRoot(roots, index)))
+        foreach (var set in LinkNeighbours(members.Select(index => candidates[index].Bounds).ToArray(), horizontal))
         {
             if (set.Count() < MinimumLineMembers)
             {
@@ -160,6 +147,27 @@ internal sealed class FrameOutlinePrototypeVisualFrameGroupingService
         }
 
         return lines;
+    }
+
+    /// <summary>
+    /// Links every pair of bounds that line up along the axis and returns the linked sets of
+    /// indexes into bounds.
+    /// </summary>
+    private static IEnumerable<IGrouping<int, int>> LinkNeighbours(IReadOnlyList<Int32Rect> bounds, bool horizontal)
+    {
+        var roots = Enumerable.Range(0, bounds.Count).ToArray();
+        for (var i = 0; i < bounds.Count; i++)
+        {
+            for (var j = i + 1; j < bounds.Count; j++)
+            {
+                if (AreLineNeighbours(bounds[i], bounds[j], horizontal))
+                {
+                    roots[FindRoot(roots, i)] = FindRoot(roots, j);
+                }
+            }
+        }
+
+        return Enumerable.Range(0, bounds.Count).GroupBy(index => FindRoot(roots, index));
     }
 
     private static int FindRoot(int[] roots, int index)
@@ -244,21 +252,9 @@ internal sealed class FrameOutlinePrototypeVisualFrameGroupingService
             return lines;
         }
 
-        var roots = Enumerable.Range(0, lines.Count).ToArray();
-        for (var i = 0; i < lines.Count; i++)
-        {
-            for (var j = i + 1; j < lines.Count; j++)
-            {
-                // Rows stack vertically, so they are neighbours along the column axis.
-                if (AreLineNeighbours(lines[i].Bounds, lines[j].Bounds, horizontal: !linesAreRows))
-                {
-                    roots[FindRoot(roots, i)] = FindRoot(roots, j);
-                }
-            }
-        }
-
         var result = new List<GroupNode>();
-        foreach (var set in Enumerable.Range(0, lines.Count).GroupBy(index => FindRoot(roots, index)))
+        // Rows stack vertically, so they are neighbours along the column axis.
+        foreach (var set in LinkNeighbours(lines.Select(line => line.Bounds).ToArray(), horizontal: !linesAreRows))
         {
             var children = set.Select(index => lines[index]).ToArray();
             if (children.Length < MinimumPanelGroups)
