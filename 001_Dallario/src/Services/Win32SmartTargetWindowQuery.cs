@@ -27,42 +27,28 @@ internal sealed class Win32SmartTargetWindowQuery : ISmartTargetWindowQuery
     private const long WsExTransparent = 0x00000020L;
     private const int DwmwaCloaked = 14;
 
-    public IEnumerable<SmartTargetWindowInfo> EnumerateTopLevelWindows()
-    {
-        var handles = new List<IntPtr>();
-        NativeMethods.EnumWindowsProc callback = (handle, _) =>
-        {
-            handles.Add(handle);
-            return true;
-        };
-        NativeMethods.EnumWindows(callback, IntPtr.Zero);
-        GC.KeepAlive(callback);
-        return Describe(handles);
-    }
+    public IEnumerable<SmartTargetWindowInfo> EnumerateTopLevelWindows() =>
+        Describe(callback => NativeMethods.EnumWindows(callback, IntPtr.Zero));
 
-    public IEnumerable<SmartTargetWindowInfo> EnumerateChildWindows(IntPtr parentWindowHandle)
-    {
-        if (parentWindowHandle == IntPtr.Zero)
-        {
-            return [];
-        }
-
-        var handles = new List<IntPtr>();
-        NativeMethods.EnumWindowsProc callback = (handle, _) =>
-        {
-            handles.Add(handle);
-            return true;
-        };
-        NativeMethods.EnumChildWindows(parentWindowHandle, callback, IntPtr.Zero);
-        GC.KeepAlive(callback);
-        return Describe(handles);
-    }
+    public IEnumerable<SmartTargetWindowInfo> EnumerateChildWindows(IntPtr parentWindowHandle) =>
+        parentWindowHandle == IntPtr.Zero
+            ? []
+            : Describe(callback => NativeMethods.EnumChildWindows(parentWindowHandle, callback, IntPtr.Zero));
 
     /// <summary>
     /// The window list is taken in full before any window is read, so the callbacks stay short.
     /// </summary>
-    private static IReadOnlyList<SmartTargetWindowInfo> Describe(IReadOnlyList<IntPtr> handles)
+    private static IReadOnlyList<SmartTargetWindowInfo> Describe(Func<NativeMethods.EnumWindowsProc, bool> enumerate)
     {
+        var handles = new List<IntPtr>();
+        NativeMethods.EnumWindowsProc callback = (handle, _) =>
+        {
+            handles.Add(handle);
+            return true;
+        };
+        enumerate(callback);
+        GC.KeepAlive(callback);
+
         var shellWindow = NativeMethods.GetShellWindow();
         var windows = new List<SmartTargetWindowInfo>(handles.Count);
         foreach (var handle in handles)
