@@ -110,9 +110,9 @@ public static class AuthBackendStub
 
     private static IResult Error(int statusCode, string error, string description, string? policyDecision = null)
     {
+        // Serialized with the snake_case options configured above, like every other reply.
         return Results.Json(
             new { Error = error, ErrorDescription = description, PolicyDecision = policyDecision },
-            new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower },
             statusCode: statusCode);
     }
 
