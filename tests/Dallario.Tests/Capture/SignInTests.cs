@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using Dallario.Models;
 using Dallario.Services;
 
@@ -7,12 +8,13 @@ namespace Dallario.Tests.Capture;
 public sealed class SignInTests
 {
     [Fact]
-    public async Task Browser_sign_in_against_the_backend_stand_in_signs_in_then_out()
+    public async Task Browser_sign_in_against_the_backend_stand_in_signs_in_is_refused_a_licence_then_signs_out()
     {
         await using var stub = AuthBackendStub.AuthBackendStub.Build(["--urls", "http://127.0.0.1:0"]);
         await stub.StartAsync();
         var settingsDirectory = Directory.CreateTempSubdirectory("dallario-sign-in-").FullName;
         using var browser = new HttpClient();
+        var backend = new DesktopAuthBackendClientService(null, stub.Urls.First());
         try
         {
             var storage = new DesktopAuthSessionStorageService(settingsDirectory, bytes => bytes, bytes => bytes);
@@ -26,7 +28,7 @@ public sealed class SignInTests
                 storage,
                 null,
                 null,
-                new DesktopAuthBackendClientService(null, stub.Urls.First()),
+                backend,
                 launcher,
                 new HostRuntimeIdentity("default", "default", "test", 1, settingsDirectory),
                 "Dallario.Capture",
@@ -35,7 +37,16 @@ public sealed class SignInTests
             var signedIn = await workflow.StartSignInAsync();
             Assert.Equal(DesktopAuthStatus.Authenticated, signedIn.Status);
             Assert.Equal("Local stand-in account", storage.Load()?.AccountLabel);
-            Assert.NotNull(await workflow.RequestActivationProofAsync());
+            var proof = await workflow.RequestActivationProofAsync();
+            Assert.NotNull(proof);
+
+            // The stand-in refuses every device licence: a policy-denied backend error.
+            var refused = await Assert.ThrowsAsync<DesktopAuthBackendException>(() => backend.ActivateDeviceLicenseAsync(
+                new DeviceLicenseActivationRequest(proof.ActivationProof, "dev_1", "inst_1", "key", "thumb", "-----BEGIN PUBLIC KEY-----", "1.0.0")));
+            Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+            Assert.Equal("denied_activation", refused.PolicyDecision);
+            Assert.Equal("v1/device-licenses/activate", refused.RelativePath);
+            Assert.Contains(refused.ErrorDescription!, refused.Message);
 
             var signedOut = await workflow.LogoutAsync();
             Assert.Equal(DesktopAuthStatus.Unauthenticated, signedOut.Status);
