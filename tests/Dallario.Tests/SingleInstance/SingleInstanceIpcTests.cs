@@ -16,12 +16,7 @@ public class SingleInstanceIpcTests
         {
             var (singletonName, pipeName) = UniqueNames();
             var received = new BlockingCollection<IReadOnlyList<string>>();
-            using var primary = new SingleInstanceIpcService(singletonName, pipeName);
-            primary.StartPrimaryServer(args =>
-            {
-                received.Add(args);
-                return Task.CompletedTask;
-            });
+            using var primary = StartPrimary(singletonName, pipeName, received);
 
             using var second = new SingleInstanceIpcService(singletonName, pipeName);
             var coordinator = new SingleInstanceStartupCoordinator(
@@ -60,12 +55,7 @@ public class SingleInstanceIpcTests
             Assert.False(client.TrySendAsync(["--hide-for-capture"]).GetAwaiter().GetResult());
             Assert.False(SingleInstanceIpcService.SendArgumentsAsync(pipeName, ["--hide-for-capture"], CancellationToken.None).GetAwaiter().GetResult());
 
-            using var primary = new SingleInstanceIpcService(singletonName, pipeName);
-            primary.StartPrimaryServer(args =>
-            {
-                received.Add(args);
-                return Task.CompletedTask;
-            });
+            using var primary = StartPrimary(singletonName, pipeName, received);
 
             // The test folder is not the default scope, so the server's names carry its token, and
             // clients given the bare name still meet it.
@@ -94,6 +84,17 @@ public class SingleInstanceIpcTests
             Assert.Equal(["--shutdown"], incompatibleArgs);
             Assert.False(received.TryTake(out _, TimeSpan.FromMilliseconds(300)));
         });
+    }
+
+    private static SingleInstanceIpcService StartPrimary(string singletonName, string pipeName, BlockingCollection<IReadOnlyList<string>> received)
+    {
+        var primary = new SingleInstanceIpcService(singletonName, pipeName);
+        primary.StartPrimaryServer(args =>
+        {
+            received.Add(args);
+            return Task.CompletedTask;
+        });
+        return primary;
     }
 
     private static (string SingletonName, string PipeName) UniqueNames()
