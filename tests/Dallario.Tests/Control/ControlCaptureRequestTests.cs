@@ -49,12 +49,14 @@ public sealed class ControlCaptureRequestTests : IDisposable
 
         // Free selection has no size, so the plain region request is sent.
         Assert.Null(presetService.ResolveSelectedPreset(presetService.SelectDefaultOption(presetService.CreateOptions())));
+        await _captureHostClient.RequestCaptureAsync(CaptureMode.Region, 3);
 
         Assert.Equal(
             [
                 "--capture fullscreen --delay 5",
                 "--capture window --delay 0",
                 "--capture region --delay 3 --fixed-width 1280 --fixed-height 720",
+                "--capture region --delay 3",
             ],
             _sent);
     }

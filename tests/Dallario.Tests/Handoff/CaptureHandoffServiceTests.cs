@@ -49,6 +49,7 @@ public sealed class CaptureHandoffServiceTests
         Assert.Equal(manifestPath, descriptor!.ManifestPath);
         Assert.False(service.TryParseMotionLaunchArguments([manifestPath], out _));
         Assert.False(service.TryParseMotionLaunchArguments(["--motion", manifestPath], out _));
+        Assert.False(service.TryParseMotionLaunchArguments(["--capture-failed", "Region capture", "boom"], out _));
         Assert.False(service.TryParseMotionLaunchArguments([args[0], " "], out _));
     }
 }

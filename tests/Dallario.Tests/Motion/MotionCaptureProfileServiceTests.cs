@@ -39,6 +39,7 @@ public sealed class MotionCaptureProfileServiceTests
         Assert.Same(smooth, service.Resolve("SMOOTH"));
         Assert.Same(low, service.Resolve("compact"));
         Assert.Same(service.GetDefault(), service.Resolve(null));
+        Assert.Same(service.GetDefault(), service.Resolve("  "));
         Assert.Same(service.GetDefault(), service.Resolve("custom:0"));
         Assert.Same(service.GetDefault(), service.Resolve("custom:61"));
         Assert.Same(service.GetDefault(), service.Resolve("custom:fast"));

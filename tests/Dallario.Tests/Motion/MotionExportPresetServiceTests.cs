@@ -48,6 +48,7 @@ public sealed class MotionExportPresetServiceTests
         var service = new MotionExportPresetService();
 
         Assert.Null(service.CreateGifTimingNote(100));
+        Assert.Null(service.CreateGifTimingNote(450));
         Assert.StartsWith("GIF stores 4 cs (40 ms, about 25 fps nominal) instead of", service.CreateGifTimingNote(44));
         Assert.StartsWith("GIF stores 5 cs per frame (about 20 fps nominal)", service.CreateGifTimingNote(50));
         Assert.EndsWith(service.CreateGifTimingNote(50)!, service.BuildPresets(800, 600, 50).Last().Description);
