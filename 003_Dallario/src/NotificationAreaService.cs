@@ -25,6 +25,10 @@ public sealed class NotificationAreaMenuAction
     public Action Callback { get; }
     public bool IsEnabled { get; }
     public bool IsSeparator { get; }
+    /// <summary>
+    /// The item keeps its own enabled state while the menu's actions are disabled.
+    /// </summary>
+    public bool StaysEnabledWhileActionsRun { get; init; }
 
     public static NotificationAreaMenuAction Separator() => new();
 }
@@ -38,6 +42,7 @@ public sealed class NotificationAreaService : IDisposable
 {
     private readonly INotificationAreaPlatform _platform;
     private readonly Dictionary<string, bool> _itemEnabledStates = new(StringComparer.Ordinal);
+    private readonly HashSet<string> _staysEnabledLabels = new(StringComparer.Ordinal);
     private INotificationAreaMenu? _menu;
     private INotificationAreaIcon? _icon;
     private bool _menuActionsEnabled = true;
@@ -77,6 +82,10 @@ public sealed class NotificationAreaService : IDisposable
 
             menu.AddItem(action.Label, action.Callback, action.IsEnabled);
             _itemEnabledStates[action.Label] = action.IsEnabled;
+            if (action.StaysEnabledWhileActionsRun)
+            {
+                _staysEnabledLabels.Add(action.Label);
+            }
         }
 
         _menu = menu;
@@ -103,7 +112,8 @@ public sealed class NotificationAreaService : IDisposable
     }
 
     /// <summary>
-    /// Disabling turns every item off; enabling puts each item back to its own recorded state.
+    /// Disabling turns every item off but those that stay enabled while actions run; enabling puts
+    /// each item back to its own recorded state.
     /// </summary>
     public void SetMenuActionsEnabled(bool isEnabled)
     {
@@ -115,7 +125,7 @@ public sealed class NotificationAreaService : IDisposable
 
         foreach (var (label, itemEnabled) in _itemEnabledStates)
         {
-            _menu.SetActionEnabled(label, isEnabled && itemEnabled);
+            _menu.SetActionEnabled(label, IsShownEnabled(label, itemEnabled));
         }
     }
 
@@ -132,7 +142,12 @@ public sealed class NotificationAreaService : IDisposable
         }
 
         _itemEnabledStates[label] = isEnabled;
-        _menu?.SetActionEnabled(label, _menuActionsEnabled && isEnabled);
+        _menu?.SetActionEnabled(label, IsShownEnabled(label, isEnabled));
+    }
+
+    private bool IsShownEnabled(string label, bool itemEnabled)
+    {
+        return itemEnabled && (_menuActionsEnabled || _staysEnabledLabels.Contains(label));
     }
 
     public void Dispose()

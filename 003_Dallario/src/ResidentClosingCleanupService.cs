@@ -39,9 +39,10 @@ public sealed class ResidentClosingCleanupService
         try { _cancelWarmStartPreparation(); } catch (Exception ex) { _logError?.Invoke("Canceling warm-start preparation during resident-host shutdown failed.", ex); }
         try { _cancelActiveMotionCapture(); } catch (Exception ex) { _logError?.Invoke("Canceling active motion capture during resident-host shutdown failed.", ex); }
         // This blocks on the async notification so it finishes before the notification-area and
-        // hotkey services are disposed. When the shutdown came from a peer, the notification is
-        // skipped so the peer does not receive its own shutdown back.
-        if (!peerShutdownRequested) { try { _notifyPeerHostsOfShutdownAsync().GetAwaiter().GetResult(); } catch (Exception ex) { _logError?.Invoke("Sending peer-host shutdown notifications during resident-host shutdown failed.", ex); } }
+        // hotkey services are disposed; it runs off the calling UI thread, so its continuations do
+        // not wait for the thread that blocks on them. When the shutdown came from a peer, the
+        // notification is skipped so the peer does not receive its own shutdown back.
+        if (!peerShutdownRequested) { try { Task.Run(_notifyPeerHostsOfShutdownAsync).GetAwaiter().GetResult(); } catch (Exception ex) { _logError?.Invoke("Sending peer-host shutdown notifications during resident-host shutdown failed.", ex); } }
         // Disposal comes after cancellation and peer notification, so in-flight work has been told
         // to stop before its native services disappear.
         try { _disposeNotificationAreaService(); } catch (Exception ex) { _logError?.Invoke("Disposing the notification-area service during resident-host shutdown failed.", ex); }

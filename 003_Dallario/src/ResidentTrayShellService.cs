@@ -166,7 +166,7 @@ internal sealed class ResidentTrayShellService
         return new NotificationAreaMenuAction(ExitLabel, () =>
         {
             _ = RequestExitFromTrayMenuAsync();
-        }, true);
+        }, true) { StaysEnabledWhileActionsRun = true };
     }
 
     /// <summary>

@@ -43,9 +43,11 @@ internal sealed class ScreenCaptureService
     }
 
     /// <summary>
-    /// The capture host's own window is never the one captured: when it, the shell's desktop
-    /// window, or nothing is in the foreground, or the window is minimized, there is no active
-    /// window to capture.
+    /// The capture host's own windows are never the one captured. Opening the tray menu makes a
+    /// window of this process the foreground window; the window the user was working in is then the
+    /// topmost shown application window of another process. When the shell's desktop window or
+    /// nothing is in the foreground, or the window is minimized, there is no active window to
+    /// capture.
     /// </summary>
     public CaptureSnapshot CaptureActiveWindowSnapshot(nint excludedWindowHandle)
     {
@@ -62,6 +64,18 @@ internal sealed class ScreenCaptureService
     internal static nint ResolveActiveWindow(IScreenCaptureActiveWindowSource activeWindowSource, nint excludedWindowHandle)
     {
         var windowHandle = activeWindowSource.GetForegroundWindow();
+        var topLevelWindows = new Win32SmartTargetWindowQuery().EnumerateTopLevelWindows().ToList();
+        if (topLevelWindows.Any(window => window.Handle == windowHandle && window.ProcessId == Environment.ProcessId))
+        {
+            windowHandle = topLevelWindows.FirstOrDefault(window =>
+                window.ProcessId != Environment.ProcessId
+                && window.IsVisible
+                && !window.IsMinimized
+                && !window.IsCloaked
+                && !window.IsToolWindow
+                && !window.IsShellWindow).Handle;
+        }
+
         if (windowHandle == IntPtr.Zero
             || windowHandle == excludedWindowHandle
             || windowHandle == activeWindowSource.GetShellWindow()

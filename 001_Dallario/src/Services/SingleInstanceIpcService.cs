@@ -116,7 +116,8 @@ public sealed class SingleInstanceIpcService : IDisposable
 
     /// <summary>
     /// Listens on the scoped pipe in the background. Received arguments are queued and handed to
-    /// the handler one call at a time, in arrival order, so a slow handler never blocks the pipe.
+    /// the handler in arrival order as soon as they arrive, without waiting for the previous call
+    /// to finish, so a slow handler blocks neither the pipe nor the commands after it.
     /// </summary>
     public void StartPrimaryServer(Func<IReadOnlyList<string>, Task> onArgumentsReceived)
     {
@@ -252,18 +253,23 @@ public sealed class SingleInstanceIpcService : IDisposable
         {
             await foreach (var args in queue.ReadAllAsync(cancellationToken))
             {
-                try
-                {
-                    await onArgumentsReceived(args);
-                }
-                catch (Exception ex)
-                {
-                    RunLog.Error(LogSource, "Handling forwarded arguments failed.", ex);
-                }
+                _ = HandleArgumentsAsync(args);
             }
         }
         catch (OperationCanceledException)
         {
+        }
+
+        async Task HandleArgumentsAsync(IReadOnlyList<string> args)
+        {
+            try
+            {
+                await onArgumentsReceived(args);
+            }
+            catch (Exception ex)
+            {
+                RunLog.Error(LogSource, "Handling forwarded arguments failed.", ex);
+            }
         }
     }
 }

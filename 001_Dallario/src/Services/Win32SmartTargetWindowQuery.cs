@@ -15,7 +15,9 @@ public readonly record struct SmartTargetWindowInfo(
     bool IsMinimized,
     bool IsTransparent,
     bool IsCloaked,
-    bool IsShellWindow);
+    bool IsShellWindow,
+    bool IsToolWindow,
+    uint ProcessId);
 
 /// <summary>
 /// Lists top-level windows (in z-order, topmost first, as EnumWindows returns them) and all
@@ -25,6 +27,7 @@ internal sealed class Win32SmartTargetWindowQuery : ISmartTargetWindowQuery
 {
     private const int GwlExStyle = -20;
     private const long WsExTransparent = 0x00000020L;
+    private const long WsExToolWindow = 0x00000080L;
     private const int DwmwaCloaked = 14;
 
     public IEnumerable<SmartTargetWindowInfo> EnumerateTopLevelWindows() =>
@@ -53,15 +56,19 @@ internal sealed class Win32SmartTargetWindowQuery : ISmartTargetWindowQuery
         var windows = new List<SmartTargetWindowInfo>(handles.Count);
         foreach (var handle in handles)
         {
+            var extendedStyle = ReadExtendedStyle(handle);
+            NativeMethods.GetWindowThreadProcessId(handle, out var processId);
             windows.Add(new SmartTargetWindowInfo(
                 handle,
                 NativeMethods.GetParent(handle),
                 NativeScreenCaptureActiveWindowSource.ReadWindowBounds(handle),
                 NativeMethods.IsWindowVisible(handle),
                 NativeMethods.IsIconic(handle),
-                (ReadExtendedStyle(handle) & WsExTransparent) != 0,
+                (extendedStyle & WsExTransparent) != 0,
                 IsCloaked(handle),
-                handle == shellWindow));
+                handle == shellWindow,
+                (extendedStyle & WsExToolWindow) != 0,
+                processId));
         }
 
         return windows;
@@ -99,6 +106,9 @@ internal sealed class Win32SmartTargetWindowQuery : ISmartTargetWindowQuery
 
         [DllImport("user32.dll")]
         public static extern IntPtr GetParent(IntPtr hWnd);
+
+        [DllImport("user32.dll")]
+        public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
 
         [DllImport("user32.dll")]
         [return: MarshalAs(UnmanagedType.Bool)]

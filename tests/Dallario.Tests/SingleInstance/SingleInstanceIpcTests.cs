@@ -10,7 +10,7 @@ public class SingleInstanceIpcTests
     private static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
 
     [Fact]
-    public void SecondLaunchForwardsItsArgumentsToThePrimaryAndExits()
+    public void Second_launch_forwards_its_arguments_to_the_primary_and_exits()
     {
         RunOnOwnThread(() =>
         {
@@ -43,7 +43,7 @@ public class SingleInstanceIpcTests
     }
 
     [Fact]
-    public void PeerClientsReachTheScopedPrimaryOnlyWhenItRunsAndIsCompatible()
+    public void Peer_clients_reach_the_scoped_primary_only_when_it_runs_and_is_compatible()
     {
         RunOnOwnThread(() =>
         {
@@ -86,13 +86,39 @@ public class SingleInstanceIpcTests
         });
     }
 
-    private static SingleInstanceIpcService StartPrimary(string singletonName, string pipeName, BlockingCollection<IReadOnlyList<string>> received)
+    [Fact]
+    public void A_second_dispatched_command_reaches_the_handler_while_the_first_handler_has_not_finished()
+    {
+        RunOnOwnThread(() =>
+        {
+            var (singletonName, pipeName) = UniqueNames();
+            var received = new BlockingCollection<IReadOnlyList<string>>();
+            var signInWaiting = new TaskCompletionSource();
+            using var primary = StartPrimary(singletonName, pipeName, received, signInWaiting.Task);
+            var client = new HostProcessClientService(pipeName, "unused.exe");
+
+            Assert.True(client.TrySendAsync(["--start-sign-in"]).GetAwaiter().GetResult());
+            Assert.True(received.TryTake(out var first, Wait));
+            Assert.True(client.TrySendAsync(["--report-auth-status"]).GetAwaiter().GetResult());
+            Assert.True(received.TryTake(out var second, Wait));
+            Assert.Equal(["--start-sign-in"], first);
+            Assert.Equal(["--report-auth-status"], second);
+            Assert.False(signInWaiting.Task.IsCompleted);
+            signInWaiting.SetResult();
+        });
+    }
+
+    private static SingleInstanceIpcService StartPrimary(
+        string singletonName,
+        string pipeName,
+        BlockingCollection<IReadOnlyList<string>> received,
+        Task? handled = null)
     {
         var primary = new SingleInstanceIpcService(singletonName, pipeName);
         primary.StartPrimaryServer(args =>
         {
             received.Add(args);
-            return Task.CompletedTask;
+            return handled ?? Task.CompletedTask;
         });
         return primary;
     }
