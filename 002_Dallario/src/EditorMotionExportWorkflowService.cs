@@ -60,9 +60,9 @@ namespace Dallario
                 return false;
             }
 
-            // The export timestamp comes from the last capture, so it is required even when a
-            // recording session is active.
-            if (lastCapture is null)
+            // The export timestamp comes from the last capture; a recording session falls back on its
+            // own end or start time, so the last capture is required only for still history.
+            if (activeMotionSession is null && lastCapture is null)
             {
                 failureMessage = "No capture is available yet.";
                 return false;
@@ -81,7 +81,7 @@ namespace Dallario
                 }
 
                 context = new EditorMotionExportContext(
-                    lastCapture.CapturedAt,
+                    lastCapture?.CapturedAt ?? activeMotionSession.EndedAt ?? activeMotionSession.StartedAt,
                     activeMotionSession.Bounds.Width,
                     activeMotionSession.Bounds.Height,
                     trimRange.FrameCount,
@@ -97,7 +97,7 @@ namespace Dallario
                 // Still captures may differ in size; the largest width and height are taken
                 // independently, so the frame may not match any single capture.
                 context = new EditorMotionExportContext(
-                    lastCapture.CapturedAt,
+                    lastCapture!.CapturedAt,
                     captureHistory.Max(snapshot => snapshot.Image.PixelWidth),
                     captureHistory.Max(snapshot => snapshot.Image.PixelHeight),
                     captureHistory.Count,

@@ -5,18 +5,14 @@ namespace Dallario;
 
 /// <summary>
 /// Adds structure metadata (frames and outlines) to a new still off the UI thread, then swaps the
-/// enriched snapshot in through the host and persists the history. One run per snapshot: a newer
-/// Schedule of the same snapshot cancels the older run, and Dispose cancels them all.
+/// enriched snapshot in through the host and persists the history.
 /// </summary>
-internal sealed class EditorStillStructureMetadataBackgroundEnrichmentService : IDisposable
+internal sealed class EditorStillStructureMetadataBackgroundEnrichmentService
 {
     private readonly IEditorStillStructureMetadataBackgroundEnrichmentHost _host;
     private readonly StillCaptureSessionPersistenceService _stillCaptureSessionPersistenceService;
     private readonly string? _stillSessionDirectoryOverride;
     private readonly StillImageStructureMetadataService _stillImageStructureMetadataService = new();
-    private readonly Dictionary<CaptureSnapshot, CancellationTokenSource> _pendingRuns = new(ReferenceEqualityComparer.Instance);
-    private readonly object _syncRoot = new();
-    private bool _isDisposed;
 
     public EditorStillStructureMetadataBackgroundEnrichmentService(
         IEditorStillStructureMetadataBackgroundEnrichmentHost host,
@@ -32,48 +28,16 @@ internal sealed class EditorStillStructureMetadataBackgroundEnrichmentService : 
     public void Schedule(CaptureSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
-
-        var cancellationSource = new CancellationTokenSource();
-        lock (_syncRoot)
-        {
-            if (_isDisposed)
-            {
-                cancellationSource.Dispose();
-                return;
-            }
-
-            if (_pendingRuns.TryGetValue(snapshot, out var previousSource))
-            {
-                previousSource.Cancel();
-            }
-
-            _pendingRuns[snapshot] = cancellationSource;
-        }
-
-        _ = Task.Run(() => EnrichAsync(snapshot, cancellationSource));
-    }
-
-    public void Dispose()
-    {
-        lock (_syncRoot)
-        {
-            _isDisposed = true;
-            foreach (var cancellationSource in _pendingRuns.Values)
-            {
-                cancellationSource.Cancel();
-            }
-
-            _pendingRuns.Clear();
-        }
+        _ = Task.Run(() => EnrichAsync(snapshot));
     }
 
     /// <summary>
-    /// Failures are logged and leave the original snapshot in place; a snapshot that is no longer
-    /// held by the session is not swapped or persisted.
+    /// Failures are logged and leave the original snapshot in place. A snapshot whose enrichment
+    /// added nothing is kept as it is, and one that is no longer held by the session is not swapped
+    /// or persisted.
     /// </summary>
-    private async Task EnrichAsync(CaptureSnapshot snapshot, CancellationTokenSource cancellationSource)
+    private async Task EnrichAsync(CaptureSnapshot snapshot)
     {
-        var cancellationToken = cancellationSource.Token;
         try
         {
             var enrichedContext = _stillImageStructureMetadataService.EnrichStillContext(
@@ -82,7 +46,7 @@ internal sealed class EditorStillStructureMetadataBackgroundEnrichmentService : 
                 snapshot.Bounds,
                 snapshot.Mode,
                 snapshot.CapturedAt);
-            if (enrichedContext is null || cancellationToken.IsCancellationRequested)
+            if (enrichedContext is null || ReferenceEquals(enrichedContext, snapshot.ContextMetadata))
             {
                 return;
             }
@@ -96,8 +60,7 @@ internal sealed class EditorStillStructureMetadataBackgroundEnrichmentService : 
             await _host.RunOnUiThreadAsync(
                 () =>
                 {
-                    if (cancellationToken.IsCancellationRequested ||
-                        !_host.TryReplaceStillCapture(snapshot, replacementSnapshot, out var replacedCurrentCapture, out var persistedStillHistory))
+                    if (!_host.TryReplaceStillCapture(snapshot, replacementSnapshot, out var replacedCurrentCapture, out var persistedStillHistory))
                     {
                         return;
                     }
@@ -110,26 +73,11 @@ internal sealed class EditorStillStructureMetadataBackgroundEnrichmentService : 
 
                     _host.RefreshCaptureHistoryStrip();
                 },
-                cancellationToken);
-        }
-        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
-        {
+                CancellationToken.None);
         }
         catch (Exception exception)
         {
             RunLog.Error(nameof(EditorStillStructureMetadataBackgroundEnrichmentService), "Enriching still structure metadata failed.", exception);
-        }
-        finally
-        {
-            lock (_syncRoot)
-            {
-                if (_pendingRuns.TryGetValue(snapshot, out var currentSource) && ReferenceEquals(currentSource, cancellationSource))
-                {
-                    _pendingRuns.Remove(snapshot);
-                }
-            }
-
-            cancellationSource.Dispose();
         }
     }
 }

@@ -672,7 +672,6 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private void OnClosed(object? sender, EventArgs e)
     {
         _viewModel.Workspace.PropertyChanged -= Workspace_PropertyChanged;
-        _stillStructureMetadataBackgroundEnrichmentService.Dispose();
         PersistWindowPlacement();
         _pinnedStillReferenceWindowController.Close(suppressStatus: true);
         _guideBuilderWindowController.Close(suppressStatus: true);

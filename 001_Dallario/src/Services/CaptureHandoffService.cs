@@ -290,7 +290,7 @@ public sealed class CaptureHandoffService
             var sessionDirectory = Path.GetDirectoryName(Path.GetFullPath(descriptor.ManifestPath));
             if (sessionDirectory is null ||
                 !Path.GetFileName(sessionDirectory).StartsWith(MotionFolderPrefix, StringComparison.Ordinal) ||
-                !IsDirectlyInsideRoot(sessionDirectory) ||
+                !IsDirectlyInsideRoot(Path.GetDirectoryName(sessionDirectory)) ||
                 !Directory.Exists(sessionDirectory))
             {
                 return;

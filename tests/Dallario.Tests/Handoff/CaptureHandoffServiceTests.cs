@@ -6,7 +6,7 @@ namespace Dallario.Tests.Handoff;
 public sealed class CaptureHandoffServiceTests
 {
     [Fact]
-    public void CleanupStaleHandoffFiles_DeletesOnlyItemsOlderThanMaxAge()
+    public void Cleanup_stale_handoff_files_deletes_only_items_older_than_max_age()
     {
         var root = Directory.CreateTempSubdirectory("dallario-handoff-").FullName;
         try
@@ -37,7 +37,33 @@ public sealed class CaptureHandoffServiceTests
     }
 
     [Fact]
-    public void MotionLaunchArguments_RoundTrip_AndOtherEditorArgumentsAreNotTaken()
+    public void Deleting_motion_handoff_files_removes_a_session_folder_in_the_handoff_root_only()
+    {
+        var root = Directory.CreateTempSubdirectory("dallario-handoff-").FullName;
+        var outside = Directory.CreateTempSubdirectory("dallario-outside-").FullName;
+        try
+        {
+            var session = Directory.CreateDirectory(Path.Combine(root, "motion-1")).FullName;
+            var foreign = Directory.CreateDirectory(Path.Combine(outside, "motion-2")).FullName;
+            File.WriteAllText(Path.Combine(session, "frame-0000.png"), "x");
+            File.WriteAllText(Path.Combine(foreign, "frame-0000.png"), "x");
+            var service = new CaptureHandoffService(root);
+
+            service.TryDeleteHandoffFiles(new MotionCaptureHandoffDescriptor(Path.Combine(session, "manifest.json")));
+            service.TryDeleteHandoffFiles(new MotionCaptureHandoffDescriptor(Path.Combine(foreign, "manifest.json")));
+
+            Assert.False(Directory.Exists(session));
+            Assert.True(Directory.Exists(foreign));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+            Directory.Delete(outside, recursive: true);
+        }
+    }
+
+    [Fact]
+    public void Motion_launch_arguments_round_trip_and_other_editor_arguments_are_not_taken()
     {
         var service = new CaptureHandoffService();
         var manifestPath = Path.Combine(Path.GetTempPath(), "motion-1", "manifest.json");
