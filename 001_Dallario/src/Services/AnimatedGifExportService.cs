@@ -82,7 +82,7 @@ public sealed class AnimatedGifExportService
         }
 
         // Rewrites the delay of every graphic control block in the saved file, so each frame
-        // carries the stored delay whatever value the encoder wrote, and makes the GIF loop.
+        // carries the stored delay whatever value the encoder wrote.
         PatchGraphicControlDelays(gifPath, timing.StoredDelayCentiseconds);
 
         return new AnimatedGifExportResult(
@@ -407,61 +407,38 @@ public sealed class AnimatedGifExportService
     }
 
     /// <summary>
-    /// Walks the GIF blocks after the header, the logical screen descriptor and the global colour
-    /// table, so only real graphic control extensions (0x21 0xF9, block size 4) get the delay, at
-    /// offsets 4-5, low byte first; image data is skipped whole. The encoder writes no NETSCAPE2.0
-    /// loop extension, so one with loop count 0 (repeat forever) is put before the first block.
+    /// Scans for the graphic control extension signature: introducer 0x21, label 0xF9, block size
+    /// 4. The delay follows the packed byte at offsets 4–5, low byte first. The file is rewritten
+    /// only when at least one block was found.
     /// </summary>
     private static void PatchGraphicControlDelays(string gifPath, ushort delayCentiseconds)
     {
         var bytes = File.ReadAllBytes(gifPath);
-        var firstBlock = 13 + ColorTableLength(bytes[10]);
-        var hasLoopExtension = false;
-        var index = firstBlock;
-        while (index < bytes.Length && bytes[index] != 0x3B)
-        {
-            if (bytes[index] == 0x21)
-            {
-                if (bytes[index + 1] == 0xF9 && bytes[index + 2] == 0x04)
-                {
-                    bytes[index + 4] = (byte)(delayCentiseconds & 0xFF);
-                    bytes[index + 5] = (byte)(delayCentiseconds >> 8);
-                }
+        // The encoder writes no NETSCAPE2.0 loop extension; one with loop count 0 (repeat forever)
+        // goes after the header, the logical screen descriptor and the global colour table.
+        var firstBlock = 13 + ((bytes[10] & 0x80) == 0 ? 0 : 3 << ((bytes[10] & 0x07) + 1));
+        bytes = [.. bytes.AsSpan(0, firstBlock), 0x21, 0xFF, 0x0B, .. "NETSCAPE2.0"u8, 0x03, 0x01, 0x00, 0x00, 0x00, .. bytes.AsSpan(firstBlock)];
+        var low = (byte)(delayCentiseconds & 0xFF);
+        var high = (byte)(delayCentiseconds >> 8);
+        var patchedBlockCount = 0;
 
-                hasLoopExtension |= bytes[index + 1] == 0xFF && bytes.AsSpan(index + 3).StartsWith("NETSCAPE2.0"u8);
-                index = SkipSubBlocks(bytes, index + 2);
-            }
-            else if (bytes[index] == 0x2C)
+        // The bound of length - 8 keeps every index up to index + 7 inside the array.
+        for (var index = 0; index <= bytes.Length - 8; index++)
+        {
+            if (bytes[index] != 0x21 || bytes[index + 1] != 0xF9 || bytes[index + 2] != 0x04)
             {
-                // Image descriptor (10 bytes), local colour table, LZW minimum code size, data.
-                index = SkipSubBlocks(bytes, index + 10 + ColorTableLength(bytes[index + 9]) + 1);
+                continue;
             }
-            else
-            {
-                break;
-            }
+
+            bytes[index + 4] = low;
+            bytes[index + 5] = high;
+            patchedBlockCount++;
         }
 
-        byte[] loopExtension = [0x21, 0xFF, 0x0B, .. "NETSCAPE2.0"u8, 0x03, 0x01, 0x00, 0x00, 0x00];
-        File.WriteAllBytes(gifPath, hasLoopExtension ? bytes : [.. bytes.AsSpan(0, firstBlock), .. loopExtension, .. bytes.AsSpan(firstBlock)]);
-    }
-
-    /// <summary>
-    /// A colour table flag in bit 7 of a packed byte; the table holds 2^(size + 1) RGB entries.
-    /// </summary>
-    private static int ColorTableLength(byte packed) => (packed & 0x80) == 0 ? 0 : 3 << ((packed & 0x07) + 1);
-
-    /// <summary>
-    /// Returns the index after the zero-length block that ends a run of data sub-blocks.
-    /// </summary>
-    private static int SkipSubBlocks(byte[] bytes, int index)
-    {
-        while (index < bytes.Length && bytes[index] != 0)
+        if (patchedBlockCount > 0)
         {
-            index += bytes[index] + 1;
+            File.WriteAllBytes(gifPath, bytes);
         }
-
-        return index + 1;
     }
 
     private static void ReportProgress(

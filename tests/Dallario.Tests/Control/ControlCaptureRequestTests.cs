@@ -29,7 +29,7 @@ public sealed class ControlCaptureRequestTests : IDisposable
     public void Dispose() => Directory.Delete(_settingsDirectory, recursive: true);
 
     [Fact]
-    public async Task StillCaptureButtonsSendModeDelayAndFixedSize()
+    public async Task Still_capture_buttons_send_mode_delay_and_fixed_size()
     {
         var plan = _workflowService.CreateStillCapturePlan(CaptureMode.Fullscreen, 5, null);
         await _captureHostClient.RequestCaptureAsync(CaptureMode.Fullscreen, 5);
@@ -62,7 +62,7 @@ public sealed class ControlCaptureRequestTests : IDisposable
     }
 
     [Fact]
-    public async Task SavedProfileRunsWithItsOwnModeAndDelay()
+    public async Task Saved_profile_runs_with_its_own_mode_and_delay()
     {
         var profileService = new StillCaptureProfileService(_settingsDirectory);
         var profileWorkflow = new ControlStillCaptureProfileWorkflowService(
@@ -79,7 +79,7 @@ public sealed class ControlCaptureRequestTests : IDisposable
     }
 
     [Fact]
-    public async Task RecordButtonSendsTheSelectedMotionProfile()
+    public async Task Record_button_sends_the_selected_motion_profile()
     {
         var picker = new ControlMotionProfilePickerService(new MotionCaptureProfileService());
         var custom = picker.CreateOptions().Single(option => option.IsCustom);

@@ -7,7 +7,7 @@ namespace Dallario.Tests.Control;
 public sealed class ControlDesktopAccessTests
 {
     [Fact]
-    public void AccessDisplayAndSignInActionFollowTheStatusReports()
+    public void Access_display_and_sign_in_action_follow_the_status_reports()
     {
         var access = new ControlDesktopAccessWorkflowService();
         var ui = access.CreateUiState();
@@ -45,7 +45,7 @@ public sealed class ControlDesktopAccessTests
     }
 
     [Fact]
-    public void BrowserSignInStateOutlivesRoutineRefreshesOnly()
+    public void Browser_sign_in_state_outlives_routine_refreshes_only()
     {
         var access = new ControlDesktopAccessWorkflowService();
         access.ApplyAuthStatus("unauthenticated", null, null);

@@ -10,7 +10,7 @@ namespace Dallario.Tests.Control;
 public sealed class ControlMotionRecordingTests
 {
     [Fact]
-    public void StartedAndProgressReportsGiveTheRecordingStatus()
+    public void Started_and_progress_reports_give_the_recording_status()
     {
         var presentation = new MotionRecordingPresentationService();
         var workflow = new ControlWindowWorkflowService(

@@ -11,7 +11,7 @@ public sealed class ControlSettingsTests : IDisposable
     public void Dispose() => Directory.Delete(_settingsDirectory, recursive: true);
 
     [Fact]
-    public void SavedSettingsAreReloadedByControl()
+    public void Saved_settings_are_reloaded_by_control()
     {
         new ControlWindowPreferencesService(_settingsDirectory).Save(new ControlWindowPreferences(StayOnTop: true));
         new CaptureReviewCheckpointPreferenceService(_settingsDirectory).Save(new CaptureReviewCheckpointPreferences(PreviewBeforeEditingEnabled: true));
@@ -26,7 +26,7 @@ public sealed class ControlSettingsTests : IDisposable
     }
 
     [Fact]
-    public void MissingOrCorruptFilesGiveTheDefaults()
+    public void Missing_or_corrupt_files_give_the_defaults()
     {
         var preferences = new ControlWindowPreferencesService(_settingsDirectory);
         var review = new CaptureReviewCheckpointPreferenceService(_settingsDirectory);

@@ -58,7 +58,7 @@ public sealed class ControlStartupTests
             _ => { });
 
     [Fact]
-    public async Task PrimaryStartupRunsEveryStepInOrder()
+    public async Task Primary_startup_runs_every_step_in_order()
     {
         var calls = new List<string>();
 
@@ -76,7 +76,7 @@ public sealed class ControlStartupTests
     }
 
     [Fact]
-    public async Task SecondLaunchForwardsItsArgumentsAndCreatesNoWindow()
+    public async Task Second_launch_forwards_its_arguments_and_creates_no_window()
     {
         var calls = new List<string>();
 
@@ -87,7 +87,7 @@ public sealed class ControlStartupTests
     }
 
     [Fact]
-    public void StartupFailureAndExitEndTheProcess()
+    public void Startup_failure_and_exit_end_the_process()
     {
         int? exitCode = null;
         ControlAppLifecycle.HandleStartupFailure(

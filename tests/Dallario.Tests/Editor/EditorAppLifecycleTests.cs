@@ -62,7 +62,7 @@ public sealed class EditorAppLifecycleTests
     }
 
     [Fact]
-    public async Task Startup_RunsEachStepInOrder_WarmStartOnlyWithPrepareLaunch()
+    public async Task Startup_runs_each_step_in_order_warm_start_only_with_prepare_launch()
     {
         var (started, steps) = await StartAsync(isPrimary: true, "C:\\shots\\a.png");
         Assert.True(started);
@@ -74,7 +74,7 @@ public sealed class EditorAppLifecycleTests
     }
 
     [Fact]
-    public async Task Startup_ForwardedToRunningPrimary_ShutsDownBeforeAnyStartWork()
+    public async Task Startup_forwarded_to_running_primary_shuts_down_before_any_start_work()
     {
         var (started, steps) = await StartAsync(isPrimary: false, "--capture-canceled");
 
@@ -83,7 +83,7 @@ public sealed class EditorAppLifecycleTests
     }
 
     [Fact]
-    public void StartupFailure_ShutsDownWithMinusOne_EvenWhenLoggingThrows()
+    public void Startup_failure_shuts_down_with_minus_one_even_when_logging_throws()
     {
         int? exitCode = null;
 

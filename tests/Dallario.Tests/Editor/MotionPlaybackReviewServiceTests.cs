@@ -10,7 +10,7 @@ namespace Dallario.Tests.Editor;
 public sealed class MotionPlaybackReviewServiceTests
 {
     [Fact]
-    public void Trim_MovesOneEdge_AndKeepsStartBeforeEnd()
+    public void Trim_moves_one_edge_and_keeps_start_before_end()
     {
         var full = MotionPlaybackReviewService.CreateFullTrimRange(10);
         Assert.Equal(new MotionTrimRange(0, 9), full);
@@ -29,7 +29,7 @@ public sealed class MotionPlaybackReviewServiceTests
     }
 
     [Fact]
-    public void Step_StaysInsideTrim_StopsOrWrapsAtTheEdges()
+    public void Step_stays_inside_trim_stops_or_wraps_at_the_edges()
     {
         var trim = new MotionTrimRange(2, 5);
 

@@ -60,7 +60,7 @@ public sealed class InpaintingEngineTests
     }
 
     [Fact]
-    public void Repair_FillsHoleFromPattern_AndSequentialRunsRepeat()
+    public void Repair_fills_hole_from_pattern_and_sequential_runs_repeat()
     {
         var hole = Hole(9, 9, 5, 5);
         var damaged = WithHoleErased(StripedImage(), hole);
@@ -82,7 +82,7 @@ public sealed class InpaintingEngineTests
     }
 
     [Fact]
-    public void Run_RefusesBadInput_AndHandlesEmptyTargetAndCancellation()
+    public void Run_refuses_bad_input_and_handles_empty_target_and_cancellation()
     {
         var engine = new InpaintingEngine();
         var pixels = StripedImage();

@@ -14,7 +14,7 @@ public sealed class RecentWorkspaceServiceTests : IDisposable
     private IReadOnlyList<RecentWorkspaceArtifact> Reload() => new RecentWorkspaceService().Load(_directory);
 
     [Fact]
-    public void TrackPinRetrackAndRemove_ListSurvivesReloadFromItsFolder()
+    public void Track_pin_retrack_and_remove_list_survives_reload_from_its_folder()
     {
         var service = new RecentWorkspaceService();
         var still = PathOf("capture.png");
@@ -52,7 +52,7 @@ public sealed class RecentWorkspaceServiceTests : IDisposable
     }
 
     [Fact]
-    public void RetrackingAPath_KeepsPinAndDetailsUnlessNewDetailsAreGiven()
+    public void Retracking_a_path_keeps_pin_and_details_unless_new_details_are_given()
     {
         var service = new RecentWorkspaceService();
         var still = PathOf("capture.png");
@@ -78,7 +78,7 @@ public sealed class RecentWorkspaceServiceTests : IDisposable
     }
 
     [Fact]
-    public void ListKeepsFortyItems_PinnedOnesSurviveTheLimit()
+    public void List_keeps_forty_items_pinned_ones_survive_the_limit()
     {
         var service = new RecentWorkspaceService();
         var oldestPinned = PathOf("first.png");
@@ -97,7 +97,7 @@ public sealed class RecentWorkspaceServiceTests : IDisposable
     }
 
     [Fact]
-    public void UnreadableFile_GivesAnEmptyListAndIsReplacedOnTheNextTrack()
+    public void Unreadable_file_gives_an_empty_list_and_is_replaced_on_the_next_track()
     {
         File.WriteAllText(Path.Combine(_directory, "recent-workspace.json"), "{ not json");
         Assert.Empty(Reload());
