@@ -25,9 +25,21 @@ internal sealed class EditorStillStructureMetadataBackgroundEnrichmentService
         _stillSessionDirectoryOverride = stillSessionDirectoryOverride;
     }
 
+    /// <summary>
+    /// A still whose structure already holds frame-outline findings is left alone, so each still is
+    /// enriched and swapped once.
+    /// </summary>
     public void Schedule(CaptureSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
+        if (snapshot.ContextMetadata?.Structure?.Sources.Any(source => string.Equals(
+                source.ProviderKey,
+                FrameOutlinePrototypeCaptureStructureMetadataService.ProviderKey,
+                StringComparison.OrdinalIgnoreCase)) == true)
+        {
+            return;
+        }
+
         _ = Task.Run(() => EnrichAsync(snapshot));
     }
 

@@ -6,7 +6,7 @@ namespace Dallario.Services;
 
 internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICaptureStructureMetadataEnricher
 {
-    private const string ProviderKey = "frame-outline-pipeline-prototype";
+    internal const string ProviderKey = "frame-outline-pipeline-prototype";
     private const string ProviderLabel = "Frame Outline Pipeline Prototype";
     private const string ProvenanceKind = "pixel-vision";
     private const string WindowsHwndTreeProviderKey = "windows-hwnd-tree";
