@@ -47,7 +47,7 @@ internal partial class ResidentRegionOverlayWindow : Window, IResidentRegionOver
         _snapshot = new GdiScreenCaptureBitmapProvider().CaptureBitmap(_virtualScreenBounds);
         _windowQuery = new Win32SmartTargetWindowQuery();
         _windowSource = new NativeScreenCaptureActiveWindowSource();
-        _topLevelWindows = _windowQuery.EnumerateTopLevelWindows().Where(IsSelectable).ToArray();
+        _topLevelWindows = _windowQuery.EnumerateTopLevelWindows().Where(HwndCaptureStructureMetadataService.IsFrameCandidate).ToArray();
         _controller = new OverlaySelectionSessionController(_precisionService, null, _interactionService);
 
         InitializeComponent();
@@ -293,7 +293,7 @@ internal partial class ResidentRegionOverlayWindow : Window, IResidentRegionOver
             }
 
             var child = GetChildWindows(window.Handle)
-                .Where(candidate => IsSelectable(candidate) && Contains(candidate.Bounds, screenPoint))
+                .Where(candidate => HwndCaptureStructureMetadataService.IsFrameCandidate(candidate) && Contains(candidate.Bounds, screenPoint))
                 .OrderBy(candidate => (long)candidate.Bounds.Width * candidate.Bounds.Height)
                 .FirstOrDefault();
             return child.Handle != 0
@@ -314,15 +314,6 @@ internal partial class ResidentRegionOverlayWindow : Window, IResidentRegionOver
 
         return children;
     }
-
-    private static bool IsSelectable(SmartTargetWindowInfo window) =>
-        window.IsVisible
-        && !window.IsMinimized
-        && !window.IsTransparent
-        && !window.IsCloaked
-        && !window.IsShellWindow
-        && window.Bounds.Width > 0
-        && window.Bounds.Height > 0;
 
     private static bool Contains(Int32Rect bounds, Point point) =>
         point.X >= bounds.X && point.X < bounds.X + bounds.Width

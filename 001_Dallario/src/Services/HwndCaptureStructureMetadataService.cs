@@ -277,7 +277,7 @@ internal sealed class HwndCaptureStructureMetadataService : ICaptureStructureMet
     /// <summary>
     /// Minimized, cloaked, transparent, shell and zero-size windows never produce frames.
     /// </summary>
-    private static bool IsFrameCandidate(SmartTargetWindowInfo window)
+    internal static bool IsFrameCandidate(SmartTargetWindowInfo window)
     {
         return window.Handle != nint.Zero
             && window.IsVisible
