@@ -407,8 +407,8 @@ public sealed class AnimatedGifExportService
     }
 
     /// <summary>
-    /// Scans for the graphic control extension signature: introducer 0x21, label 0xF9, block size
-    /// 4. The delay follows the packed byte at offsets 4–5, low byte first. The file is rewritten
+    /// Walks the GIF block structure to each graphic control extension: introducer 0x21, label 0xF9,
+    /// block size 4. The delay follows the packed byte at offsets 4–5, low byte first. The file is rewritten
     /// only when at least one block was found.
     /// </summary>
     private static void PatchGraphicControlDelays(string gifPath, ushort delayCentiseconds)
@@ -422,23 +422,53 @@ public sealed class AnimatedGifExportService
         var high = (byte)(delayCentiseconds >> 8);
         var patchedBlockCount = 0;
 
-        // The bound of length - 8 keeps every index up to index + 7 inside the array.
-        for (var index = 0; index <= bytes.Length - 8; index++)
+        // Walks the blocks from the first one, the loop extension, to the trailer.
+        var index = firstBlock;
+        while (index < bytes.Length && bytes[index] != 0x3B)
         {
-            if (bytes[index] != 0x21 || bytes[index + 1] != 0xF9 || bytes[index + 2] != 0x04)
+            if (bytes[index] == 0x21 && index + 1 < bytes.Length)
             {
-                continue;
-            }
+                if (bytes[index + 1] == 0xF9 && index + 5 < bytes.Length && bytes[index + 2] == 0x04)
+                {
+                    bytes[index + 4] = low;
+                    bytes[index + 5] = high;
+                    patchedBlockCount++;
+                }
 
-            bytes[index + 4] = low;
-            bytes[index + 5] = high;
-            patchedBlockCount++;
+                index = SkipSubBlocks(bytes, index + 2);
+            }
+            else if (bytes[index] == 0x2C && index + 9 < bytes.Length)
+            {
+                var packed = bytes[index + 9];
+                index += 10;
+                if ((packed & 0x80) != 0)
+                {
+                    index += 3 * (1 << ((packed & 0x07) + 1));
+                }
+
+                // Skips the LZW minimum code size byte, then the image data sub-blocks.
+                index = SkipSubBlocks(bytes, index + 1);
+            }
+            else
+            {
+                break;
+            }
         }
 
         if (patchedBlockCount > 0)
         {
             File.WriteAllBytes(gifPath, bytes);
         }
+    }
+
+    private static int SkipSubBlocks(byte[] bytes, int index)
+    {
+        while (index < bytes.Length && bytes[index] != 0)
+        {
+            index += bytes[index] + 1;
+        }
+
+        return index + 1;
     }
 
     private static void ReportProgress(
