@@ -97,7 +97,7 @@ internal static class AtomicLocalExportPublishService
 
     private static string CreateSiblingStagingPath(string targetPath, string infix)
     {
-        var parentDirectory = Path.GetDirectoryName(targetPath);
+        var parentDirectory = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(targetPath));
         var targetName = Path.GetFileName(Path.TrimEndingDirectorySeparator(targetPath));
         // A GUID in "N" form (32 hex digits) keeps concurrent exports of the same target from
         // colliding. For example, "report.png" becomes "report.png.partial-<32 hex>".
