@@ -68,7 +68,17 @@ public sealed class DesktopAuthLoopbackListenerLease : IDisposable, IAsyncDispos
         {
             using var client = await _listener.AcceptTcpClientAsync(timeoutCancellation.Token);
             using var stream = client.GetStream();
-            var requestLine = await ReadRequestLineAsync(stream, timeoutCancellation.Token);
+            string? requestLine;
+            try
+            {
+                requestLine = await ReadRequestLineAsync(stream, timeoutCancellation.Token);
+            }
+            catch (IOException)
+            {
+                // A connection that the browser resets before its request is skipped.
+                continue;
+            }
+
             if (string.IsNullOrWhiteSpace(requestLine))
             {
                 await WriteResponseAsync(stream, 400, "Bad Request", "Invalid loopback request.", timeoutCancellation.Token);
@@ -195,9 +205,16 @@ public sealed class DesktopAuthLoopbackListenerLease : IDisposable, IAsyncDispos
             CultureInfo.InvariantCulture,
             $"HTTP/1.1 {statusCode} {statusText}\r\nContent-Type: text/plain; charset=utf-8\r\nContent-Length: {responseBytes.Length}\r\nConnection: close\r\n\r\n");
         var payload = Encoding.ASCII.GetBytes(response);
-        await stream.WriteAsync(payload, cancellationToken);
-        await stream.WriteAsync(responseBytes, cancellationToken);
-        await stream.FlushAsync(cancellationToken);
+        // A browser that has already closed the socket gets no reply, and the wait goes on.
+        try
+        {
+            await stream.WriteAsync(payload, cancellationToken);
+            await stream.WriteAsync(responseBytes, cancellationToken);
+            await stream.FlushAsync(cancellationToken);
+        }
+        catch (IOException)
+        {
+        }
     }
 
     private static Dictionary<string, string> ParseQuery(string query)

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using Dallario.Models;
 using Dallario.Services;
 
@@ -59,5 +60,22 @@ public sealed class SignInTests
             await stub.StopAsync();
             Directory.Delete(settingsDirectory, recursive: true);
         }
+    }
+
+    [Fact]
+    public async Task A_connection_reset_before_its_request_is_skipped_and_the_callback_still_arrives()
+    {
+        await using var lease = new DesktopAuthLoopbackListenerService().Start();
+        var wait = lease.WaitForCallbackAsync(TimeSpan.FromSeconds(20));
+        using (var stray = new TcpClient())
+        {
+            await stray.ConnectAsync(lease.CallbackUri.Host, lease.CallbackUri.Port);
+            stray.LingerState = new LingerOption(true, 0);
+        }
+
+        using var browser = new HttpClient();
+        var reply = browser.GetAsync(new Uri(lease.CallbackUri, "?callback_code=code-1"));
+        Assert.Equal("code-1", (await wait).CallbackCode);
+        Assert.Equal(HttpStatusCode.OK, (await reply).StatusCode);
     }
 }
