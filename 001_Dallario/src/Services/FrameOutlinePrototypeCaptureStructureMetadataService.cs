@@ -338,9 +338,8 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
         }
 
         var detections = new List<DetectedTextBlock>();
-        // Both calls resolve the polarity from the scope, not from the name passed in, so they
-        // return the same blocks under different labels. Each block can therefore appear twice in
-        // the list before the Take.
+        // Each call looks for foreground of the polarity passed in, so the two passes can find
+        // different blocks, each labelled with the polarity that produced it.
         var darkOnLight = DetectTextBlocksForPolarity(
             buffer.Grayscale,
             buffer.Width,
@@ -384,11 +383,12 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
     {
         var scopeBounds = scope.Bounds;
         var threshold = ComputeOtsuThreshold(grayscale, imageWidth, scopeBounds.X, scopeBounds.Y, scopeBounds.Width, scopeBounds.Height);
-        if (!TryResolveForegroundPolarity(grayscale, imageWidth, scopeBounds.X, scopeBounds.Y, scopeBounds.Width, scopeBounds.Height, threshold, out var darkOnLight))
+        if (!TryResolveForegroundPolarity(grayscale, imageWidth, scopeBounds.X, scopeBounds.Y, scopeBounds.Width, scopeBounds.Height, threshold, out _))
         {
             return [];
         }
 
+        var darkOnLight = string.Equals(polarity, "dark-on-light", StringComparison.Ordinal);
         var rowCounts = new int[scopeBounds.Height];
         for (var y = 0; y < scopeBounds.Height; y++)
         {
@@ -982,7 +982,7 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
         // The image height is worked out from the grayscale length, which assumes one byte per
         // pixel and no row padding.
         var expanded = ExpandRect(rect, imageWidth, grayscale.Length / Math.Max(1, imageWidth), padding: 8);
-        if (expanded.Width <= rect.Width || expanded.Height <= rect.Height)
+        if (expanded.Width <= rect.Width && expanded.Height <= rect.Height)
         {
             return 0;
         }

@@ -307,9 +307,9 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
     private static float ComputeInnerOuterContrast(Mat gray, OpenCvSharp.Rect rect)
     {
         var expanded = ExpandRect(rect, gray.Width, gray.Height, padding: 8);
-        // Returns 0 when the region already fills the scope on one axis, because then there is no
+        // Returns 0 when the region already fills the scope on both axes, because then there is no
         // outer ring to compare against.
-        if (expanded.Width <= rect.Width || expanded.Height <= rect.Height)
+        if (expanded.Width <= rect.Width && expanded.Height <= rect.Height)
         {
             return 0f;
         }
