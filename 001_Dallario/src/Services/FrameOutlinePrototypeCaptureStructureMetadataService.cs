@@ -294,9 +294,9 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
         }
 
         // Adds 10 px of padding below the content and keeps the header height between 16 px and
-        // the candidate height. For example, content rows 4..20 give 17 + 10 = 27 px. The header
+        // the candidate height. For example, content rows 4..20 give 20 + 10 = 30 px. The header
         // always starts at the top of the scope, not at the first content row.
-        var contentHeight = Math.Clamp(lastForeground - firstForeground + 10, 16, candidateHeight);
+        var contentHeight = Math.Clamp(lastForeground + 10, 16, candidateHeight);
         // After the clamp, this can only be true when the candidate height itself is under 16.
         if (contentHeight < 16)
         {

@@ -555,9 +555,10 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
             return false;
         }
 
-        // Adds 10 pixels of margin to the text span and clamps to between 16 and the band height.
+        // Measures from the band top to the last text row, adds 10 pixels of margin and clamps to
+        // between 16 and the band height.
         // This makes the later height check true whenever the band is at least 16 rows.
-        var detectedHeight = Math.Clamp(lastLine - firstLine + 10, 16, maxHeaderHeight);
+        var detectedHeight = Math.Clamp(lastLine + 10, 16, maxHeaderHeight);
         if (detectedHeight < 16)
         {
             return false;
