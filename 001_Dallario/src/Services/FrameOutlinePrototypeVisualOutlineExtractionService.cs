@@ -1530,12 +1530,14 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
     {
         using Mat holeCandidate = new();
         Cv2.BitwiseNot(binaryMask, holeCandidate);
-        using Mat floodFilled = holeCandidate.Clone();
-        // The flood fill starts from the top-left corner of the inverted mask and blacks out the
-        // background reachable from there. What stays white are enclosed holes, and the OR fills
-        // them into the mask.
+        using Mat floodFilled = new();
+        Cv2.CopyMakeBorder(holeCandidate, floodFilled, 1, 1, 1, 1, BorderTypes.Constant, Scalar.White);
+        // The flood fill starts from the top-left corner of a one-pixel white border added around
+        // the inverted mask and blacks out the background reachable from there. What stays white
+        // are enclosed holes, and the OR fills them into the mask.
         Cv2.FloodFill(floodFilled, new Point(0, 0), Scalar.Black);
-        Cv2.BitwiseOr(binaryMask, floodFilled, binaryMask);
+        using Mat holes = new(floodFilled, new Rect(1, 1, binaryMask.Cols, binaryMask.Rows));
+        Cv2.BitwiseOr(binaryMask, holes, binaryMask);
     }
 
     private static void KeepLargestComponentMask(Mat binaryMask)
