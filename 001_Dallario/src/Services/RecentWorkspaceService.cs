@@ -25,25 +25,32 @@ namespace Dallario.Services
 
         public IReadOnlyList<RecentWorkspaceArtifact> Load(string? settingsDirectory = null)
         {
+            return LoadCore(settingsDirectory, throwOnError: false);
+        }
+
+        private IReadOnlyList<RecentWorkspaceArtifact> LoadCore(string? settingsDirectory, bool throwOnError)
+        {
             var filePath = GetSettingsFilePath(settingsDirectory);
             if (!File.Exists(filePath))
             {
                 return Array.Empty<RecentWorkspaceArtifact>();
             }
 
-            // Any read or parse failure yields an empty list. The next save then overwrites the
-            // unreadable file with only the newly tracked item.
+            // A file that is not a JSON list yields an empty list, and the next save replaces it.
+            // A read failure, such as a file that another process holds locked, yields an empty
+            // list too, unless throwOnError is set; then it is passed on so that no save
+            // overwrites the stored list.
             try
             {
                 var json = File.ReadAllText(filePath);
-                var dtos = JsonSerializer.Deserialize<List<RecentWorkspaceArtifactDto>>(json, SerializerOptions);
-                if (dtos is null || dtos.Count == 0)
+                var entries = JsonSerializer.Deserialize<List<JsonElement>>(json, SerializerOptions);
+                if (entries is null || entries.Count == 0)
                 {
                     return Array.Empty<RecentWorkspaceArtifact>();
                 }
 
-                return dtos
-                    .Select(MapDto)
+                return entries
+                    .Select(ParseEntry)
                     .Where(item => item is not null)
                     .Select(item => item!)
                     .OrderByDescending(item => item.IsPinned)
@@ -51,7 +58,7 @@ namespace Dallario.Services
                     .ThenBy(item => item.Path, StringComparer.OrdinalIgnoreCase)
                     .ToArray();
             }
-            catch
+            catch (Exception exception) when (!throwOnError || exception is JsonException)
             {
                 return Array.Empty<RecentWorkspaceArtifact>();
             }
@@ -70,7 +77,7 @@ namespace Dallario.Services
         public void TrackArtifact(string artifactPath, RecentWorkspaceArtifactKind kind, RecentWorkspaceArtifactMetadata? metadata, string? settingsDirectory = null)
         {
             var normalizedPath = NormalizeArtifactPath(artifactPath);
-            var existing = Load(settingsDirectory);
+            var existing = LoadCore(settingsDirectory, throwOnError: true);
             var items = existing.Where(item => !PathEquals(item.Path, normalizedPath)).ToList();
             // Pinned state is always carried over from the replaced entry. Its metadata is reused
             // only when the new metadata normalizes to null.
@@ -90,7 +97,7 @@ namespace Dallario.Services
             ArgumentNullException.ThrowIfNull(artifact);
 
             var normalizedPath = NormalizeArtifactPath(artifact.Path);
-            var items = Load(settingsDirectory)
+            var items = LoadCore(settingsDirectory, throwOnError: true)
                 .Where(item => !PathEquals(item.Path, normalizedPath))
                 .ToList();
 
@@ -111,7 +118,7 @@ namespace Dallario.Services
         public void SetPinned(string artifactPath, bool isPinned, string? settingsDirectory = null)
         {
             var normalizedPath = NormalizeArtifactPath(artifactPath);
-            var items = Load(settingsDirectory)
+            var items = LoadCore(settingsDirectory, throwOnError: true)
                 .Select(item => PathEquals(item.Path, normalizedPath)
                     ? item with { IsPinned = isPinned }
                     : item)
@@ -122,7 +129,7 @@ namespace Dallario.Services
         public void RemoveArtifact(string artifactPath, string? settingsDirectory = null)
         {
             var normalizedPath = NormalizeArtifactPath(artifactPath);
-            var items = Load(settingsDirectory)
+            var items = LoadCore(settingsDirectory, throwOnError: true)
                 .Where(item => !PathEquals(item.Path, normalizedPath))
                 .ToArray();
             Save(items, settingsDirectory);
@@ -194,6 +201,22 @@ namespace Dallario.Services
             Directory.CreateDirectory(directory);
             var json = JsonSerializer.Serialize(normalizedItems, SerializerOptions);
             File.WriteAllText(filePath, json);
+        }
+
+        /// <summary>
+        /// An entry that fails to parse, such as one holding a renamed enum member, is skipped on
+        /// its own, so the other entries are kept.
+        /// </summary>
+        private static RecentWorkspaceArtifact? ParseEntry(JsonElement entry)
+        {
+            try
+            {
+                return MapDto(entry.Deserialize<RecentWorkspaceArtifactDto>(SerializerOptions)!);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
         }
 
         private static RecentWorkspaceArtifact? MapDto(RecentWorkspaceArtifactDto dto)

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Dallario.Models;
 using Dallario.Services;
 
@@ -105,5 +106,18 @@ public sealed class RecentWorkspaceServiceTests : IDisposable
         var still = PathOf("capture.png");
         new RecentWorkspaceService().TrackArtifact(still, RecentWorkspaceArtifactKind.StillImage, _directory);
         Assert.Equal(new[] { still }, Reload().Select(item => item.Path));
+    }
+
+    [Fact]
+    public void An_entry_that_fails_to_parse_is_skipped_and_the_others_are_kept_on_the_next_track()
+    {
+        var kept = PathOf("kept.png");
+        File.WriteAllText(Path.Combine(_directory, "recent-workspace.json"), $$"""
+            [{ "Path": {{JsonSerializer.Serialize(kept)}}, "Kind": "StillImage" }, { "Path": "renamed.png", "Kind": "RenamedKind" }]
+            """);
+
+        var still = PathOf("capture.png");
+        new RecentWorkspaceService().TrackArtifact(still, RecentWorkspaceArtifactKind.StillImage, _directory);
+        Assert.Equal(new[] { still, kept }, Reload().Select(item => item.Path));
     }
 }
