@@ -180,13 +180,16 @@ public sealed class StillCaptureSessionPersistenceService
 
         var resolvedSessionDirectory = ResolveAndEnsureSessionDirectory(sessionDirectory);
 
-        _persistedCaptures.Clear();
+        var persistedEntries = new List<PersistedCaptureEntry>(historyToPersist.Length);
         foreach (var historySnapshot in historyToPersist)
         {
             // Every snapshot gets a freshly named copy, even one already on disk; the orphan sweep
             // then removes the old copies.
-            _persistedCaptures.Add(PersistSnapshotImage(historySnapshot, resolvedSessionDirectory));
+            persistedEntries.Add(PersistSnapshotImage(historySnapshot, resolvedSessionDirectory));
         }
+
+        _persistedCaptures.Clear();
+        _persistedCaptures.AddRange(persistedEntries);
 
         WriteManifestAtomically(resolvedSessionDirectory);
         DeleteOrphanedCaptureFiles(resolvedSessionDirectory, _persistedCaptures.Select(item => item.FileName));
