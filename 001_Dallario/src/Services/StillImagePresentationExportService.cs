@@ -89,13 +89,13 @@ public sealed class StillImagePresentationExportService
                 mediaRadius);
         }
 
-        // A non-positive DPI from the source falls back to 96, so the pixel size of the output
+        // Rendering at 96 DPI keeps one drawing unit per pixel, so the pixel size of the output
         // stays equal to outputWidth by outputHeight.
         RenderTargetBitmap bitmap = new RenderTargetBitmap(
             outputWidth,
             outputHeight,
-            source.DpiX <= 0 ? 96d : source.DpiX,
-            source.DpiY <= 0 ? 96d : source.DpiY,
+            96d,
+            96d,
             PixelFormats.Pbgra32);
         bitmap.Render(visual);
         // Freezing makes the bitmap read-only, so it can be handed to other threads.
