@@ -311,7 +311,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         Annotation.ContextualStyleStripSelectionScopeLabel = _selectedAnnotations.Count > 1
             ? $"Applies to {_selectedAnnotations.Count} selected objects"
             : string.Empty;
-        Annotation.ShowContextualStyleStrip = false;
+        Annotation.ShowContextualStyleStrip = true;
     }
 
     /// <summary>
