@@ -294,9 +294,10 @@ internal sealed class EditorLaunchWorkflowController
 
         _viewModel.ShellPresentation.IsHotkeyRegistered = false;
         // Falls back to a default text so CreateHotkeyUnavailableStatus, which rejects a null
-        // message, always gets text. A blank message that is not null still reaches it and throws.
-        _viewModel.ShellPresentation.HotkeyStatusMessage = message ??
-            "The capture host reported that the configured hotkey is unavailable.";
+        // or blank message, always gets text.
+        _viewModel.ShellPresentation.HotkeyStatusMessage = string.IsNullOrWhiteSpace(message)
+            ? "The capture host reported that the configured hotkey is unavailable."
+            : message;
         _viewModel.ShellPresentation.HasResolvedHotkeyStatus = true;
         _host.ApplyWorkflowStatus(CreateHotkeyUnavailableStatus(_viewModel.ShellPresentation.HotkeyStatusMessage));
     }
