@@ -167,8 +167,8 @@ internal sealed class EditorMotionController
 
     internal void OpenMotionExportPicker()
     {
-        // Only the picker checks for a running export. The direct export methods start a new
-        // export even while one is running.
+        // The picker checks for a running export before opening. ExportMotionAsync checks again
+        // so the direct export methods do not start a second export while one is running.
         if (IsMotionExportInProgress)
         {
             _host.ApplyWorkflowStatus(new WorkflowStatus("Pending", "A motion export is already in progress."));
@@ -232,6 +232,12 @@ internal sealed class EditorMotionController
     internal async Task ExportMotionAsync(MotionExportPreset preset, bool alwaysPromptForTarget = true, bool openPickerAfterExport = false)
     {
         ArgumentNullException.ThrowIfNull(preset);
+
+        if (IsMotionExportInProgress)
+        {
+            _host.ApplyWorkflowStatus(new WorkflowStatus("Pending", "A motion export is already in progress."));
+            return;
+        }
 
         if (!TryPrepareMotionExport(out var preparation, out var failureMessage))
         {
