@@ -330,7 +330,8 @@ internal sealed class EditorStillImageWorkflowController
             // Writes snapshot.Image directly, so host export rendering and annotations are never
             // included.
             _captureFileService.SaveAsPng(snapshot.Image, path);
-            _viewModel.Workspace.LastSavedFilePath = path;
+            // The raw file does not become the quick-save target, so a later quick save cannot
+            // overwrite it with the export rendering.
             _trackRecentWorkspaceArtifact(
                 path,
                 RecentWorkspaceArtifactKind.StillImage,
@@ -489,6 +490,12 @@ internal sealed class EditorStillImageWorkflowController
         // Peeks instead of popping, so a failed remove or reselect returns false and leaves both
         // stacks unchanged.
         var entry = _undoDerivedStillEdits.Peek();
+        // A prior snapshot that has left history cannot be reselected, so nothing is removed.
+        if (entry.PriorCurrentSnapshot is not null && !_captureSessionService.CaptureHistory.Contains(entry.PriorCurrentSnapshot))
+        {
+            return false;
+        }
+
         // False means the derived snapshot is no longer in history. The entry then stays on the
         // undo stack, but CanUndo will normally be false from then on.
         if (!_captureSessionService.Remove(entry.DerivedSnapshot))
@@ -496,8 +503,6 @@ internal sealed class EditorStillImageWorkflowController
             return false;
         }
 
-        // If reselection fails after the remove succeeded, the derived snapshot is already gone
-        // while the entry remains on the undo stack.
         if (entry.PriorCurrentSnapshot is not null && !_captureSessionService.TrySelectCapture(entry.PriorCurrentSnapshot))
         {
             return false;
