@@ -956,7 +956,7 @@ internal sealed class EditorSurfaceSelectionController : IEditorViewportSurfaceS
         }
 
         // Radius is at least one pixel, so a brush size of zero still paints.
-        var radius = Math.Max(1, Repair.BrushSize);
+        var radius = Math.Max(1, Repair.BrushSize / 2);
         StampBrushSegment(targetMask, startPoint, endPoint, radius);
         // In brush mode _selection mirrors the mask's bounding box. Code that only looks at
         // _selection therefore still sees a rectangle.
