@@ -2739,10 +2739,11 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
 
         // The unsaved count is taken before any removal, because removing items can change the
         // session state that the disposition reads.
-        var unsavedSelectionCount = selectedItems.Count(item =>
+        var unsavedSelectedItems = selectedItems.Where(item =>
             item.Kind == EditorCaptureHistoryStripItemKind.Still
             && item.Snapshot is not null
-            && GetCaptureHistoryRemovalDisposition(item.Snapshot).RequiresConfirmation);
+            && GetCaptureHistoryRemovalDisposition(item.Snapshot).RequiresConfirmation).ToHashSet();
+        var unsavedSelectionCount = unsavedSelectedItems.Count;
         if (unsavedSelectionCount > 0)
         {
             var confirmationMessage = unsavedSelectionCount == 1
@@ -2756,7 +2757,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         }
 
         _isBulkCaptureHistoryRemovalActive = true;
-        _skipBulkCaptureHistoryUnsavedConfirmation = unsavedSelectionCount > 0;
+        _skipBulkCaptureHistoryUnsavedConfirmation = true;
         var removedCount = 0;
         var removedStillCount = 0;
         var removedMotionCount = 0;
@@ -2765,9 +2766,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         {
             foreach (var item in selectedItems)
             {
-                if (item.Kind == EditorCaptureHistoryStripItemKind.Still
-                    && item.Snapshot is not null
-                    && GetCaptureHistoryRemovalDisposition(item.Snapshot).RequiresConfirmation)
+                if (unsavedSelectedItems.Contains(item))
                 {
                     discardedUnsavedCount++;
                 }
