@@ -30,12 +30,12 @@ private static bool TryFindNextHorizontalEdge(int currentY, IReadOnlyList<int> s
 /// <summary>
 /// A corner counts only where many pixels along the edge agree, not just a few samples. The
 /// vertical edge is checked over rows 0..currentY and the horizontal one over columns 0..currentX,
-/// so a short line elsewhere does not qualify. The horizontal result is y + 1, the first row below
-/// the edge.
+/// so a short line elsewhere does not qualify. The results are x + 1 and y + 1, the first column
+/// right of and the first row below each edge.
 /// </summary>
 private static bool TryFindTopLeftCorner(int currentX, int currentY, byte[] pixels, int stride, out int targetX, out int targetY) { targetX = currentX; targetY = currentY; if (currentX <= 0 || currentY <= 0) return false; int minimumVerticalEvidence = ResolveMinimumCornerEvidence(currentY), minimumHorizontalEvidence = ResolveMinimumCornerEvidence(currentX); bool foundX = false, foundY = false;
                 for (int x = currentX - 1; x >= 0; x--)
-                    if (CountStrongVerticalEdgeEvidence(x, x + 1, 0, currentY, pixels, stride) >= minimumVerticalEvidence) { targetX = x; foundX = true; break; }
+                    if (CountStrongVerticalEdgeEvidence(x, x + 1, 0, currentY, pixels, stride) >= minimumVerticalEvidence) { targetX = x + 1; foundX = true; break; }
                 for (int y = currentY - 1; y >= 0; y--)
                     if (CountStrongHorizontalEdgeEvidence(y, y + 1, 0, currentX, pixels, stride) >= minimumHorizontalEvidence) { targetY = y + 1; foundY = true; break; } return foundX && foundY; }
 /// <summary>
