@@ -53,10 +53,14 @@ public sealed class ResidentWarmStartLifecycleService
             preparationTask = RunScheduledPreparationAsync(prepareAsync, cancellationTokenSource, () =>
             {
                 // The cleanup runs only after the awaited preparation finishes; if prepareAsync
-                // completed synchronously, the task may not yet be stored, so Cleanup's reference
-                // checks leave the newer fields alone.
+                // completed synchronously, the task is not yet stored, so the fields stay unset below.
                 Cleanup(cancellationTokenSource, preparationTask!);
             });
+            if (preparationTask.IsCompleted)
+            {
+                return true;
+            }
+
             _preparationCts = cancellationTokenSource;
             _preparationTask = preparationTask;
             return true;
