@@ -247,10 +247,9 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
 
         var firstForeground = -1;
         var lastForeground = -1;
-        var darkRows = 0;
         // A row counts as content when at least 2% of the scope width, and never fewer than 8 px,
         // is foreground. For example, a 1200 px scope needs 24 px.
-        var minimumDarkRows = Math.Max(8, (int)Math.Round(scope.Width * 0.02));
+        var minimumForegroundPixelsPerRow = Math.Max(8, (int)Math.Round(scope.Width * 0.02));
         var consecutiveGapRows = 0;
         var maximumConsecutiveGapRows = 2;
 
@@ -266,7 +265,7 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
                 }
             }
 
-            if (rowForeground >= minimumDarkRows)
+            if (rowForeground >= minimumForegroundPixelsPerRow)
             {
                 if (firstForeground < 0)
                 {
@@ -1277,12 +1276,12 @@ internal sealed class FrameOutlinePrototypeCaptureStructureMetadataService : ICa
         var subFrame = isCandidateLarger ? existing : candidate;
         var areaRatio = Area(baseFrame.Bounds) / Math.Max(1f, Area(subFrame.Bounds));
 
-        var retain =
+        var rejectNestedPair =
             string.Equals(existing.Kind, candidate.Kind, StringComparison.OrdinalIgnoreCase) ||
             string.Equals(existing.Label, candidate.Label, StringComparison.OrdinalIgnoreCase) ||
             areaRatio <= 1.35f;
 
-        return !retain;
+        return !rejectNestedPair;
     }
 
     private static bool Contains(System.Windows.Int32Rect outer, System.Windows.Int32Rect inner)

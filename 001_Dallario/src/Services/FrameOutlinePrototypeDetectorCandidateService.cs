@@ -249,14 +249,14 @@ internal sealed class FrameOutlinePrototypeDetectorCandidateService
         var detectionCount = dimensions[2];
         // The class count comes from the tensor rather than from labels, so a model with more
         // classes than labels still decodes and the extra classes get "class-N" names.
-        var channelCount = dimensions[1] - 4;
+        var classCount = dimensions[1] - 4;
         var candidates = new List<DetectorCandidate>(detectionCount / 4);
 
         for (var detectionIndex = 0; detectionIndex < detectionCount; detectionIndex++)
         {
             var bestScore = float.MinValue;
             var bestClassIndex = 0;
-            for (var classIndex = 0; classIndex < channelCount; classIndex++)
+            for (var classIndex = 0; classIndex < classCount; classIndex++)
             {
                 // The output is laid out channel-major as [1, 4 + classes, detections]: rows 0-3
                 // hold centre x, centre y, width and height, and each later row holds one class

@@ -649,14 +649,14 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
 
                 var widthRatio = rect.Width / (float)scopeRect.Width;
                 var heightRatio = rect.Height / (float)scopeRect.Height;
-                var rectFill = rect.Width / (float)Math.Max(1, rect.Height);
+                var aspectRatio = rect.Width / (float)Math.Max(1, rect.Height);
                 var rectangularity = (float)(Cv2.ContourArea(contour) / Math.Max(1d, rect.Width * rect.Height));
                 // Keeps wide, short blobs that are 3–20% of the scope height and at least 1.3
                 // times as wide as they are tall.
                 if (widthRatio < 0.10f
                     || heightRatio < 0.03f
                     || heightRatio > 0.2f
-                    || rectFill < 1.3f
+                    || aspectRatio < 1.3f
                     || rectangularity < 0.08f)
                 {
                     continue;
@@ -676,12 +676,12 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
                     verticalPadding: 4);
                 var widthRatio = paddedBounds.Width / (float)scopeRect.Width;
                 var heightRatio = paddedBounds.Height / (float)scopeRect.Height;
-                var fillRatio = paddedBounds.Width / (float)Math.Max(1, paddedBounds.Height);
+                var aspectRatio = paddedBounds.Width / (float)Math.Max(1, paddedBounds.Height);
                 var densityRatio = cluster.TotalArea / Math.Max(1f, paddedBounds.Width * paddedBounds.Height);
                 if (widthRatio < 0.085f
                     || heightRatio < 0.045f
                     || heightRatio > 0.86f
-                    || fillRatio < 0.45f
+                    || aspectRatio < 0.45f
                     || densityRatio < 0.08f)
                 {
                     continue;
@@ -872,10 +872,10 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
         using var hsv = new Mat();
         Cv2.CvtColor(region, hsv, ColorConversionCodes.BGR2HSV);
 
-        using var bright = new Mat();
+        using var nonWhite = new Mat();
         // Foreground is every pixel with gray below 245 or HSV saturation of at least 20.
         // Near-white, unsaturated pixels count as background.
-        Cv2.Threshold(gray, bright, 244, 255, ThresholdTypes.BinaryInv);
+        Cv2.Threshold(gray, nonWhite, 244, 255, ThresholdTypes.BinaryInv);
         using var saturated = new Mat();
         Cv2.InRange(
             hsv,
@@ -884,7 +884,7 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
             saturated);
 
         using var foreground = new Mat();
-        Cv2.BitwiseOr(bright, saturated, foreground);
+        Cv2.BitwiseOr(nonWhite, saturated, foreground);
         using var openKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(3, 3));
         Cv2.MorphologyEx(foreground, foreground, MorphTypes.Open, openKernel, iterations: 1);
         using var closeKernel = Cv2.GetStructuringElement(MorphShapes.Rect, new OpenCvSharp.Size(5, 5));

@@ -155,13 +155,13 @@ internal sealed partial class FrameOutlinePrototypeVisualFrameExtractionService
         // The existing frame is re-scored against the extent of the two boxes rather than the
         // image. Its score is therefore not on the same scale as incomingScore.
         var existingScore = EvaluateCandidate(existing, extentWidth, extentHeight);
-        var score = incomingScore - (existingScore?.SelectionScore ?? 0d);
+        var scoreDelta = incomingScore - (existingScore?.SelectionScore ?? 0d);
         // A wider text block wins when it is at least 1.35 times as wide, keeps at least 90% of
         // the height, and its score is at most 0.1 lower.
         return incomingWideningRatio >= 1.35f
             && incomingHeightRatio >= 0.9f
             && incomingAspectRatio >= existingAspectRatio + 0.4f
-            && score >= -0.1f;
+            && scoreDelta >= -0.1f;
     }
 
     private static bool AreEqualBounds(Int32Rect left, Int32Rect right)

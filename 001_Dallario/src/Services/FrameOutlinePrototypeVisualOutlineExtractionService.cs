@@ -308,7 +308,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
             ContourAreaRatioToCrop: contourArea / Math.Max(1d, (double)cropPlan.CropRect.Width * cropPlan.CropRect.Height),
             ContourCropEdgeTouchCount: CountTouchedCropEdges(localRect, cropPlan.CropRect.Width, cropPlan.CropRect.Height),
             UsedFallbackBox: false,
-            TotalProcessingMilliseconds: 0d);
+            PointCountCost: 0d);
 
         return new VisualOutlineBackendEvaluation(FrameBoxBackend, metrics, absolutePoints, Accepted: true);
     }
@@ -414,7 +414,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
         double threshold = bestDistance + 0.03d;
         return accepted
             .Where(evaluation => evaluation.QualityDistance <= threshold)
-            .OrderBy(evaluation => evaluation.Metrics.TotalProcessingMilliseconds)
+            .OrderBy(evaluation => evaluation.Metrics.PointCountCost)
             .ThenBy(evaluation => evaluation.QualityDistance)
             .First();
     }
@@ -589,10 +589,10 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
         int borderThickness = Math.Min(4, Math.Min(crop.Rows / 8, crop.Cols / 8));
         if (borderThickness > 0)
         {
-            grabCutMask.RowRange(0, borderThickness).SetTo(Scalar.All(0));
-            grabCutMask.RowRange(crop.Rows - borderThickness, crop.Rows).SetTo(Scalar.All(0));
-            grabCutMask.ColRange(0, borderThickness).SetTo(Scalar.All(0));
-            grabCutMask.ColRange(crop.Cols - borderThickness, crop.Cols).SetTo(Scalar.All(0));
+            grabCutMask.RowRange(0, borderThickness).SetTo(Scalar.All(GrabCutBackground));
+            grabCutMask.RowRange(crop.Rows - borderThickness, crop.Rows).SetTo(Scalar.All(GrabCutBackground));
+            grabCutMask.ColRange(0, borderThickness).SetTo(Scalar.All(GrabCutBackground));
+            grabCutMask.ColRange(crop.Cols - borderThickness, crop.Cols).SetTo(Scalar.All(GrabCutBackground));
         }
 
         using Mat bgModel = new(1, 65, MatType.CV_64FC1, Scalar.All(0));
@@ -640,8 +640,8 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
         using Mat edgeMask = BuildEdgeMask(smoothGray);
         using Mat backgroundConnectedStrictMask = BuildBackgroundConnectedForegroundMask(crop, localBox, edgeMask, toleranceScale: 1.0d);
         using Mat backgroundConnectedRelaxedMask = BuildBackgroundConnectedForegroundMask(crop, localBox, edgeMask, toleranceScale: 1.45d);
-        using Mat marginMask = BuildThresholdMask(grayCrop, ThresholdTypes.Otsu);
-        using Mat invertedMarginMask = BuildThresholdMask(grayCrop, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
+        using Mat otsuBrightMask = BuildThresholdMask(grayCrop, ThresholdTypes.Otsu);
+        using Mat otsuDarkMask = BuildThresholdMask(grayCrop, ThresholdTypes.BinaryInv | ThresholdTypes.Otsu);
 
         List<BoxGuidedMaskCandidate> candidates = new();
         try
@@ -671,7 +671,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
                 localBox,
                 candidates);
             CollectCandidates(
-                marginMask,
+                otsuBrightMask,
                 edgeMask,
                 source: "otsu-bright-region",
                 cropWidth: crop.Width,
@@ -679,7 +679,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
                 localBox,
                 candidates);
             CollectCandidates(
-                invertedMarginMask,
+                otsuDarkMask,
                 edgeMask,
                 source: "otsu-dark-region",
                 cropWidth: crop.Width,
@@ -746,7 +746,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
         Mat fallbackMask = new(cropHeight, cropWidth, MatType.CV_8UC1, Scalar.Black);
         Cv2.Rectangle(fallbackMask, localBox.ToRect(), Scalar.White, thickness: -1, lineType: LineTypes.AntiAlias);
 
-        double maskCoverage = ((double)localBox.Width * localBox.Height) / Math.Max(1d, (double)cropWidth * cropHeight);
+        double boxAreaRatioToCrop = ((double)localBox.Width * localBox.Height) / Math.Max(1d, (double)cropWidth * cropHeight);
         BoxGuidedMaskCandidateQuality quality = new(
             Source: "fallback-box",
             Score: 0d,
@@ -755,7 +755,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
             BoundingBoxIoU: 1d,
             BoundingBoxCoverage: 1d,
             BoundingBoxAreaRatioToInputBox: 1d,
-            BoundingBoxAreaRatioToCrop: maskCoverage,
+            BoundingBoxAreaRatioToCrop: boxAreaRatioToCrop,
             EdgeSupport: 0d,
             CropEdgeTouchCount: CountTouchedCropEdges(localBox.ToRect(), cropWidth, cropHeight),
             ContainsInputCenter: true,
@@ -858,7 +858,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
             ContourAreaRatioToCrop: outlineAreaRatioToCrop,
             ContourCropEdgeTouchCount: CountTouchedCropEdges(outlineRect, cropWidth, cropHeight),
             UsedFallbackBox: usedFallbackBox,
-            TotalProcessingMilliseconds: Math.Max(0.1d, points.Count * 0.02d));
+            PointCountCost: Math.Max(0.1d, points.Count * 0.02d));
     }
 
     private static IReadOnlyList<CaptureOutlinePoint> BuildRectangleOutline(OutlineBox box)
@@ -1042,9 +1042,9 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
             Cv2.MorphologyEx(similarityMask, similarityMask, MorphTypes.Close, closeKernel);
         }
 
-        using Mat retainedInside = RetainEdgeConnectedComponents(similarityMask);
+        using Mat edgeConnectedBackground = RetainEdgeConnectedComponents(similarityMask);
         Mat foregroundMask = new();
-        Cv2.BitwiseNot(retainedInside, foregroundMask);
+        Cv2.BitwiseNot(edgeConnectedBackground, foregroundMask);
         RetainBestForegroundComponent(foregroundMask, localBox);
         return foregroundMask;
     }
@@ -1137,9 +1137,9 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
 
             double boundingBoxFillRatio = contourAreaPixels / Math.Max(1d, (double)bounds.Width * bounds.Height);
             // This term is 1 when the contour area equals the box area and falls to 0 at a
-            // difference of 100% or more. Despite its name it is added as a bonus.
-            double coverageDeltaPenalty = Math.Max(0d, 1d - Math.Min(Math.Abs(1d - boundingBoxAreaRatioToInputBox), 1d));
-            double tightnessBonus = boundingBoxAreaRatioToCrop > 0.97d
+            // difference of 100% or more.
+            double areaMatchBonus = Math.Max(0d, 1d - Math.Min(Math.Abs(1d - boundingBoxAreaRatioToInputBox), 1d));
+            double cropFillPenalty = boundingBoxAreaRatioToCrop > 0.97d
                 ? 1.5d
                 : boundingBoxAreaRatioToCrop > 0.9d
                     ? 0.8d
@@ -1159,8 +1159,8 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
                 _ => 0d,
             };
 
-            // Weighted sum in which coverage of the input box counts most. tightnessBonus is
-            // subtracted despite its name, so a contour filling more than 90% of the crop loses
+            // Weighted sum in which coverage of the input box counts most. cropFillPenalty is
+            // subtracted, so a contour filling more than 90% of the crop loses
             // 0.8, and more than 97% loses 1.5. Example: maskCoverage 0.9, maskIoU 0.8, bbox
             // coverage 0.95, bbox IoU 0.85, area ratio 1.0, edgeSupport 0.3, fill 0.8, centre
             // inside, no edge touches, under 90% of crop gives
@@ -1170,12 +1170,12 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
                 (maskIoU * 1.4d) +
                 (boundingBoxCoverage * 0.7d) +
                 (boundingBoxIoU * 0.5d) +
-                (coverageDeltaPenalty * 0.8d) +
+                (areaMatchBonus * 0.8d) +
                 (edgeSupport * 0.6d) +
                 (boundingBoxFillRatio * 0.4d) +
                 (containsInputCenter ? 0.4d : 0d) -
                 edgeTouchPenalty -
-                tightnessBonus -
+                cropFillPenalty -
                 areaRatioPenalty;
 
             candidates.Add(new BoxGuidedMaskCandidate(
@@ -1772,7 +1772,7 @@ internal sealed class FrameOutlinePrototypeVisualOutlineExtractionService
         double ContourAreaRatioToCrop,
         int ContourCropEdgeTouchCount,
         bool UsedFallbackBox,
-        double TotalProcessingMilliseconds);
+        double PointCountCost);
 
     private sealed record VisualOutlineBackendEvaluation(
         string Backend,
