@@ -1,14 +1,6 @@
-using System.Windows.Threading;
 using Dallario.Models;
-using Dallario.Editor.Controls;
 
 namespace Dallario;
-
-internal enum EditorCaptureHistoryStripItemKind
-{
-    Still,
-    Motion
-}
 
 /// <summary>
 /// Host calls for the desktop settings dialog; the dialog result is nullable as in WPF, where null
