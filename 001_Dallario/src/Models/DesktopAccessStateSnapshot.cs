@@ -1,10 +1,5 @@
 namespace Dallario.Models;
 
-public sealed record CaptureWindowContext(
-    string? Title,
-    string? ProcessName,
-    string? ClassName);
-
 /// <summary>
 /// The app's current screen-access status with the text and primary action to show for it.
 /// </summary>
