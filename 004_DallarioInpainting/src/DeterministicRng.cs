@@ -16,9 +16,9 @@ internal sealed class DeterministicRng
     {
         // Negative seeds fold onto their absolute value, so seed and -seed give the same sequence;
         // int.MinValue negates to itself and becomes 2^63 through the cast.
-        ulong lane = unchecked((ulong)(seed >= 0 ? seed : -seed));
+        ulong seedMagnitude = unchecked((ulong)(seed >= 0 ? seed : -seed));
         // Multiply-add spreads small seeds across all 64 bits, so seeds 0 and 1 start far apart.
-        _state = lane * 0xBF58476D1CE4E5B9UL + 0x94D049BB133111EBUL;
+        _state = seedMagnitude * 0xBF58476D1CE4E5B9UL + 0x94D049BB133111EBUL;
 
         // Ensure state is never zero (XorShift requires non-zero).
         if (_state == 0) _state = 0x1234_5678_9ABC_DEF0UL;

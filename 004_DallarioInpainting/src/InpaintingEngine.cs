@@ -113,8 +113,8 @@ public sealed class InpaintingEngine
             sourceOf[p.Y, p.X] = source;
         }
 
-        // This is the number of targets, used as the scale for the progress fraction.
-        int totalImprovements = orderedTargets.Length;
+        // The number of targets is the scale for the progress fraction.
+        int targetCount = orderedTargets.Length;
         int baseSeed = parameters.Seed ^ unchecked((int)0xCAFE_BABE);
 
         // ---- Parallelism setup -------------------------------------------------------
@@ -164,10 +164,10 @@ public sealed class InpaintingEngine
                                 return null!;
                             }
 
-                            int totalTarget = parameters.MaxPasses * totalImprovements;
+                            int totalTarget = parameters.MaxPasses * targetCount;
                             // Example: 5 passes, 1000 targets, pass 2, k 500 gives 2500*100/5000 =
                             // 50; the product can overflow int on very large targets.
-                            int currentProgress = ((pass * totalImprovements) + k) * 100 / totalTarget;
+                            int currentProgress = ((pass * targetCount) + k) * 100 / totalTarget;
                             // The result is capped at 99 so that 100 is sent only once the result
                             // is built.
                             progressCallback?.Invoke(Math.Min(currentProgress, 99));

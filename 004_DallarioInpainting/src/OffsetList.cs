@@ -14,15 +14,15 @@ internal static class OffsetList
 		}
 
 		List<(int Dx, int Dy, int DistSq)> offsets = [];
-		for (int ring = -radius; ring <= radius; ring++)
+		for (int dy = -radius; dy <= radius; dy++)
 		{
 			for (int dx = -radius; dx <= radius; dx++)
 			{
-				if (dx == 0 && ring == 0)
+				if (dx == 0 && dy == 0)
 				{
 					continue;
 				}
-				offsets.Add((dx, ring, (dx * dx) + (ring * ring)));
+				offsets.Add((dx, dy, (dx * dx) + (dy * dy)));
 			}
 		}
 

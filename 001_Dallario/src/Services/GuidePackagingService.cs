@@ -414,12 +414,12 @@ public sealed class GuidePackagingService
             : new PngBitmapEncoder();
 
         encoder.Frames.Add(BitmapFrame.Create(preparedImage.Image));
-        using var pngStream = new MemoryStream();
-        encoder.Save(pngStream);
-        var mimeType = preparedImage.ShouldUseJpeg ? "jpeg" : "png";
+        using var imageStream = new MemoryStream();
+        encoder.Save(imageStream);
+        var mimeSubtype = preparedImage.ShouldUseJpeg ? "jpeg" : "png";
         // The MIME subtype must follow the same flag that picked the encoder, or browsers would be
         // told the wrong format for the bytes.
-        return $"data:image/{mimeType};base64,{Convert.ToBase64String(pngStream.ToArray())}";
+        return $"data:image/{mimeSubtype};base64,{Convert.ToBase64String(imageStream.ToArray())}";
     }
 
     /// <summary>

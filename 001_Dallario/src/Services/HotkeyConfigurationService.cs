@@ -134,7 +134,7 @@ public sealed class HotkeyConfigurationService
     private static string FormatKey(Key key) => key switch
     {
         Key.PrintScreen => "PrintScreen",
-        >= Key.D0 and <= Key.D9 => ((int)(key - Key.D0)).ToString(System.Globalization.CultureInfo.InvariantCulture),
+        >= Key.D0 and <= Key.D9 => (key - Key.D0).ToString(System.Globalization.CultureInfo.InvariantCulture),
         _ => key.ToString()
     };
 

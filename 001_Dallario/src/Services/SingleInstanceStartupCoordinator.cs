@@ -89,8 +89,8 @@ public sealed class SingleInstanceStartupCoordinator
 
         // A polite shutdown request comes first. Force termination is reached only after that
         // request is refused or the wait for ownership times out.
-        var shutdownRequest = await _requestPrimaryShutdownAsync();
-        if (shutdownRequest.Status == SingleInstanceDispatchStatus.ShutdownAccepted)
+        var shutdownResult = await _requestPrimaryShutdownAsync();
+        if (shutdownResult.Status == SingleInstanceDispatchStatus.ShutdownAccepted)
         {
             if (await _waitForPrimaryOwnershipAsync(primaryTakeoverTimeout))
             {
@@ -102,7 +102,7 @@ public sealed class SingleInstanceStartupCoordinator
         }
         else
         {
-            _logError($"{_hostDisplayName} could not request shutdown of the {_existingPrimaryDisplayName} before takeover. DispatchStatus={shutdownRequest.Status}.");
+            _logError($"{_hostDisplayName} could not request shutdown of the {_existingPrimaryDisplayName} before takeover. DispatchStatus={shutdownResult.Status}.");
         }
 
         // The original dispatch result is passed on, so an IncompatiblePeer status can still

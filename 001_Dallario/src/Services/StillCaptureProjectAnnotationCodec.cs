@@ -316,16 +316,16 @@ internal static class StillCaptureProjectAnnotationCodec
                         continue;
 
                     case "redaction"
-                        when annotation.Left is double redLeft &&
-                             annotation.Top is double redTop &&
-                             annotation.Width is double redWidth &&
-                             annotation.Height is double redHeight:
+                        when annotation.Left is double redactionLeft &&
+                             annotation.Top is double redactionTop &&
+                             annotation.Width is double redactionWidth &&
+                             annotation.Height is double redactionHeight:
                         restored.Add(new RedactionAnnotation(
                             style,
-                            redLeft,
-                            redTop,
-                            redWidth,
-                            redHeight,
+                            redactionLeft,
+                            redactionTop,
+                            redactionWidth,
+                            redactionHeight,
                             annotation.PixelBlockSize ?? 10));
                         // Older or hand-edited entries may have no block size, so 10 is used as
                         // the default.

@@ -159,14 +159,14 @@ public sealed class TicketPackExportService
         // timestamps in one pack match.
         entry.LastWriteTime = exportedAt;
 
-        using var image_memory = new MemoryStream();
-        _captureFileService.SaveAsPng(image, image_memory);
+        using var pngBuffer = new MemoryStream();
+        _captureFileService.SaveAsPng(image, pngBuffer);
         // SaveAsPng leaves the position at the end of the buffer; without rewinding, CopyTo would
         // copy nothing and the entry would be empty.
-        image_memory.Position = 0;
+        pngBuffer.Position = 0;
 
         using var destination = entry.Open();
-        image_memory.CopyTo(destination);
+        pngBuffer.CopyTo(destination);
     }
 
     private static void AddTextEntry(ZipArchive archive, string entryPath, string content, DateTimeOffset exportedAt)

@@ -399,13 +399,13 @@ public sealed class EditorAnnotationViewModel : INotifyPropertyChanged
         {
             // A null list becomes the shared empty array, so SelectedAnnotations and its Count are
             // never null for bindings or for the count below.
-            var value2 = value ?? Array.Empty<AnnotationElement>();
-            if (!SetField(ref _selectedAnnotations, value2))
+            var selection = value ?? Array.Empty<AnnotationElement>();
+            if (!SetField(ref _selectedAnnotations, selection))
             {
                 return;
             }
 
-            var count = value2.Count;
+            var count = selection.Count;
             // The count is compared on its own because a new list with the same length is still a
             // new reference. For example, swapping which two items are selected does not re-raise
             // SelectedAnnotationCount or HasMultipleSelectedAnnotations.
@@ -422,7 +422,7 @@ public sealed class EditorAnnotationViewModel : INotifyPropertyChanged
             // which uses the list length.
             _selectedAnnotationLookup = count == 0
                 ? EmptySelectedAnnotationLookup
-                : new HashSet<AnnotationElement>(value2);
+                : new HashSet<AnnotationElement>(selection);
             // This property has no setter, so its change has to be raised here by hand. Otherwise
             // bindings would keep the old set.
             OnPropertyChanged(nameof(SelectedAnnotationLookup));
