@@ -4,12 +4,8 @@ using System.ComponentModel;
 using System.Linq;
 using Dallario.Models;
 using Dallario.ViewModels;
-using DallarioMediaBrush = System.Windows.Media.Brush;
-using DallarioMediaBrushes = System.Windows.Media.Brushes;
-using DallarioMediaColor = System.Windows.Media.Color;
-using DallarioMediaColors = System.Windows.Media.Colors;
-using DallarioMediaColorConverter = System.Windows.Media.ColorConverter;
-using DallarioMediaSolidColorBrush = System.Windows.Media.SolidColorBrush;
+using WpfColors = System.Windows.Media.Colors;
+using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 
 namespace Dallario;
 
@@ -61,10 +57,10 @@ internal sealed partial class EditorAnnotationController : Dallario.Editor.Contr
     /// These four brushes are handed to the command bar once in the constructor. Later colour edits
     /// change these same instances, so they must stay mutable and must not be replaced.
     /// </summary>
-    private readonly DallarioMediaSolidColorBrush _customStyleStrokePreviewBrush = CreateMutableBrush(DallarioMediaColors.White);
-    private readonly DallarioMediaSolidColorBrush _customStyleFillPreviewBrush = CreateMutableBrush(DallarioMediaColors.Transparent);
-    private readonly DallarioMediaSolidColorBrush _annotationAppearanceStrokePreviewBrush = CreateMutableBrush(DallarioMediaColors.White);
-    private readonly DallarioMediaSolidColorBrush _annotationAppearanceFillPreviewBrush = CreateMutableBrush(DallarioMediaColors.Transparent);
+    private readonly WpfSolidColorBrush _customStyleStrokePreviewBrush = CreateMutableBrush(WpfColors.White);
+    private readonly WpfSolidColorBrush _customStyleFillPreviewBrush = CreateMutableBrush(WpfColors.Transparent);
+    private readonly WpfSolidColorBrush _annotationAppearanceStrokePreviewBrush = CreateMutableBrush(WpfColors.White);
+    private readonly WpfSolidColorBrush _annotationAppearanceFillPreviewBrush = CreateMutableBrush(WpfColors.Transparent);
     private readonly string? _customAnnotationStyleDirectoryOverride;
 
     private bool _suppressAnnotationStyleFamilySelectionHandling;

@@ -2,7 +2,6 @@ using System.Windows;
 using Dallario.Models;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using MediaFormats = System.Windows.Media.Imaging;
 
 namespace Dallario;
 

@@ -1,6 +1,6 @@
 using System.Windows;
 using Microsoft.Win32;
-using MediaFormats = System.Windows.Media.Imaging;
+using WpfImaging = System.Windows.Media.Imaging;
 using Dallario.Models;
 
 namespace Dallario;
@@ -22,7 +22,7 @@ internal interface IEditorStillImageWorkflowControllerHost
     void ActivateEditorWindow();
     void ApplyWorkflowStatus(WorkflowStatus status);
     void ClearMotionSessionHistory();
-    MediaFormats.BitmapSource CreateExportImage(CaptureSnapshot snapshot);
+    WpfImaging.BitmapSource CreateExportImage(CaptureSnapshot snapshot);
     bool? ShowSaveFileDialog(SaveFileDialog dialog);
     bool? ShowOpenFileDialog(OpenFileDialog dialog);
     MessageBoxResult ShowMessageBox(string message, string title, MessageBoxButton buttons, MessageBoxImage icon);

@@ -10,15 +10,15 @@ using Dallario.Models;
 using Dallario.Services;
 using Dallario.ViewModels;
 using CaptureMode = Dallario.Models.CaptureMode;
-using DallarioBitmapSource = System.Windows.Media.Imaging.BitmapSource;
-using DallarioColor = System.Windows.Media.Color;
-using DallarioVector = System.Windows.Vector;
-using DallarioPoint = System.Windows.Point;
-using DallarioMessageBoxButton = System.Windows.MessageBoxButton;
-using DallarioMessageBoxImage = System.Windows.MessageBoxImage;
-using DallarioMessageBoxResult = System.Windows.MessageBoxResult;
-using WpfColorDialog = System.Windows.Forms.ColorDialog;
-using WpfDialogResult = System.Windows.Forms.DialogResult;
+using WpfBitmapSource = System.Windows.Media.Imaging.BitmapSource;
+using WpfColor = System.Windows.Media.Color;
+using WpfVector = System.Windows.Vector;
+using WpfPoint = System.Windows.Point;
+using WpfMessageBoxButton = System.Windows.MessageBoxButton;
+using WpfMessageBoxImage = System.Windows.MessageBoxImage;
+using WpfMessageBoxResult = System.Windows.MessageBoxResult;
+using WinFormsColorDialog = System.Windows.Forms.ColorDialog;
+using WinFormsDialogResult = System.Windows.Forms.DialogResult;
 
 namespace Dallario;
 
@@ -72,11 +72,11 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private readonly HostProcessClientService _controlHostClient;
     private readonly Func<SaveFileDialog, Window?, bool?> _showSaveFileDialog;
     private readonly Func<OpenFileDialog, Window?, bool?> _showOpenFileDialog;
-    private readonly Func<Window?, string, string, DallarioMessageBoxButton, DallarioMessageBoxImage, DallarioMessageBoxResult> _showMessageBox;
-    private readonly Func<MouseEventArgs, IInputElement, DallarioPoint> _resolveMousePosition;
-    private readonly Func<DallarioBitmapSource, Task<OcrExtractionResult>> _extractTextAsync;
-    private readonly Func<IReadOnlyList<DallarioBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<AnimatedGifExportResult>> _exportGifAsync;
-    private readonly Func<IReadOnlyList<DallarioBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<MotionMp4ExportResult>> _exportMp4FramesAsync;
+    private readonly Func<Window?, string, string, WpfMessageBoxButton, WpfMessageBoxImage, WpfMessageBoxResult> _showMessageBox;
+    private readonly Func<MouseEventArgs, IInputElement, WpfPoint> _resolveMousePosition;
+    private readonly Func<WpfBitmapSource, Task<OcrExtractionResult>> _extractTextAsync;
+    private readonly Func<IReadOnlyList<WpfBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<AnimatedGifExportResult>> _exportGifAsync;
+    private readonly Func<IReadOnlyList<WpfBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<MotionMp4ExportResult>> _exportMp4FramesAsync;
     private readonly Func<MotionCaptureSession, string, int, IProgress<MotionExportProgress>?, CancellationToken, Task<MotionMp4ExportResult>> _exportActiveMp4Async;
     private readonly Func<Window, bool?> _showDesktopSettingsDialog;
     private readonly Func<Window?, string, string?> _showColorPicker;
@@ -157,12 +157,12 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         string? stillSessionDirectoryOverride = null,
         Func<SaveFileDialog, Window?, bool?>? showSaveFileDialog = null,
         Func<OpenFileDialog, Window?, bool?>? showOpenFileDialog = null,
-        Func<Window?, string, string, DallarioMessageBoxButton, DallarioMessageBoxImage, DallarioMessageBoxResult>? showMessageBox = null,
-        Func<DallarioBitmapSource, Task<OcrExtractionResult>>? extractTextAsync = null,
-        Func<IReadOnlyList<DallarioBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<AnimatedGifExportResult>>? exportGifAsync = null,
-        Func<IReadOnlyList<DallarioBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<MotionMp4ExportResult>>? exportMp4FramesAsync = null,
+        Func<Window?, string, string, WpfMessageBoxButton, WpfMessageBoxImage, WpfMessageBoxResult>? showMessageBox = null,
+        Func<WpfBitmapSource, Task<OcrExtractionResult>>? extractTextAsync = null,
+        Func<IReadOnlyList<WpfBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<AnimatedGifExportResult>>? exportGifAsync = null,
+        Func<IReadOnlyList<WpfBitmapSource>, string, int, int, IProgress<MotionExportProgress>?, CancellationToken, Task<MotionMp4ExportResult>>? exportMp4FramesAsync = null,
         Func<MotionCaptureSession, string, int, IProgress<MotionExportProgress>?, CancellationToken, Task<MotionMp4ExportResult>>? exportActiveMp4Async = null,
-        Func<MouseEventArgs, IInputElement, DallarioPoint>? resolveMousePosition = null,
+        Func<MouseEventArgs, IInputElement, WpfPoint>? resolveMousePosition = null,
         MotionMp4ExportService? motionMp4ExportService = null,
         string? customAnnotationStyleDirectoryOverride = null,
         string? editorWindowPlacementDirectoryOverride = null,
@@ -775,7 +775,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     /// </summary>
     private string? ShowColorPickerCore(Window? owner, string initialHex)
     {
-        using var colorDialog = new WpfColorDialog
+        using var colorDialog = new WinFormsColorDialog
         {
             AnyColor = true,
             AllowFullOpen = true,
@@ -796,12 +796,12 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             ? colorDialog.ShowDialog(new Win32WindowHandle(owner))
             : colorDialog.ShowDialog();
         // Any result other than OK counts as cancellation and gives null.
-        if (dialogResult != WpfDialogResult.OK)
+        if (dialogResult != WinFormsDialogResult.OK)
         {
             return null;
         }
 
-        var selectedColor = DallarioColor.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B);
+        var selectedColor = WpfColor.FromArgb(colorDialog.Color.A, colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B);
         return _customAnnotationStyleService.FormatHexColor(selectedColor);
     }
 
@@ -1566,7 +1566,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     /// Shift makes the step 10 units instead of 1, so Shift+Left gives (-10, 0) and Down gives (0,
     /// 1). Any other key leaves delta at default, and the method returns false.
     /// </summary>
-    private static bool TryResolveSelectionNudgeDelta(KeyEventArgs e, out DallarioVector delta)
+    private static bool TryResolveSelectionNudgeDelta(KeyEventArgs e, out WpfVector delta)
     {
         var step = (Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) == System.Windows.Input.ModifierKeys.Shift
             ? 10d
@@ -1574,10 +1574,10 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
 
         delta = e.Key switch
         {
-            Key.Left => new DallarioVector(-step, 0),
-            Key.Right => new DallarioVector(step, 0),
-            Key.Up => new DallarioVector(0, -step),
-            Key.Down => new DallarioVector(0, step),
+            Key.Left => new WpfVector(-step, 0),
+            Key.Right => new WpfVector(step, 0),
+            Key.Up => new WpfVector(0, -step),
+            Key.Down => new WpfVector(0, step),
             _ => default
         };
 
@@ -2070,7 +2070,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     void IEditorStillImageWorkflowControllerHost.ClearMotionSessionHistory()
         => ClearMotionSessionHistory();
 
-    DallarioBitmapSource IEditorStillImageWorkflowControllerHost.CreateExportImage(CaptureSnapshot snapshot)
+    WpfBitmapSource IEditorStillImageWorkflowControllerHost.CreateExportImage(CaptureSnapshot snapshot)
         => CreateExportImage(snapshot);
 
     bool? IEditorStillImageWorkflowControllerHost.ShowSaveFileDialog(SaveFileDialog dialog)
@@ -2085,11 +2085,11 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         return _showOpenFileDialog(dialog, this);
     }
 
-    DallarioMessageBoxResult IEditorStillImageWorkflowControllerHost.ShowMessageBox(
+    WpfMessageBoxResult IEditorStillImageWorkflowControllerHost.ShowMessageBox(
         string message,
         string title,
-        DallarioMessageBoxButton buttons,
-        DallarioMessageBoxImage icon)
+        WpfMessageBoxButton buttons,
+        WpfMessageBoxImage icon)
         => _showMessageBox(this, message, title, buttons, icon);
 
     string IEditorStillImageWorkflowControllerHost.GetInitialSaveDirectory()
@@ -2176,7 +2176,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     string IEditorTicketPackWorkflowControllerHost.GetInitialSaveDirectory()
         => GetInitialSaveDirectory();
 
-    DallarioBitmapSource IEditorTicketPackWorkflowControllerHost.CreateExportImage(CaptureSnapshot snapshot)
+    WpfBitmapSource IEditorTicketPackWorkflowControllerHost.CreateExportImage(CaptureSnapshot snapshot)
         => CreateExportImage(snapshot);
 
     IReadOnlyList<GuideExportStep> IEditorTicketPackWorkflowControllerHost.BuildGuideExportSteps()
@@ -2749,7 +2749,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
             var confirmationMessage = unsavedSelectionCount == 1
                 ? "One selected still capture has not been saved. Removing it from the history will discard it."
                 : $"{unsavedSelectionCount} selected still captures have not been saved. Removing them from the history will discard them.";
-            if (_showMessageBox(this, confirmationMessage, "Discard selected unsaved captures?", DallarioMessageBoxButton.YesNo, DallarioMessageBoxImage.Warning) != DallarioMessageBoxResult.Yes)
+            if (_showMessageBox(this, confirmationMessage, "Discard selected unsaved captures?", WpfMessageBoxButton.YesNo, WpfMessageBoxImage.Warning) != WpfMessageBoxResult.Yes)
             {
                 ApplyWorkflowStatus(new WorkflowStatus("Ready", "Kept the selected unsaved captures in the current history."));
                 return;
@@ -2917,8 +2917,8 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
                 this,
                 "This capture has not been saved. Removing it from the history will discard it.",
                 "Discard unsaved capture?",
-                DallarioMessageBoxButton.YesNo,
-                DallarioMessageBoxImage.Warning) != DallarioMessageBoxResult.Yes)
+                WpfMessageBoxButton.YesNo,
+                WpfMessageBoxImage.Warning) != WpfMessageBoxResult.Yes)
         {
             ApplyWorkflowStatus(new WorkflowStatus("Ready", "Kept the unsaved capture in the current history."));
             return;
@@ -3152,7 +3152,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     /// Without annotations, the original image object is returned unchanged; otherwise a new
     /// flattened image is built with the annotations drawn into it.
     /// </summary>
-    private DallarioBitmapSource CreateExportImage(CaptureSnapshot snapshot)
+    private WpfBitmapSource CreateExportImage(CaptureSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
         if (!_annotationSessionService.HasAnnotations)
@@ -3176,7 +3176,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     CaptureSnapshot? IEditorStructureInteractionControllerHost.CurrentStillCapture
         => _captureSessionService?.CurrentCapture;
 
-    DallarioBitmapSource IEditorSurfaceSelectionControllerHost.CreateVisibleStillImage(CaptureSnapshot snapshot)
+    WpfBitmapSource IEditorSurfaceSelectionControllerHost.CreateVisibleStillImage(CaptureSnapshot snapshot)
         => CreateExportImage(snapshot);
 
     void IEditorSurfaceSelectionControllerHost.ApplyDerivedStillSnapshot(CaptureSnapshot snapshot)
@@ -3215,7 +3215,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     int IEditorAnnotationControllerHost.ActiveMotionFrameIndex
         => ActiveMotionFrameIndex;
 
-    DallarioPoint IEditorAnnotationControllerHost.ResolveMousePosition(MouseEventArgs mouseEventArgs, IInputElement relativeTo)
+    WpfPoint IEditorAnnotationControllerHost.ResolveMousePosition(MouseEventArgs mouseEventArgs, IInputElement relativeTo)
         => _resolveMousePosition(mouseEventArgs, relativeTo);
 
     void IEditorAnnotationControllerHost.ApplyWorkflowStatus(WorkflowStatus status)
@@ -3310,7 +3310,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     void IEditorShellStateControllerHost.SetCompareMode(bool enabled)
         => CommandBarControl.SetCompareMode(enabled);
 
-    private static DallarioPoint ResolveMousePosition(MouseEventArgs mouseEventArgs, IInputElement relativeTo)
+    private static WpfPoint ResolveMousePosition(MouseEventArgs mouseEventArgs, IInputElement relativeTo)
         => mouseEventArgs.GetPosition(relativeTo);
 
     /// <summary>
