@@ -405,7 +405,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         var height = Math.Abs(end.Y - start.Y);
         if (width < 12 && height < 12)
         {
-            var textWidth = Math.Min(180, Math.Max(48, _viewModel.Workspace.CaptureSurfaceWidth - start.X));
+            var textWidth = Math.Min(DefaultTextLabelWidth, Math.Max(48, _viewModel.Workspace.CaptureSurfaceWidth - start.X));
             var textHeight = Math.Min(
                 DefaultTextLabelHeight,
                 Math.Max(DefaultMagnifyGap, _viewModel.Workspace.CaptureSurfaceHeight - start.Y));
@@ -433,7 +433,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         if (width < 12 && height < 12)
         {
             var size = Math.Min(
-                48,
+                DefaultGlyphStampSize,
                 Math.Min(
                     Math.Max(DefaultMagnifyGap, _viewModel.Workspace.CaptureSurfaceWidth - start.X),
                     Math.Max(DefaultMagnifyGap, _viewModel.Workspace.CaptureSurfaceHeight - start.Y)));
@@ -528,7 +528,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
         var height = Math.Abs(end.Y - start.Y);
         if (width < 12 && height < 12)
         {
-            var side = Math.Min(48, Math.Min(_viewModel.Workspace.CaptureSurfaceWidth, _viewModel.Workspace.CaptureSurfaceHeight));
+            var side = Math.Min(DefaultMagnifySourceSize, Math.Min(_viewModel.Workspace.CaptureSurfaceWidth, _viewModel.Workspace.CaptureSurfaceHeight));
             var left = Math.Clamp(start.X - side / 2d, 0, Math.Max(0, _viewModel.Workspace.CaptureSurfaceWidth - side));
             var top = Math.Clamp(start.Y - side / 2d, 0, Math.Max(0, _viewModel.Workspace.CaptureSurfaceHeight - side));
             return new Rect(left, top, side, side);
@@ -552,12 +552,12 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             MaximumMagnifyDisplayWidth,
             Math.Max(MinimumMagnifyDisplaySize, _viewModel.Workspace.CaptureSurfaceWidth - DefaultMagnifyGap));
         var maxDisplayHeight = Math.Min(
-            180,
+            MaximumMagnifyDisplayHeight,
             Math.Max(MinimumMagnifyDisplaySize, _viewModel.Workspace.CaptureSurfaceHeight - DefaultMagnifyGap));
         // Example: a 48x48 source with 180 of room each way gives min(2, 180/48 = 3.75) = 2, so
         // the inset is 96x96. Math.Max(1, ...) keeps a zero-width source from dividing by zero.
         var scale = Math.Min(
-            2,
+            DefaultMagnifyScale,
             Math.Min(maxDisplayWidth / Math.Max(1, sourceRect.Width), maxDisplayHeight / Math.Max(1, sourceRect.Height)));
         // The inset never shows the source smaller than 1:1, even when the surface is too tight
         // for scale 2.

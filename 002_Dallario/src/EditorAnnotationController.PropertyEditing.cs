@@ -252,10 +252,11 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
 
         private MagnifyAnnotation CreateAdjustedMagnifyAnnotation(MagnifyAnnotation annotation, double requestedScale)
         {
-            // Zoom is limited to the range MinimumMagnifyScale to 4x. The display rectangle never
-            // changes; only the source rectangle shrinks or grows around its current centre.
+            // Zoom is limited to the range MinimumMagnifyScale to MaximumMagnifyScale. The display
+            // rectangle never changes; only the source rectangle shrinks or grows around its current
+            // centre.
             // Example: a 200x100 display at 2x samples a 100x50 source.
-            var clampedScale = Math.Clamp(requestedScale, MinimumMagnifyScale, 4d);
+            var clampedScale = Math.Clamp(requestedScale, MinimumMagnifyScale, MaximumMagnifyScale);
             // A zero or negative surface size is treated as 1, so the clamps below always get a
             // valid range and the divisions stay finite.
             var captureSurfaceWidth = Math.Max(1d, _viewModel.Workspace.CaptureSurfaceWidth);
@@ -301,7 +302,7 @@ internal sealed partial class EditorAnnotationController : IEditorViewportAnnota
             return Math.Clamp(
                 Math.Min(widthScale, heightScale),
                 MinimumMagnifyScale,
-                4d);
+                MaximumMagnifyScale);
         }
 
         private AnnotationStyle ResolveAdjustedAnnotationStyle(
