@@ -156,42 +156,42 @@ namespace Dallario
             // Metadata availability is queried once per call and shared by every arm. It depends
             // on both the current still and the active tool, so each tool can show the active or
             // the inactive hint independently.
-            var hasToolRelevantOutlines = _captureStructureInteractionService.HasToolRelevantMetadata(_host.CurrentStillCapture, Annotation.SelectedTool);
+            var hasToolRelevantMetadata = _captureStructureInteractionService.HasToolRelevantMetadata(_host.CurrentStillCapture, Annotation.SelectedTool);
             // Tools without an arm here, such as Arrow, Callout, CopyArea, FloodFill and Eraser,
             // get the generic sidecar text whatever the metadata says.
             return Annotation.SelectedTool switch
             {
-                AnnotationTool.Select => hasToolRelevantOutlines
+                AnnotationTool.Select => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to select the most relevant frame under the pointer."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Pen => hasToolRelevantOutlines
+                AnnotationTool.Pen => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored outlines here, then click to promote the highlighted outline into one freehand path."
                     : "Ctrl+Shift outline helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Rectangle => hasToolRelevantOutlines
+                AnnotationTool.Rectangle => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to place a rectangle from the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Text => hasToolRelevantOutlines
+                AnnotationTool.Text => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to place a plain-text label from the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Crop => hasToolRelevantOutlines
+                AnnotationTool.Crop => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to apply the highlighted frame as the crop region."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Repair => hasToolRelevantOutlines
+                AnnotationTool.Repair => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to seed the repair region from the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Magnify => hasToolRelevantOutlines
+                AnnotationTool.Magnify => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to place a magnify inset from the highlighted frame when enough room remains."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.GlyphStamp => hasToolRelevantOutlines
+                AnnotationTool.GlyphStamp => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to place the selected emoji/glyph stamp from the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.NumberedStep => hasToolRelevantOutlines
+                AnnotationTool.NumberedStep => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to place the step marker at the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Redaction => hasToolRelevantOutlines
+                AnnotationTool.Redaction => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to redact the highlighted frame in one action."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
-                AnnotationTool.Spotlight => hasToolRelevantOutlines
+                AnnotationTool.Spotlight => hasToolRelevantMetadata
                     ? "Hold Ctrl+Shift to preview stored frames here, then click to dim everything outside the highlighted frame."
                     : "Ctrl+Shift frame helpers will surface here when compatible capture metadata is available.",
                 _ => "This sidecar is where later frame and outline helper hints will surface when capture metadata is available for the active tool."

@@ -27,7 +27,7 @@ internal sealed class EditorMotionController
     private readonly AnnotationSessionService _annotationSessionService;
     private readonly EditorCaptureWorkflowStateService _captureWorkflowStateService;
     private readonly EditorMotionReviewStateService _motionReviewStateService;
-    private readonly EditorMotionExportWorkflowService _motionExportWorkflowStateService;
+    private readonly EditorMotionExportWorkflowService _motionExportWorkflowService;
     private readonly EditorMotionSessionHandoffService _motionSessionHandoffService;
     private readonly EditorMotionFrameMaterializationService _motionFrameMaterializationService;
     private readonly EditorMotionScrubDebounceService _motionScrubDebounceService;
@@ -54,7 +54,7 @@ internal sealed class EditorMotionController
         AnnotationSessionService annotationSessionService,
         EditorCaptureWorkflowStateService captureWorkflowStateService,
         EditorMotionReviewStateService motionReviewStateService,
-        EditorMotionExportWorkflowService motionExportWorkflowStateService,
+        EditorMotionExportWorkflowService motionExportWorkflowService,
         EditorMotionSessionHandoffService motionSessionHandoffService,
         EditorMotionFrameMaterializationService motionFrameMaterializationService,
         EditorMotionScrubDebounceService motionScrubDebounceService,
@@ -79,7 +79,7 @@ internal sealed class EditorMotionController
         _annotationSessionService = annotationSessionService ?? throw new ArgumentNullException(nameof(annotationSessionService));
         _captureWorkflowStateService = captureWorkflowStateService ?? throw new ArgumentNullException(nameof(captureWorkflowStateService));
         _motionReviewStateService = motionReviewStateService ?? throw new ArgumentNullException(nameof(motionReviewStateService));
-        _motionExportWorkflowStateService = motionExportWorkflowStateService ?? throw new ArgumentNullException(nameof(motionExportWorkflowStateService));
+        _motionExportWorkflowService = motionExportWorkflowService ?? throw new ArgumentNullException(nameof(motionExportWorkflowService));
         _motionSessionHandoffService = motionSessionHandoffService ?? throw new ArgumentNullException(nameof(motionSessionHandoffService));
         _motionFrameMaterializationService = motionFrameMaterializationService ?? throw new ArgumentNullException(nameof(motionFrameMaterializationService));
         _motionScrubDebounceService = motionScrubDebounceService ?? throw new ArgumentNullException(nameof(motionScrubDebounceService));
@@ -247,7 +247,7 @@ internal sealed class EditorMotionController
 
         var context = preparation.Context;
 
-        var exportEvaluation = _motionExportWorkflowStateService.EvaluatePreset(context, preset);
+        var exportEvaluation = _motionExportWorkflowService.EvaluatePreset(context, preset);
         if (exportEvaluation.IsBlocked)
         {
             _host.ApplyWorkflowStatus(new WorkflowStatus(
@@ -876,7 +876,7 @@ internal sealed class EditorMotionController
 
     private bool TryPrepareMotionExport(out EditorMotionExportPreparation preparation, out string? failureMessage)
     {
-        return _motionExportWorkflowStateService.TryPrepare(
+        return _motionExportWorkflowService.TryPrepare(
             ActiveSession,
             ActiveSession is null ? null : GetActiveTrimRange(),
             _captureSessionService.CaptureHistory,

@@ -112,8 +112,8 @@ internal sealed class EditorSurfaceSelectionController : IEditorViewportSurfaceS
             ClearSelectionMode(_activeMode);
         }
 
-        var selectionViewModel = _activeMode != resolvedMode;
-        if (selectionViewModel)
+        var isModeChanging = _activeMode != resolvedMode;
+        if (isModeChanging)
         {
             ResetSelectionState();
             if (resolvedMode == EditorSurfaceSelectionMode.Repair)

@@ -164,8 +164,7 @@ internal sealed class EditorTicketPackWorkflowController
         else
         {
             // Guide steps are never null. An empty array stands for "no guide".
-            IReadOnlyList<GuideExportStep> array = Array.Empty<GuideExportStep>();
-            guideSteps = array;
+            guideSteps = Array.Empty<GuideExportStep>();
         }
 
         return new TicketPackExportRequest(

@@ -260,9 +260,9 @@ internal sealed class EditorWindowComposition
             options.HotkeySettingsDirectoryOverride);
         // Burns the current annotation session into the snapshot image only when annotations
         // exist. Otherwise the snapshot's own image is returned unchanged, so callers must not
-        // assume they get a new bitmap. Despite the name, the pinned still reference window uses
-        // the same delegate, so changes here affect both motion export and pinned stills.
-        Func<Dallario.Models.CaptureSnapshot, System.Windows.Media.Imaging.BitmapSource> resolveExportImageForMotionSnapshot = snapshot =>
+        // assume they get a new bitmap. The pinned still reference window uses the same delegate,
+        // so changes here affect both motion export and pinned stills.
+        Func<Dallario.Models.CaptureSnapshot, System.Windows.Media.Imaging.BitmapSource> createExportImage = snapshot =>
         {
             // A null snapshot fails right away with ArgumentNullException, instead of failing
             // later inside Flatten or on snapshot.Image.
@@ -271,18 +271,18 @@ internal sealed class EditorWindowComposition
                 ? annotationRenderService.Flatten(snapshot.Image, annotationSessionService.Annotations)
                 : snapshot.Image;
         };
-        // Declared as null ahead of HandleArtifactIntent so the local function can capture the
+        // Declared as null ahead of TrackRecentWorkspaceArtifact so the local function can capture the
         // variable before the controller exists. It is only assigned further down, because that
         // controller needs the still-image and still-project open methods, which are built after
         // the callback is handed out. Any artifact tracked before that assignment is still
         // recorded, but no window refresh happens.
         var recentWorkspaceWindowController = null as RecentWorkspaceWindowController;
-        void HandleArtifactIntent(
+        void TrackRecentWorkspaceArtifact(
             string path,
             Dallario.Models.RecentWorkspaceArtifactKind kind,
             Dallario.Models.RecentWorkspaceArtifactMetadata? metadata)
         {
-            // Every controller that receives HandleArtifactIntent records through this one service
+            // Every controller that receives TrackRecentWorkspaceArtifact records through this one service
             // and the same directory override. Exports from stills, projects, guides and ticket
             // packs therefore land in a single recent-work list.
             recentWorkspaceService.TrackArtifact(
@@ -321,8 +321,8 @@ internal sealed class EditorWindowComposition
             exportGifAsync,
             exportMp4FramesAsync,
             exportActiveMp4Async,
-            resolveExportImageForMotionSnapshot);
-        // Receives HandleArtifactIntent, so still images it saves or exports can appear in the
+            createExportImage);
+        // Receives TrackRecentWorkspaceArtifact, so still images it saves or exports can appear in the
         // recent-work list.
         var stillImageWorkflowController = new EditorStillImageWorkflowController(
             viewModel,
@@ -342,7 +342,7 @@ internal sealed class EditorWindowComposition
             workflowStatusService,
             stillImagePresentationExportService,
             options.StillSessionDirectoryOverride,
-            HandleArtifactIntent);
+            TrackRecentWorkspaceArtifact);
         // A single repair service instance is given to the surface selection controller and is
         // also exposed on the composition.
         var stillRepairService = new EditorStillRepairService();
@@ -377,7 +377,7 @@ internal sealed class EditorWindowComposition
             workflowStatusService,
             options.GuideDocumentTitle,
             options.StillSessionDirectoryOverride,
-            HandleArtifactIntent);
+            TrackRecentWorkspaceArtifact);
         var guideWorkflowController = new EditorGuideWorkflowController(
             viewModel,
             owner,
@@ -386,7 +386,7 @@ internal sealed class EditorWindowComposition
             guideAuthoringSessionService,
             shellStateController,
             workflowStatusService,
-            HandleArtifactIntent);
+            TrackRecentWorkspaceArtifact);
         var ticketPackWorkflowController = new EditorTicketPackWorkflowController(
             viewModel,
             owner,
@@ -394,7 +394,7 @@ internal sealed class EditorWindowComposition
             ticketPackExportService,
             caseFolderExportService,
             workflowStatusService,
-            HandleArtifactIntent);
+            TrackRecentWorkspaceArtifact);
         // Must come after the guide workflow and shell state controllers, because the builder
         // window is wired to their export, reset and step-reordering methods as delegates.
         var guideBuilderWindowController = new GuideBuilderWindowController(
@@ -417,9 +417,9 @@ internal sealed class EditorWindowComposition
             captureSessionService,
             annotationSessionService,
             capturePresentationService,
-            resolveExportImageForMotionSnapshot,
+            createExportImage,
             options.ApplyWorkflowStatus);
-        // Assigning here completes the link that HandleArtifactIntent reads through the captured
+        // Assigning here completes the link that TrackRecentWorkspaceArtifact reads through the captured
         // variable. Reopening a still image or project goes back through the existing controllers'
         // open methods.
         recentWorkspaceWindowController = new RecentWorkspaceWindowController(

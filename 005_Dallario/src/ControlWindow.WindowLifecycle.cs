@@ -64,8 +64,7 @@ internal sealed class ControlWindowLaunchArgumentService
 
         // Only the first argument selects the command; later ones are positional data, and unknown
         // flags map to None.
-        var argument = args[0];
-        return argument switch
+        return args[0] switch
         {
             "--hide-for-capture" => ControlWindowLaunchCommand.HideForCapture,
             "--restore-after-capture" => ControlWindowLaunchCommand.RestoreAfterCapture,
