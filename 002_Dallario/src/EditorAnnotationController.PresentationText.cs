@@ -157,7 +157,7 @@ namespace Dallario
             // on both the current still and the active tool, so each tool can show the active or
             // the inactive hint independently.
             var hasToolRelevantMetadata = _captureStructureInteractionService.HasToolRelevantMetadata(_host.CurrentStillCapture, Annotation.SelectedTool);
-            // Tools without an arm here, such as Arrow, Callout, CopyArea, FloodFill and Eraser,
+            // Tools without an arm here, such as Arrow, Callout, ImageAreaSelection, FloodFill and Eraser,
             // get the generic sidecar text whatever the metadata says.
             return Annotation.SelectedTool switch
             {

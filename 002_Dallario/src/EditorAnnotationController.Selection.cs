@@ -132,7 +132,7 @@ internal sealed partial class EditorAnnotationController
 
     /// <summary>
     /// This always returns true: "pointer-flag" (ignoring case) maps to PointerFlag, and any other
-    /// key, empty text included, maps to Block.
+    /// key, empty text included, maps to Box.
     /// </summary>
     private static bool TryResolveCalloutVariant(string key, out Models.CalloutVariant variant)
     {

@@ -53,7 +53,7 @@ internal sealed class EditorAnnotationInteractionService
         }
 
         // A single selection gets its own frame and, only under the Select tool, resize handles;
-        // any other tool yields no handles, so ShowResizeHandles is false.
+        // any other tool yields no handles, so ShowSelectionHandles is false.
         if (selectedAnnotations.Count == 1)
         {
             var annotation = selectedAnnotations[0];

@@ -92,8 +92,8 @@ namespace Dallario
             if (_window is null)
             {
                 // Declared before the context so the export lambdas capture the variable, not its
-                // current null value; they read it at call time, after line 101 has assigned the
-                // created window.
+                // current null value; they read it at call time, after the created window has been
+                // assigned below.
                 IGuideBuilderWindowHost? window = null;
                 var context = new GuideBuilderWindowContext(
                     _viewModel,

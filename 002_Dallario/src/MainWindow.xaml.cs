@@ -121,8 +121,8 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     private EditorTicketPackWorkflowController TicketPackWorkflowController => _ticketPackWorkflowController;
     /// <summary>
     /// Throws instead of returning null, so any motion call made before the composition assigns the
-    /// controller fails loudly. The constructor reaches this property at line 470, so the
-    /// composition must return a non-null motion controller.
+    /// controller fails loudly. The constructor reaches this property, so the composition must
+    /// return a non-null motion controller.
     /// </summary>
     private EditorMotionController MotionController => _motionController ?? throw new InvalidOperationException("The editor motion controller is not available before shell composition finishes.");
     private MotionCaptureSession? ActiveMotionSession
@@ -178,7 +178,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
     {
         // Defaults are filled in before composition so the options object always carries a
         // delegate. The MP4 lambda captures this and resolves MotionController only when it runs,
-        // so it must not be called before line 454 assigns the controller.
+        // so it must not be called before the composition result assigns the controller.
         resolveMousePosition ??= ResolveMousePosition;
         exportActiveMp4Async ??= (session, path, maxOutputPixels, progress, cancellationToken) =>
             ExportActiveMotionSessionAsMp4Async(session, path, maxOutputPixels, progress, cancellationToken);
@@ -250,7 +250,7 @@ public partial class MainWindow : Window, IWarmStartWindowHost, IEditorAnnotatio
         _workflowStatusService = composition.WorkflowStatusService;
         _editorWindowPlacementService = composition.EditorWindowPlacementService;
         // These three services are not taken from the composition. They come from the caller or
-        // are built here, and the desktop settings controller at line 457 depends on the first one
+        // are built here, and the desktop settings controller built below depends on the first one
         // already being assigned.
         _captureReviewCheckpointPreferenceService = captureReviewCheckpointPreferenceService ?? new CaptureReviewCheckpointPreferenceService(captureReviewCheckpointPreferenceDirectoryOverride);
         _controlWindowPreferencesService = controlWindowPreferencesService ?? new ControlWindowPreferencesService();

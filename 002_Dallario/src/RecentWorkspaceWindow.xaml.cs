@@ -96,7 +96,7 @@ internal sealed class RecentWorkspaceArtifactItemViewModel
             : "Case · " + artifact.Metadata.CaseText;
         // The related-file checks run once, when the item is built. A raw or edited file that is
         // deleted or created later is not reflected until the list is rebuilt. Only captures
-        // (EditorImage) can offer these variants.
+        // (StillImage) can offer these variants.
         CanOpenRelatedRawArtifact = artifact.Kind == RecentWorkspaceArtifactKind.StillImage &&
             !string.IsNullOrWhiteSpace(artifact.Metadata?.RelatedRawArtifactPath) &&
             File.Exists(artifact.Metadata.RelatedRawArtifactPath);
