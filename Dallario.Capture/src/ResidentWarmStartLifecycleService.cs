@@ -53,7 +53,8 @@ public sealed class ResidentWarmStartLifecycleService
             preparationTask = RunScheduledPreparationAsync(prepareAsync, cancellationTokenSource, () =>
             {
                 // The cleanup runs only after the awaited preparation finishes; if prepareAsync
-                // completed synchronously, the task is not yet stored, so the fields stay unset below.
+                // completed synchronously, the task is not yet stored, so the fields stay unset
+                // below.
                 Cleanup(cancellationTokenSource, preparationTask!);
             });
             if (preparationTask.IsCompleted)
