@@ -25,10 +25,10 @@ namespace Dallario.Services
 
         public IReadOnlyList<RecentWorkspaceArtifact> Load(string? settingsDirectory = null)
         {
-            return LoadCore(settingsDirectory, throwOnError: false);
+            return LoadCore(settingsDirectory, throwOnReadError: false);
         }
 
-        private IReadOnlyList<RecentWorkspaceArtifact> LoadCore(string? settingsDirectory, bool throwOnError)
+        private IReadOnlyList<RecentWorkspaceArtifact> LoadCore(string? settingsDirectory, bool throwOnReadError)
         {
             var filePath = GetSettingsFilePath(settingsDirectory);
             if (!File.Exists(filePath))
@@ -38,7 +38,7 @@ namespace Dallario.Services
 
             // A file that is not a JSON list yields an empty list, and the next save replaces it.
             // A read failure, such as a file that another process holds locked, yields an empty
-            // list too, unless throwOnError is set; then it is passed on so that no save
+            // list too, unless throwOnReadError is set; then it is passed on so that no save
             // overwrites the stored list.
             try
             {
@@ -58,7 +58,7 @@ namespace Dallario.Services
                     .ThenBy(item => item.Path, StringComparer.OrdinalIgnoreCase)
                     .ToArray();
             }
-            catch (Exception exception) when (!throwOnError || exception is JsonException)
+            catch (Exception exception) when (!throwOnReadError || exception is JsonException)
             {
                 return Array.Empty<RecentWorkspaceArtifact>();
             }
@@ -77,7 +77,7 @@ namespace Dallario.Services
         public void TrackArtifact(string artifactPath, RecentWorkspaceArtifactKind kind, RecentWorkspaceArtifactMetadata? metadata, string? settingsDirectory = null)
         {
             var normalizedPath = NormalizeArtifactPath(artifactPath);
-            var existing = LoadCore(settingsDirectory, throwOnError: true);
+            var existing = LoadCore(settingsDirectory, throwOnReadError: true);
             var items = existing.Where(item => !PathEquals(item.Path, normalizedPath)).ToList();
             // Pinned state is always carried over from the replaced entry. Its metadata is reused
             // only when the new metadata normalizes to null.
@@ -97,7 +97,7 @@ namespace Dallario.Services
             ArgumentNullException.ThrowIfNull(artifact);
 
             var normalizedPath = NormalizeArtifactPath(artifact.Path);
-            var items = LoadCore(settingsDirectory, throwOnError: true)
+            var items = LoadCore(settingsDirectory, throwOnReadError: true)
                 .Where(item => !PathEquals(item.Path, normalizedPath))
                 .ToList();
 
@@ -118,7 +118,7 @@ namespace Dallario.Services
         public void SetPinned(string artifactPath, bool isPinned, string? settingsDirectory = null)
         {
             var normalizedPath = NormalizeArtifactPath(artifactPath);
-            var items = LoadCore(settingsDirectory, throwOnError: true)
+            var items = LoadCore(settingsDirectory, throwOnReadError: true)
                 .Select(item => PathEquals(item.Path, normalizedPath)
                     ? item with { IsPinned = isPinned }
                     : item)
@@ -129,7 +129,7 @@ namespace Dallario.Services
         public void RemoveArtifact(string artifactPath, string? settingsDirectory = null)
         {
             var normalizedPath = NormalizeArtifactPath(artifactPath);
-            var items = LoadCore(settingsDirectory, throwOnError: true)
+            var items = LoadCore(settingsDirectory, throwOnReadError: true)
                 .Where(item => !PathEquals(item.Path, normalizedPath))
                 .ToArray();
             Save(items, settingsDirectory);
