@@ -109,6 +109,11 @@ internal sealed class ControlStillCaptureProfileController
         {
             ControlCaptureDispatchPlan dispatchPlan = _workflowService.CreateStillCaptureProfilePlan(profile);
             _host.SetStatusText(dispatchPlan.StatusText);
+            if (!dispatchPlan.ShouldDispatch)
+            {
+                return;
+            }
+
             // Mode and delay both come from the saved profile, not from the current overlay
             // selection.
             await _captureHostClient.RequestCaptureAsync(profile.Mode, profile.DelaySeconds);
